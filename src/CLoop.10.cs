@@ -115,7 +115,7 @@ namespace FraqcelLib
             parallelOptions.MaxDegreeOfParallelism = procCount;
             // The status bar is written from this thread only, between row chunks, never from
             // inside the parallel loop.
-            excelApp = (Microsoft.Office.Interop.Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
             // numPointsMP == 1 is the first full pass. Larger values are correction passes over
             // previously glitched pixels.
             if (numPointsMP == 1)

@@ -74,7 +74,7 @@ namespace FraqcelLib {
             options.MaxDegreeOfParallelism = degreeOfParallelism;
 
             // Set up interface to Excel
-            excelApp = (Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             // numPointsMP == 1 is the first pass over the image. Larger values are correction
             // passes with a further reference point, so the status text differs.
             if (numPointsMP == 1) 

@@ -45,9 +45,8 @@ namespace FraqcelLib
             ParallelOptions options = new ParallelOptions();
             options.MaxDegreeOfParallelism = pq;
 
-            // Attaches to the running Excel instance so progress can be written to its status bar;
-            // this throws if no instance is registered.
-            excelApp = (Microsoft.Office.Interop.Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            // Attaches to the running Excel instance so progress can be written to its status bar.
+            excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", parQuant, lm);
 
             // Result of {(rSize - 1) / res + 1} is an integer
@@ -250,7 +249,7 @@ namespace FraqcelLib
             flagGlitch = false;
             cntFlagGlitch = 0;
 
-            excelApp = (Microsoft.Office.Interop.Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             // With more than one reference point the pass is a correction run, and only pixels
             // flagged in prevGlitchFlag are recalculated.
             if (numPointsMP == 1)

@@ -109,7 +109,7 @@ namespace FraqcelLib
             po.MaxDegreeOfParallelism = degreeOfParallelism;
             // Needs a running Excel instance; the status bar shows progress.
             excelApp = (Microsoft.Office.Interop.Excel.Application)
-                   Marshal.GetActiveObject("Excel.Application");
+                   ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
                 excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", numProcessors, strMessage);
             else excelApp.StatusBar = String.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", numProcessors, numPointsMP,strMessage);

@@ -112,7 +112,7 @@ namespace FraqcelLib
             // itself.
             int threads = -1;
 
-            excelApp = (Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             int cores = System.Environment.ProcessorCount;
             string addmsgToStatusBar = "";
             // -1 means use original specified max number of threads

@@ -35,9 +35,8 @@ namespace FraqcelLib
             var po = new ParallelOptions();
             po.MaxDegreeOfParallelism = parallelLim;
 
-            // This attaches to the running Excel instance to show progress. GetActiveObject throws
-            // if none is running.
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            // This attaches to the running Excel instance to show progress.
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = $"Calculating... 0%      DLL in use on {totalCPU} logical processors.{parallelStr}";
 
             // Rows are split into numOuterLoop chunks. Each chunk runs in parallel and blocks
@@ -199,7 +198,7 @@ namespace FraqcelLib
             var po = new ParallelOptions();
             po.MaxDegreeOfParallelism = parallelLim;
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
                 excelApp.StatusBar = $"Calculating... 0%      DLL in use on {totalCPU} logical processors.{parallelStr}";
             else
@@ -434,7 +433,7 @@ namespace FraqcelLib
             var po = new ParallelOptions();
             po.MaxDegreeOfParallelism = parallelLim;
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = $"Calculating... 0%      DLL in use on {totalCPU} logical processors.{parallelStr}";
 
             int numOuterLoop = getOuterLoopNum(rIter);
@@ -567,7 +566,7 @@ namespace FraqcelLib
             var po = new ParallelOptions();
             po.MaxDegreeOfParallelism = parallelLim;
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP==1)
                 excelApp.StatusBar = $"Calculating... 0%      DLL in use on {totalCPU} logical processors.{parallelStr}";
             else
@@ -772,7 +771,7 @@ namespace FraqcelLib
             var po = new ParallelOptions();
             po.MaxDegreeOfParallelism = parallelLim;
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = $"Calculating... 0%      DLL in use on {totalCPU} logical processors.{parallelStr}";
 
             int numOuterLoop = getOuterLoopNum(rIter);

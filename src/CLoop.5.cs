@@ -52,8 +52,8 @@ namespace FraqcelLib
             var options = new ParallelOptions() { MaxDegreeOfParallelism = maxThreads };
 
             // Attaches to the Excel instance that is already running, so that progress can be
-            // shown in its status bar. This throws if no instance has been registered.
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            // shown in its status bar.
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
             {
                 excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", cores, userLimitText);
@@ -324,7 +324,7 @@ namespace FraqcelLib
             }
             var options = new ParallelOptions() { MaxDegreeOfParallelism = maxThreads };
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", cores, userLimitText);
 
             // Calculate total loop count and optimize loop structure for better parallel performance.
@@ -471,7 +471,7 @@ namespace FraqcelLib
             }
             var options = new ParallelOptions() { MaxDegreeOfParallelism = maxThreads };
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
             {
                 excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", cores, userLimitText);

@@ -92,7 +92,7 @@ namespace FraqcelLib
             var options = new ParallelOptions();
             options.MaxDegreeOfParallelism = degreeOfPara;
 
-            excelApp = (Microsoft.Office.Interop.Excel.Application)System.Runtime.InteropServices.Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
             {
                 excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", procCnt, stuffAdd);

@@ -97,8 +97,7 @@ namespace FraqcelLib
             ParallelOptions options = new ParallelOptions();
             options.MaxDegreeOfParallelism = mpLimit;
             // Attaches to the running Excel instance only to write progress to its status bar.
-            // This throws if no Excel instance is registered.
-            excelApp = (Application)System.Runtime.InteropServices.Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             
             // Reference point series calculations
 

@@ -129,7 +129,7 @@ namespace FraqcelLib
             ParallelOptions parallelOptions1 = new ParallelOptions();
             parallelOptions1.MaxDegreeOfParallelism = numThreadsOption;
 
-            excelApp = (Microsoft.Office.Interop.Excel.Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
 
             if (numPointsMP == 1)
             {

@@ -58,7 +58,7 @@ namespace FraqcelLib
             options.MaxDegreeOfParallelism = limitedProcessors;
 
             // Update status bar with multithreading parameters
-            excelApp = (Excel.Application)System.Runtime.InteropServices.Marshal.GetActiveObject("Excel.Application");  // Multithreading workaround
+            excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;  // Multithreading workaround
             // The status bar is written only between Parallel.For batches, on this thread. The
             // parallel bodies never touch the COM object.
             excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", totalProcessors, wordingForProcessorLimit);
@@ -300,7 +300,7 @@ namespace FraqcelLib
             options.MaxDegreeOfParallelism = limitedProcessors;
 
             // Update status bar with multithreading parameters
-            excelApp = (Excel.Application)System.Runtime.InteropServices.Marshal.GetActiveObject("Excel.Application");  // Multithreading workaround
+            excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;  // Multithreading workaround
             // numPointsMP > 1 marks a correction pass that recomputes only glitched pixels, so the
             // status text says that instead.
             if (numPointsMP == 1)
@@ -723,7 +723,7 @@ namespace FraqcelLib
             options.MaxDegreeOfParallelism = limitedProcessors;
 
             // Update status bar with multithreading parameters
-            excelApp = (Excel.Application)System.Runtime.InteropServices.Marshal.GetActiveObject("Excel.Application");  // Multithreading workaround
+            excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;  // Multithreading workaround
             // The status text depends on whether this is the first pass or a correction pass.
             if (numPointsMP == 1)
             {

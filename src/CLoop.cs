@@ -7,7 +7,7 @@ using Microsoft.Office.Interop.Excel;
 
 namespace FraqcelLib
 {
-    public class CLoop
+    public partial class CLoop
     {
         private const int highBailout = 1048576;
         private static Application excelApp;
@@ -228,8 +228,8 @@ namespace FraqcelLib
             }
 
             // Attaches to the running spreadsheet instance so that progress can be written to its
-            // status bar. The call throws if no instance is registered.
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            // status bar.
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", numLogicProc, s);
 
             // Split rows into blocks to report progress.
@@ -497,7 +497,7 @@ namespace FraqcelLib
             }
 
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             // The first pass and the correction passes show different status text, and a
             // correction pass includes its reference count.
             if (numPointsMP == 1)
@@ -882,7 +882,7 @@ namespace FraqcelLib
                 }
             }
 
-            excelApp = (Application)Marshal.GetActiveObject("Excel.Application");
+            excelApp = (Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
             {
                 excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", numLogicProc, s);
