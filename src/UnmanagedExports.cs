@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices.ComTypes;
 using System.Runtime.InteropServices;
+using RGiesecke.DllExport;
 
 namespace FraqcelLib
 {
@@ -8,6 +9,7 @@ namespace FraqcelLib
     /// </summary>
     internal static class UnmanagedExports
     {
+        [DllExport("CreateMainClass", CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
         static object CreateMainClass()
         {
