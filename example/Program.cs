@@ -8,7 +8,7 @@ using ExcelDna.Integration;
 
 namespace FraqcelLib.Example
 {
-    static class Program
+    public static class Program
     {
         static int Main(string[] args)
         {
@@ -85,7 +85,7 @@ namespace FraqcelLib.Example
 
         // Reference orbit Z1..Zn at c = (x, y) for the letter's iteration, stopping at escape or
         // maxIter; returns n.
-        static int Orbit(string letter, double x, double y, double p, int maxIter, double[,] xMP, double[,] yMP)
+        public static int Orbit(string letter, double x, double y, double p, int maxIter, double[,] xMP, double[,] yMP)
         {
             double th = 2 * Math.PI / p;
             double zr = x, zi = y, t;

@@ -1,5 +1,3 @@
-using ExcelDna.Integration;
-using FraqcelLib;
 using Xunit;
 
 // The routines share one status bar, so the tests run one at a time.
@@ -18,7 +16,7 @@ namespace FraqcelLib.Tests
 
             Assert.Equal(50, data[3, 5]);   // c = 0 stays bounded
             Assert.Equal(2, data[3, 7]);    // c = 1: z1 = 1, z2 = 2, |z2|^2 = 4 escapes
-            Assert.StartsWith("Calculating... 100%", (string)((Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application).StatusBar);
+            Assert.StartsWith("Calculating... 100%", View.Status);
         }
     }
 }
