@@ -34,14 +34,10 @@ namespace FraqcelLib.Example
             }
             else if (method == "pert" || method == "series")
             {
-                // The series routines of every letter but r and t are the m ones, so their orbit is m's.
-                string orbitLetter = method == "series" && letter != "r" && letter != "t" ? "m" : letter;
                 var xMP = new double[maxIter + 1, 2];
                 var yMP = new double[maxIter + 1, 2];
                 var glitchDetect = new double[maxIter + 1, 2];
-                int n = Orbit(orbitLetter, cx, cy, eqnParameter, maxIter, xMP, yMP);
-                for (int z = 1; z <= n; z++)
-                    glitchDetect[z, 1] = (xMP[z, 1] * xMP[z, 1] + yMP[z, 1] * yMP[z, 1]) * 1e-6;
+                int n = Orbit(letter, method == "series", cx, cy, eqnParameter, maxIter, 1e-6, xMP, yMP, glitchDetect);
                 int lo = -i0, hi = size - 1 - i0;
                 if (method == "pert")
                     lib.fraqcelPert(ref data, ref glitchFlag, ref flagGlitch, letter, eqnParameter, false, -1, cx, cy, scale, 1, maxIter, 0, 0, 0, 0, 0,
@@ -84,9 +80,11 @@ namespace FraqcelLib.Example
         }
 
         // Reference orbit Z1..Zn at c = (x, y) for the letter's iteration, stopping at escape or
-        // maxIter; returns n.
-        public static int Orbit(string letter, double x, double y, double p, int maxIter, double[,] xMP, double[,] yMP)
+        // maxIter, with glitchDetect at |Z|^2 times the tolerance; returns n. The series routines
+        // of every letter but r and t are the m ones, so their orbit is m's.
+        public static int Orbit(string letter, bool series, double x, double y, double p, int maxIter, double tolerance, double[,] xMP, double[,] yMP, double[,] glitchDetect)
         {
+            if (series && letter != "r" && letter != "t") letter = "m";
             double th = 2 * Math.PI / p;
             double zr = x, zi = y, t;
             if (letter == "b") zi = -y;
@@ -97,6 +95,7 @@ namespace FraqcelLib.Example
             {
                 xMP[n, 1] = zr;
                 yMP[n, 1] = zi;
+                glitchDetect[n, 1] = (zr * zr + zi * zi) * tolerance;
                 if (n == maxIter || zr * zr + zi * zi >= 4) return n;
                 n++;
                 double re = zr * zr - zi * zi, im = 2 * zr * zi;

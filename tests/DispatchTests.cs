@@ -48,10 +48,11 @@ namespace FraqcelLib.Tests
         [InlineData("t")]
         public void EverySeriesOrderRunsAndMatchesTheDirectRender(string letter)
         {
-            var direct = new View { Letter = letter, Cx = -0.5, Cy = 0.3, Scale = 1e-6, MaxIter = 200 }.Dbl();
+            var view = new View { Letter = letter, Cx = -0.5, Cy = 0.3, Scale = 1e-6, MaxIter = 200 };
+            var direct = view.Dbl();
             foreach (int order in new[] { 3, 5, -1 })
             {
-                var view = new View { Letter = letter, Cx = -0.5, Cy = 0.3, Scale = 1e-6, MaxIter = 200 };
+                view.NumSkip = 0;
                 var series = view.Series(order);
                 Assert.True(view.NumSkip > 0);
                 series[view.RefIndex, view.RefIndex] = direct[view.RefIndex, view.RefIndex];

@@ -62,9 +62,7 @@ namespace FraqcelLib.Tests
             var xMP = new double[MaxIter + 1, 2];
             var yMP = new double[MaxIter + 1, 2];
             var glitchDetect = new double[MaxIter + 1, 2];
-            int n = Program.Orbit(series && Letter != "r" && Letter != "t" ? "m" : Letter, Cx, Cy, Eqn, MaxIter, xMP, yMP);
-            for (int z = 1; z <= n; z++)
-                glitchDetect[z, 1] = (xMP[z, 1] * xMP[z, 1] + yMP[z, 1] * yMP[z, 1]) * Tolerance;
+            int n = Program.Orbit(Letter, series, Cx, Cy, Eqn, MaxIter, Tolerance, xMP, yMP, glitchDetect);
             Glitch = new int[Size + 2, Size + 2];
             int lo = -(Size / 2), hi = Size - 1 - Size / 2, rRef = Size / 2 + 2;
             if (series)
