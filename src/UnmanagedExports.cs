@@ -11,7 +11,7 @@ namespace FraqcelLib
     {
         [DllExport("CreateMainClass", CallingConvention = CallingConvention.StdCall)]
         [return: MarshalAs(UnmanagedType.IDispatch)]
-        static object CreateMainClass()
+        public static object CreateMainClass()
         {
             return new MainClass();
         }
