@@ -372,6 +372,7 @@ namespace FraqcelLib
                         if (nn < 11)
                         {
                             skipSeriesFlag = true;
+                            skipNumber = 0;
                             break;
                         }
 

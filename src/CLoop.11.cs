@@ -343,6 +343,7 @@ namespace FraqcelLib {
                     // series is dropped for the whole image.
                     if (j922 < 11) {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 

@@ -345,6 +345,7 @@ namespace FraqcelLib
                     if (i < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 

@@ -401,6 +401,7 @@ namespace FraqcelLib
                     if (iterationBailout < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 

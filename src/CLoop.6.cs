@@ -308,6 +308,7 @@ namespace FraqcelLib
                     if (i0 < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 

@@ -322,6 +322,7 @@ namespace FraqcelLib
                     if (iterCalc < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
                     else

@@ -472,6 +472,7 @@ namespace FraqcelLib
                     if (order3MLimit < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 

@@ -968,6 +968,7 @@ namespace FraqcelLib
                     if (ctrMP < 11)
                     {
                         skipSeriesFlag = true;  // Skip series approximation - calculations will be done in traditional way (no ref. orbit yPData used)
+                        skipNumber = 0;
                         break;  // Exit for (one other edge case I can think of would have skipNumber = 0)
                     }
 

@@ -1090,6 +1090,7 @@ namespace FraqcelLib
                     if (iteration0 < 11)
                     {
                         skipSeriesFlag = true;
+                        skipNumber = 0;
                         break;
                     }
 
