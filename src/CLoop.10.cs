@@ -573,7 +573,7 @@ namespace FraqcelLib
 
                                             if (xP * xP + yP * yP > bailout)
                                             {
-                                                if (flagRefDiverge == true)
+                                                if (flagRefDiverge == true && exitInFlag == false)
                                                 {
                                                     break;
                                                 }

@@ -603,7 +603,7 @@ namespace FraqcelLib {
                                         zi7 = zi + yMP[startingIter,0 + 1];
 
                                         if (za * za + zi7 * zi7 > bailout) {
-                                            if (flagHalve) break;
+                                            if (flagHalve && !flagLoop) break;
                                             flagHalve = true;
                                             flagLoop = true;
                                         }

@@ -521,7 +521,7 @@ namespace FraqcelLib
                                             zi_0 = zi_1 + yMP[currentSkipNumber, 1];
                                             if ((zr_0 * zr_0 + zi_0 * zi_0) > bailout)
                                             {
-                                                if (skippedP) break;
+                                                if (skippedP && !iterationLoop) break;
                                                 else
                                                 {
                                                     skippedP = true;

@@ -701,7 +701,7 @@ namespace FraqcelLib
                                                 y2 = y1 + yMP[iter, 1];
                                                 if (x2 * x2 + y2 * y2 > bailout)
                                                 {
-                                                    if (flagIterSkip == true)
+                                                    if (flagIterSkip == true && flagTerminateAllIterationsEmpty == false)
                                                     {
                                                         break;
                                                     } // Break when series bails out again we need to redo pixel normally

@@ -493,7 +493,7 @@ namespace FraqcelLib
 
                                         if (xc * xc + yc * yc > bailout)
                                         {
-                                            if (flagBreak)
+                                            if (flagBreak && !tryNextRegular)
                                             {
                                                 break;
                                             }

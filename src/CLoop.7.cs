@@ -535,7 +535,7 @@ namespace FraqcelLib
                                             ziPixelOffset = ziTemp2Prev + yMP[skipNumber2S, 1];
                                             if (zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset > bailout)
                                             {
-                                                if (flagLoopSkip3)
+                                                if (flagLoopSkip3 && !skipSeriesFlag2Condition)
                                                 {
                                                     break;
                                                 }

@@ -780,7 +780,7 @@ namespace FraqcelLib
                                     zi = cy + yMP[testM, 1];
                                     if ((zr * zr + zi * zi > bailout))
                                     {
-                                        if (glitchFlagM == true)
+                                        if (glitchFlagM == true && calcMFlag == false)
                                         {
                                             break;
                                         }

@@ -1176,7 +1176,7 @@ namespace FraqcelLib
 
                                             if ((zrpr * zrpr + zipr * zipr) > bailout)
                                             {
-                                                if (backAdjHit == true)
+                                                if (backAdjHit == true && loopAdjust == false)
                                                 {
                                                     break;
                                                 }

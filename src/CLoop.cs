@@ -1269,7 +1269,7 @@ namespace FraqcelLib
                                             // Pixel already escaped, retry once with half the skip.
                                             if (zr * zr + zi * zi > bailout)
                                             {
-                                                if (flagRetry)
+                                                if (flagRetry && !flagSeriesLoop)
                                                 {
                                                     break;
                                                 }
