@@ -746,7 +746,11 @@ namespace FraqcelLib
 
                                     }
 
-                                    if (res == 1)
+                                    if (exitInFlag && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         // imageData is indexed one lower than glitchFlag for the
                                         // same pixel.

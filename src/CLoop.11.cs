@@ -722,7 +722,9 @@ namespace FraqcelLib {
                                 // At res > 1 the value is spread over the res-by-res block by
                                 // reduceResolution. Otherwise it is stored at the single cell,
                                 // with the -1 adjusting the image array's base index.
-                                if (res == 1) {                                    
+                                if (flagTemp && !flagDebugGlitch) {
+                                    // A glitched pixel is left uncomputed for a later pass.
+                                } else if (res == 1) {                                    
                                     imageDataTemp[rRef - 1 + c, cRef - 1 + col] = iterFloatC;
                                 } else {
                                     reduceResolution(ref imageDataTemp, rRef + c, cRef + col, iterFloatC, res);

@@ -478,7 +478,11 @@ namespace FraqcelLib
                                         }
                                     }
 
-                                    if (res == 1)
+                                    if (flagNoCalc && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         // Array indices are offset by rRef and cRef, and by 1 for
                                         // zero-based storage.

@@ -642,7 +642,9 @@ namespace FraqcelLib
                                     // At res > 1 one computed value covers a res×res block through
                                     // reduceResolution. The image array is indexed one lower than
                                     // the glitch arrays, so the two use different origins.
-                                    if (res == 1) imageDataTemp[rRef - 1 + row, cRef - 1 + col] = orbit;
+                                    // A glitched pixel is left uncomputed for a later pass.
+                                    if (glitchFound && !flagDebugGlitch) { }
+                                    else if (res == 1) imageDataTemp[rRef - 1 + row, cRef - 1 + col] = orbit;
                                     else reduceResolution(ref imageDataTemp, rRef + row, cRef + col, orbit, res);
                                     
                                 }

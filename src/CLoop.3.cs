@@ -807,7 +807,11 @@ namespace FraqcelLib
 
 
                                         // Reduction of resolution for view of original reference for glitch corrections.
-                                        if (res == 1)
+                                        if (flagTerminateAllIterationsEmpty && !flagDebugGlitch)
+                                        {
+                                            // A glitched pixel is left uncomputed for a later pass.
+                                        }
+                                        else if (res == 1)
                                         {
                                             // Image indices are one lower than those used for
                                             // glitch flags here, so rRef - 1 is used.

@@ -382,7 +382,11 @@ namespace FraqcelLib
                                       }
 
                                       //Fill matrix point.
-                                      if (res == 1)
+                                      if (mpGlitch && !flagDebugGlitch)
+                                      {
+                                          // A glitched pixel is left uncomputed for a later pass.
+                                      }
+                                      else if (res == 1)
                                       {
                                           imageDataTemp[rRef - 1 + rAdj, cRef - 1 + cAdj] = zEscapeVal;
                                       }
@@ -723,7 +727,11 @@ namespace FraqcelLib
                                       }
 
                                       //Fill matrix point.
-                                      if (res == 1)
+                                      if (mpGlitch && !flagDebugGlitch)
+                                      {
+                                          // A glitched pixel is left uncomputed for a later pass.
+                                      }
+                                      else if (res == 1)
                                       {
                                           imageDataTemp[rRef - 1 + rAdj, cRef - 1 + cAdj] = zEscapeVal;
                                       }

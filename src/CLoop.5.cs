@@ -159,9 +159,8 @@ namespace FraqcelLib
 
                                     // A point whose full value comes closer to zero than
                                     // glitchDetect[k, 1] is flagged for a later pass and not
-                                    // iterated further here. Unless debug display is on, its cp
-                                    // keeps whatever this thread computed for the previous point
-                                    // in the row, because cp is declared once per row.
+                                    // iterated further here. Unless debug display is on, it is
+                                    // left uncomputed.
                                     if (delZr * delZr + delZi * delZi < glitchDetect[k, 1])
                                     {
                                         glitchFlagTemp[rRef + rc, cRef + cc] = 1;
@@ -265,7 +264,11 @@ namespace FraqcelLib
                                     }
                                 }
 
-                                if (res == 1)
+                                if (flagGlitchLoop && !flagDebugGlitch)
+                                {
+                                    // A glitched pixel is left uncomputed for a later pass.
+                                }
+                                else if (res == 1)
                                 {
                                     // The image and glitch arrays are offset by one between them:
                                     // the image uses rRef - 1 + rc, while the flag array uses rRef
@@ -654,7 +657,11 @@ namespace FraqcelLib
                                     }
                                 }
 
-                                if (res == 1)
+                                if (flagGlitchLoop && !flagDebugGlitch)
+                                {
+                                    // A glitched pixel is left uncomputed for a later pass.
+                                }
+                                else if (res == 1)
                                 {
                                     imageDataTemp[rRef - 1 + rc, cRef - 1 + cc] = cp;
                                 }

@@ -643,7 +643,11 @@ namespace FraqcelLib
 
                                 // When res is greater than 1, reduceResolution handles writing one
                                 // computed value to the image for the pixel at that coarser step.
-                                if (res == 1)
+                                if (flagGlitch2 && !flagDebugGlitch)
+                                {
+                                    // A glitched pixel is left uncomputed for a later pass.
+                                }
+                                else if (res == 1)
                                 {
                                     imageDataTemp[rRef - 1 + c, cRef - 1 + c1x] = N;
                                 }

@@ -674,7 +674,11 @@ namespace FraqcelLib
                                     // Image cells are offset by one from the glitch-flag cells,
                                     // which is also why the pixel selection above indexes
                                     // imageDataTemp at rRef - 1.
-                                    if (res == 1)
+                                    if (flagLoopSkip2 && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                     /// Set iteration count
                                         imageDataTemp[rRef - 1 + rrTemp, cRef - 1 + ccTemp] = remainderResult;

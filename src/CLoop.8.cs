@@ -931,7 +931,11 @@ namespace FraqcelLib
                             // At res 1 each pixel fills one cell. Otherwise reduceResolution
                             // spreads mu over the res-by-res block. Indices here are one less than
                             // in glitchFlagTemp.
-                            if (res == 1)
+                            if (glitchFoundFlag && !flagDebugGlitch)
+                            {
+                                // A glitched pixel is left uncomputed for a later pass.
+                            }
+                            else if (res == 1)
                             {
                                 imageDataTemp[rRef + r2 - 1, cRef + j - 1] = mu;
                             }

@@ -443,9 +443,8 @@ namespace FraqcelLib
                                             if (flagDebugGlitch)
                                             {
                                                 // Only in debug mode does the pixel take maxIter, so
-                                                // it shows as interior. Otherwise finalIter keeps
-                                                // whatever an earlier pixel in the same row left in
-                                                // it, and a later pass has to overwrite it.
+                                                // it shows as interior. Otherwise the pixel is left
+                                                // uncomputed for a later pass.
                                                 finalIter = maxIter;  // Colors glitched points black when flag set (convenient check later on) - must use high iteration max in case someone has a really high iteration
                                             }
 
@@ -587,7 +586,11 @@ namespace FraqcelLib
                                     }
 
                                     // Send result to array (handle reduced resolution if applicable - else case)
-                                    if (res == 1)
+                                    if (flagGlitchTrigger && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         // The -1 converts the reference-relative offset to the
                                         // 1-based grid index. reduceResolution receives the index
@@ -1240,8 +1243,7 @@ namespace FraqcelLib
                                             if (flagDebugGlitch)
                                             {
                                                 // Only in debug mode does the value become maxIter.
-                                                // Otherwise finalIter keeps whatever was left from
-                                                // an earlier pixel in the row.
+                                                // Otherwise the pixel is left uncomputed.
                                                 finalIter = maxIter;  // Colors point black when flag set (convenient check later on) - must use high iteration max in case someone has a really high iteration
                                             }
 
@@ -1373,7 +1375,11 @@ namespace FraqcelLib
                                     }
 
                                     // Send result to array (handle reduced resolution if applicable - else case)
-                                    if (res == 1)
+                                    if (flagGlitchTrigger && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         // The -1 converts to the 1-based grid index.
                                         // reduceResolution applies its own offset.

@@ -707,7 +707,11 @@ namespace FraqcelLib
                                         }
                                     }
 
-                                    if (res == 1)
+                                    if (flagBreakLoop && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         imageDataTemp[rRef - 1 + r, cRef - 1 + cr] = imageDataValue;
                                     }
@@ -1406,7 +1410,11 @@ namespace FraqcelLib
                                         }
                                     }
 
-                                    if (res == 1)
+                                    if (flagBreakLoop && !flagDebugGlitch)
+                                    {
+                                        // A glitched pixel is left uncomputed for a later pass.
+                                    }
+                                    else if (res == 1)
                                     {
                                         imageDataTemp[rRef - 1 + r, cRef - 1 + cr] = imageDataValue;
                                     }
