@@ -598,7 +598,7 @@ namespace FraqcelLib
                                         if (flagSmooth)
                                         {
                                             // Smooth shading
-                                            while ((zr_0 * zr_0 + zi_0 * zi_0) < 1048576.0 && iCountP < maxIter)
+                                            while ((zr_0 * zr_0 + zi_0 * zi_0) < highBailout && iCountP < maxIter)
                                             {
                                                 iCountPTemp = zr_0 * zr_0 - zi_0 * zi_0 + zr;
                                                 zi_0 = 2 * zr_0 * zi_0 + zi;

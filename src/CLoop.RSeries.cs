@@ -870,7 +870,7 @@ namespace FraqcelLib
                                 {
                                     // Iterates until |z|^2 reaches 2^20 so that the smooth
                                     // estimate is stable.
-                                    while ((zr * zr + zi * zi < 1048576) && (iterN < maxIter))
+                                    while ((zr * zr + zi * zi < highBailout) && (iterN < maxIter))
                                     {
                                         iterN++;
                                         cosD = Math.Cos(theta * iterN);

@@ -632,8 +632,8 @@ namespace FraqcelLib
                                         }
                                         else
                                         {
-                                            /// 1048576 = 1024 * 1024 is lim for log smooth coloring
-                                            while ((zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset < 1048576) && (numIter2 < maxIter))
+                                            // highBailout = 1024 * 1024 is the limit for log smooth coloring
+                                            while ((zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset < highBailout) && (numIter2 < maxIter))
                                             {
                                                 numIter2++;
                                                 xc = Math.Cos(theta * numIter2);

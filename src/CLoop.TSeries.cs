@@ -669,9 +669,9 @@ namespace FraqcelLib {
                                 if (!flagTemp) {
                                     if (flagSmooth) {
                                         // Continue on the full value with the same alternating
-                                        // sign, until |z|^2 reaches 1048576 (2^20) or maxIter. The
+                                        // sign, until |z|^2 reaches highBailout (2^20) or maxIter. The
                                         // large radius keeps the log-log smoothing accurate.
-                                        while ((za * za + zi7 * zi7) < 1048576 && n < maxIter) {
+                                        while ((za * za + zi7 * zi7) < highBailout && n < maxIter) {
                                             n++;
                                             if (n % 2 == 1) {
                                                 temp1 = za * za - zi7 * zi7 - colCoord;

@@ -671,7 +671,7 @@ namespace FraqcelLib
                                         if (flagSmooth)
                                         {
                                             //continue iterations until the high bailout level is reached
-                                            while (xP * xP + yP * yP < 1048576 && skipHolder < maxIter)
+                                            while (xP * xP + yP * yP < highBailout && skipHolder < maxIter)
                                             {
                                                 skipHolder++;
 
