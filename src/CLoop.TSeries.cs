@@ -25,8 +25,8 @@ namespace FraqcelLib {
             // row index grows, so rows are subtracted.
             double zrP = x0 + scaleTerm * cc1;
             double ziP = y0 - scaleTerm * rr1;
-            bool skipSeriesFlag = false, breakLoop1=false;
-            int jL1=0, skipNumber = 0;
+            bool skipSeriesFlag = false, seriesOverflow=false;
+            int jLast=0, skipNumber = 0;
             // Series coefficients indexed by iteration. A* are first order, B* second, C* third,
             // D* fourth and E* fifth order. Each order has one coefficient per monomial in the
             // real and imaginary parts of the pixel offset, with r and i holding the real and
@@ -38,8 +38,8 @@ namespace FraqcelLib {
             double[] D1i = new double[iteration], D2i = new double[iteration], D3i = new double[iteration], D4i = new double[iteration], D5i = new double[iteration];
             double[] E1r = new double[iteration], E2r = new double[iteration], E3r = new double[iteration], E4r = new double[iteration], E5r = new double[iteration], E6r = new double[iteration];
             double[] E1i = new double[iteration], E2i = new double[iteration], E3i = new double[iteration], E4i = new double[iteration], E5i = new double[iteration], E6i = new double[iteration];
-            bool flag2=false, useOrder3 = false, flag3=false;
-            int j1=0, j2=0, jA=0, jB=0, total=0;
+            bool order3Overflow=false, useOrder3 = false, order5Complete=false;
+            int j1=0, j2=0, jA=0, jB=0, order5End=0;
             int bailout = 4;
             // Smoothing needs a larger escape radius so that the fractional iteration count is
             // stable. Without it the plain radius-2 test (|z|^2 > 4) is used.
@@ -57,7 +57,7 @@ namespace FraqcelLib {
             int cntFlagGlitch = 0;
             
             // DLL options, degree of parallelism
-            double temp;
+            double paritySign;
             // -1 tells the Task Parallel Library to use no limit.
             int degreeOfParallelism = -1, coresTotal = Environment.ProcessorCount;
             string statusBarReport = "";
@@ -94,96 +94,96 @@ namespace FraqcelLib {
             if (!skipSeriesFlag) {
                 // Seed values at iteration 1 for the first and second order coefficients.
                 // Iteration 0 is left at zero, so each recurrence below starts from these values.
-                A1r[0+1] = -2 * xMP[0 + 1, 0 + 1] + 1;
-                A2r[0+1] = 2 * yMP[0 + 1, 0 + 1];
-                B1r[0+1] = 1;
-                B2r[0+1] = -1;
+                A1r[1] = -2 * xMP[1, 1] + 1;
+                A2r[1] = 2 * yMP[1, 1];
+                B1r[1] = 1;
+                B2r[1] = -1;
 
-                A1i[0+1] = -A2r[0+1];
-                A2i[0+1] = A1r[0+1];
-                B3i[0+1] = 2;
+                A1i[1] = -A2r[1];
+                A2i[1] = A1r[1];
+                B3i[1] = 2;
 
-                // flag3 stays true only if the order 5 pass reaches the end without overflow.
+                // order5Complete stays true only if the order 5 pass reaches the end without overflow.
                 // Otherwise an order 3 pass resumes where it stopped.
-                flag3 = true;
+                order5Complete = true;
                 for (int j = 2; j <= iteration - 1; j++) {
-                    jL1 = j;
-                    // flag2 is true while the order 1 to 3 terms of this step are unchecked. After
+                    jLast = j;
+                    // order3Overflow is true while the order 1 to 3 terms of this step are unchecked. After
                     // a break it shows which group overflowed.
-                    flag2 = true;
+                    order3Overflow = true;
 
                     // The recurrence alternates between adding and subtracting the pixel offset on
                     // odd and even iterations. The constant term of the first order coefficient
                     // flips sign with it, so this must match the parity test in the pixel loop.
                     if ((j + 1) % 2 == 1) {
-                        temp = -1;
+                        paritySign = -1;
                     } else {
-                        temp = 1;
+                        paritySign = 1;
                     }
 
-                    A1r[j] = 2 * (-A1i[j - 1] * yMP[j,0 + 1] + A1r[j - 1] * xMP[j,0 + 1]) + temp;
-                    A2r[j] = 2 * (-A2i[j - 1] * yMP[j,0 + 1] + A2r[j - 1] * xMP[j,0 + 1]);
+                    A1r[j] = 2 * (-A1i[j - 1] * yMP[j, 1] + A1r[j - 1] * xMP[j, 1]) + paritySign;
+                    A2r[j] = 2 * (-A2i[j - 1] * yMP[j, 1] + A2r[j - 1] * xMP[j, 1]);
                     
-                    B1r[j] = -A1i[j - 1]*A1i[j - 1] + A1r[j - 1]*A1r[j - 1] + 2 * (-B1i[j - 1] * yMP[j,0 + 1] + B1r[j - 1] * xMP[j,0 + 1]);
-                    B2r[j] = -A2i[j - 1]*A2i[j - 1] + A2r[j - 1]*A2r[j - 1] + 2 * (-B2i[j - 1] * yMP[j,0 + 1] + B2r[j - 1] * xMP[j,0 + 1]);
-                    B3r[j] = 2 * (-A1i[j - 1]*A2i[j - 1] + A1r[j - 1]*A2r[j - 1] - B3i[j - 1] * yMP[j,0 + 1] + B3r[j - 1] * xMP[j,0 + 1]);
+                    B1r[j] = -A1i[j - 1]*A1i[j - 1] + A1r[j - 1]*A1r[j - 1] + 2 * (-B1i[j - 1] * yMP[j, 1] + B1r[j - 1] * xMP[j, 1]);
+                    B2r[j] = -A2i[j - 1]*A2i[j - 1] + A2r[j - 1]*A2r[j - 1] + 2 * (-B2i[j - 1] * yMP[j, 1] + B2r[j - 1] * xMP[j, 1]);
+                    B3r[j] = 2 * (-A1i[j - 1]*A2i[j - 1] + A1r[j - 1]*A2r[j - 1] - B3i[j - 1] * yMP[j, 1] + B3r[j - 1] * xMP[j, 1]);
 
-                    C1r[j] = 2 * (-A1i[j - 1]*B1i[j - 1] + A1r[j - 1]*B1r[j - 1] - C1i[j - 1] * yMP[j, 0 + 1] + C1r[j - 1] * xMP[j, 0 + 1]);
-                    C2r[j] = 2 * (-A2i[j - 1]*B2i[j - 1] + A2r[j - 1]*B2r[j - 1] - C2i[j - 1] * yMP[j, 0 + 1] + C2r[j - 1] * xMP[j, 0 + 1]);
-                    C3r[j] = 2 * (-A1i[j - 1]*B3i[j - 1] + A1r[j - 1]*B3r[j - 1] - A2i[j - 1]*B1i[j - 1] + A2r[j - 1]*B1r[j - 1] - C3i[j - 1] * yMP[j, 0 + 1] + C3r[j - 1] * xMP[j, 0 + 1]);
-                    C4r[j] = 2 * (-A1i[j - 1]*B2i[j - 1] + A1r[j - 1]*B2r[j - 1] - A2i[j - 1]*B3i[j - 1] + A2r[j - 1]*B3r[j - 1] - C4i[j - 1] * yMP[j, 0 + 1] + C4r[j - 1] * xMP[j, 0 + 1]);
+                    C1r[j] = 2 * (-A1i[j - 1]*B1i[j - 1] + A1r[j - 1]*B1r[j - 1] - C1i[j - 1] * yMP[j, 1] + C1r[j - 1] * xMP[j, 1]);
+                    C2r[j] = 2 * (-A2i[j - 1]*B2i[j - 1] + A2r[j - 1]*B2r[j - 1] - C2i[j - 1] * yMP[j, 1] + C2r[j - 1] * xMP[j, 1]);
+                    C3r[j] = 2 * (-A1i[j - 1]*B3i[j - 1] + A1r[j - 1]*B3r[j - 1] - A2i[j - 1]*B1i[j - 1] + A2r[j - 1]*B1r[j - 1] - C3i[j - 1] * yMP[j, 1] + C3r[j - 1] * xMP[j, 1]);
+                    C4r[j] = 2 * (-A1i[j - 1]*B2i[j - 1] + A1r[j - 1]*B2r[j - 1] - A2i[j - 1]*B3i[j - 1] + A2r[j - 1]*B3r[j - 1] - C4i[j - 1] * yMP[j, 1] + C4r[j - 1] * xMP[j, 1]);
                     
-                    A1i[j] = 2 * (A1i[j - 1] * xMP[j,0 + 1] + A1r[j - 1] * yMP[j,0 + 1]);
-                    A2i[j] = 2 * (A2i[j - 1] * xMP[j,0 + 1] + A2r[j - 1] * yMP[j,0 + 1]) + temp;
+                    A1i[j] = 2 * (A1i[j - 1] * xMP[j, 1] + A1r[j - 1] * yMP[j, 1]);
+                    A2i[j] = 2 * (A2i[j - 1] * xMP[j, 1] + A2r[j - 1] * yMP[j, 1]) + paritySign;
 
-                    B1i[j] = 2 * (A1i[j - 1]*A1r[j - 1] + B1i[j - 1] * xMP[j,0 + 1] + B1r[j - 1] * yMP[j,0 + 1]);
-                    B2i[j] = 2 * (A2i[j - 1]*A2r[j - 1] + B2i[j - 1] * xMP[j,0 + 1] + B2r[j - 1] * yMP[j,0 + 1]);
-                    B3i[j] = 2 * (A1i[j - 1]*A2r[j - 1] + A1r[j - 1]*A2i[j - 1] + B3i[j - 1] * xMP[j,0 + 1] + B3r[j - 1] * yMP[j,0 + 1]);
+                    B1i[j] = 2 * (A1i[j - 1]*A1r[j - 1] + B1i[j - 1] * xMP[j, 1] + B1r[j - 1] * yMP[j, 1]);
+                    B2i[j] = 2 * (A2i[j - 1]*A2r[j - 1] + B2i[j - 1] * xMP[j, 1] + B2r[j - 1] * yMP[j, 1]);
+                    B3i[j] = 2 * (A1i[j - 1]*A2r[j - 1] + A1r[j - 1]*A2i[j - 1] + B3i[j - 1] * xMP[j, 1] + B3r[j - 1] * yMP[j, 1]);
 
-                    C1i[j] = 2 * (A1i[j - 1]*B1r[j - 1] + A1r[j - 1]*B1i[j - 1] + C1i[j - 1] * xMP[j, 0 + 1] + C1r[j - 1] * yMP[j, 0 + 1]);
-                    C2i[j] = 2 * (A2i[j - 1]*B2r[j - 1] + A2r[j - 1]*B2i[j - 1] + C2i[j - 1] * xMP[j, 0 + 1] + C2r[j - 1] * yMP[j, 0 + 1]);
-                    C3i[j] = 2 * (A1i[j - 1]*B3r[j - 1] + A1r[j - 1]*B3i[j - 1] + A2i[j - 1]*B1r[j - 1] + A2r[j - 1]*B1i[j - 1] + C3i[j - 1] * xMP[j, 0 + 1] + C3r[j - 1] * yMP[j, 0 + 1]);
-                    C4i[j] = 2 * (A1i[j - 1]*B2r[j - 1] + A1r[j - 1]*B2i[j - 1] + A2i[j - 1]*B3r[j - 1] + A2r[j - 1]*B3i[j - 1] + C4i[j - 1] * xMP[j, 0 + 1] + C4r[j - 1] * yMP[j, 0 + 1]);
+                    C1i[j] = 2 * (A1i[j - 1]*B1r[j - 1] + A1r[j - 1]*B1i[j - 1] + C1i[j - 1] * xMP[j, 1] + C1r[j - 1] * yMP[j, 1]);
+                    C2i[j] = 2 * (A2i[j - 1]*B2r[j - 1] + A2r[j - 1]*B2i[j - 1] + C2i[j - 1] * xMP[j, 1] + C2r[j - 1] * yMP[j, 1]);
+                    C3i[j] = 2 * (A1i[j - 1]*B3r[j - 1] + A1r[j - 1]*B3i[j - 1] + A2i[j - 1]*B1r[j - 1] + A2r[j - 1]*B1i[j - 1] + C3i[j - 1] * xMP[j, 1] + C3r[j - 1] * yMP[j, 1]);
+                    C4i[j] = 2 * (A1i[j - 1]*B2r[j - 1] + A1r[j - 1]*B2i[j - 1] + A2i[j - 1]*B3r[j - 1] + A2r[j - 1]*B3i[j - 1] + C4i[j - 1] * xMP[j, 1] + C4r[j - 1] * yMP[j, 1]);
 
                     // Once a coefficient overflows, every later one is useless. The loop stops
                     // here, and the index reached is used as the limit of the order 3 series.
                     if (double.IsInfinity(C4i[j]) || double.IsInfinity(C4r[j]) || double.IsInfinity(C3i[j]) || double.IsInfinity(C3r[j]) || double.IsInfinity(C2i[j]) || double.IsInfinity(C2r[j]) || 
                         double.IsInfinity(C1i[j]) || double.IsInfinity(C1r[j]) || double.IsInfinity(B3i[j]) || double.IsInfinity(B3r[j]) || double.IsInfinity(B2i[j]) || double.IsInfinity(B2r[j]) || 
                         double.IsInfinity(B1i[j]) || double.IsInfinity(B1r[j]) || double.IsInfinity(A2i[j]) || double.IsInfinity(A2r[j]) || double.IsInfinity(A1i[j]) || double.IsInfinity(A1r[j]) ) {
-                            breakLoop1 = true;
+                            seriesOverflow = true;
                         break;
                     }
 
-                    flag2 = false;
+                    order3Overflow = false;
 
                     //------------------
                     // order 5
                     //------------------
-                    D1r[j] = -B1i[j - 1]*B1i[j - 1] + B1r[j - 1]*B1r[j - 1] + 2 * (-A1i[j - 1]*C1i[j - 1] + A1r[j - 1]*C1r[j - 1] - D1i[j - 1] * yMP[j, 0 + 1] + D1r[j - 1] * xMP[j, 0 + 1]);
-                    D2r[j] = -B2i[j - 1]*B2i[j - 1] + B2r[j - 1]*B2r[j - 1] + 2 * (-A2i[j - 1]*C2i[j - 1] + A2r[j - 1]*C2r[j - 1] - D2i[j - 1] * yMP[j, 0 + 1] + D2r[j - 1] * xMP[j, 0 + 1]);
-                    D3r[j] = 2 * (-A1i[j - 1]*C3i[j - 1] + A1r[j - 1]*C3r[j - 1] - A2i[j - 1]*C1i[j - 1] + A2r[j - 1]*C1r[j - 1] - B1i[j - 1]*B3i[j - 1] + B1r[j - 1]*B3r[j - 1] - D3i[j - 1] * yMP[j, 0 + 1] + D3r[j - 1] * xMP[j, 0 + 1]);
-                    D4r[j] = 2 * (-A1i[j - 1]*C2i[j - 1] + A1r[j - 1]*C2r[j - 1] - A2i[j - 1]*C4i[j - 1] + A2r[j - 1]*C4r[j - 1] - B2i[j - 1]*B3i[j - 1] + B2r[j - 1]*B3r[j - 1] - D4i[j - 1] * yMP[j, 0 + 1] + D4r[j - 1] * xMP[j, 0 + 1]);
-                    D5r[j] = -B3i[j - 1]*B3i[j - 1] + B3r[j - 1]*B3r[j - 1] + 2 * (-A1i[j - 1]*C4i[j - 1] + A1r[j - 1]*C4r[j - 1] - A2i[j - 1]*C3i[j - 1] + A2r[j - 1]*C3r[j - 1] - B1i[j - 1]*B2i[j - 1] + B1r[j - 1]*B2r[j - 1] - D5i[j - 1] * yMP[j, 0 + 1] + D5r[j - 1] * xMP[j, 0 + 1]);
+                    D1r[j] = -B1i[j - 1]*B1i[j - 1] + B1r[j - 1]*B1r[j - 1] + 2 * (-A1i[j - 1]*C1i[j - 1] + A1r[j - 1]*C1r[j - 1] - D1i[j - 1] * yMP[j, 1] + D1r[j - 1] * xMP[j, 1]);
+                    D2r[j] = -B2i[j - 1]*B2i[j - 1] + B2r[j - 1]*B2r[j - 1] + 2 * (-A2i[j - 1]*C2i[j - 1] + A2r[j - 1]*C2r[j - 1] - D2i[j - 1] * yMP[j, 1] + D2r[j - 1] * xMP[j, 1]);
+                    D3r[j] = 2 * (-A1i[j - 1]*C3i[j - 1] + A1r[j - 1]*C3r[j - 1] - A2i[j - 1]*C1i[j - 1] + A2r[j - 1]*C1r[j - 1] - B1i[j - 1]*B3i[j - 1] + B1r[j - 1]*B3r[j - 1] - D3i[j - 1] * yMP[j, 1] + D3r[j - 1] * xMP[j, 1]);
+                    D4r[j] = 2 * (-A1i[j - 1]*C2i[j - 1] + A1r[j - 1]*C2r[j - 1] - A2i[j - 1]*C4i[j - 1] + A2r[j - 1]*C4r[j - 1] - B2i[j - 1]*B3i[j - 1] + B2r[j - 1]*B3r[j - 1] - D4i[j - 1] * yMP[j, 1] + D4r[j - 1] * xMP[j, 1]);
+                    D5r[j] = -B3i[j - 1]*B3i[j - 1] + B3r[j - 1]*B3r[j - 1] + 2 * (-A1i[j - 1]*C4i[j - 1] + A1r[j - 1]*C4r[j - 1] - A2i[j - 1]*C3i[j - 1] + A2r[j - 1]*C3r[j - 1] - B1i[j - 1]*B2i[j - 1] + B1r[j - 1]*B2r[j - 1] - D5i[j - 1] * yMP[j, 1] + D5r[j - 1] * xMP[j, 1]);
 
-                    E1r[j] = 2 * (-A1i[j - 1]*D1i[j - 1] + A1r[j - 1]*D1r[j - 1] - B1i[j - 1]*C1i[j - 1] + B1r[j - 1]*C1r[j - 1] - E1i[j - 1] * yMP[j, 0 + 1] + E1r[j - 1] * xMP[j, 0 + 1]);
-                    E2r[j] = 2 * (-A2i[j - 1]*D2i[j - 1] + A2r[j - 1]*D2r[j - 1] - B2i[j - 1]*C2i[j - 1] + B2r[j - 1]*C2r[j - 1] - E2i[j - 1] * yMP[j, 0 + 1] + E2r[j - 1] * xMP[j, 0 + 1]);
-                    E3r[j] = 2 * (-A1i[j - 1]*D3i[j - 1] + A1r[j - 1]*D3r[j - 1] - A2i[j - 1]*D1i[j - 1] + A2r[j - 1]*D1r[j - 1] - B1i[j - 1]*C3i[j - 1] + B1r[j - 1]*C3r[j - 1] - B3i[j - 1]*C1i[j - 1] + B3r[j - 1]*C1r[j - 1] - E3i[j - 1] * yMP[j, 0 + 1] + E3r[j - 1] * xMP[j, 0 + 1]);
-                    E4r[j] = 2 * (-A1i[j - 1]*D2i[j - 1] + A1r[j - 1]*D2r[j - 1] - A2i[j - 1]*D4i[j - 1] + A2r[j - 1]*D4r[j - 1] - B2i[j - 1]*C4i[j - 1] + B2r[j - 1]*C4r[j - 1] - B3i[j - 1]*C2i[j - 1] + B3r[j - 1]*C2r[j - 1] - E4i[j - 1] * yMP[j, 0 + 1] + E4r[j - 1] * xMP[j, 0 + 1]);
-                    E5r[j] = 2 * (-A1i[j - 1]*D5i[j - 1] + A1r[j - 1]*D5r[j - 1] - A2i[j - 1]*D3i[j - 1] + A2r[j - 1]*D3r[j - 1] - B1i[j - 1]*C4i[j - 1] + B1r[j - 1]*C4r[j - 1] - B2i[j - 1]*C1i[j - 1] + B2r[j - 1]*C1r[j - 1] - B3i[j - 1]*C3i[j - 1] + B3r[j - 1]*C3r[j - 1] - E5i[j - 1] * yMP[j, 0 + 1] + E5r[j - 1] * xMP[j, 0 + 1]);
-                    E6r[j] = 2 * (-A1i[j - 1]*D4i[j - 1] + A1r[j - 1]*D4r[j - 1] - A2i[j - 1]*D5i[j - 1] + A2r[j - 1]*D5r[j - 1] - B1i[j - 1]*C2i[j - 1] + B1r[j - 1]*C2r[j - 1] - B2i[j - 1]*C3i[j - 1] + B2r[j - 1]*C3r[j - 1] - B3i[j - 1]*C4i[j - 1] + B3r[j - 1]*C4r[j - 1] - E6i[j - 1] * yMP[j, 0 + 1] + E6r[j - 1] * xMP[j, 0 + 1]);
+                    E1r[j] = 2 * (-A1i[j - 1]*D1i[j - 1] + A1r[j - 1]*D1r[j - 1] - B1i[j - 1]*C1i[j - 1] + B1r[j - 1]*C1r[j - 1] - E1i[j - 1] * yMP[j, 1] + E1r[j - 1] * xMP[j, 1]);
+                    E2r[j] = 2 * (-A2i[j - 1]*D2i[j - 1] + A2r[j - 1]*D2r[j - 1] - B2i[j - 1]*C2i[j - 1] + B2r[j - 1]*C2r[j - 1] - E2i[j - 1] * yMP[j, 1] + E2r[j - 1] * xMP[j, 1]);
+                    E3r[j] = 2 * (-A1i[j - 1]*D3i[j - 1] + A1r[j - 1]*D3r[j - 1] - A2i[j - 1]*D1i[j - 1] + A2r[j - 1]*D1r[j - 1] - B1i[j - 1]*C3i[j - 1] + B1r[j - 1]*C3r[j - 1] - B3i[j - 1]*C1i[j - 1] + B3r[j - 1]*C1r[j - 1] - E3i[j - 1] * yMP[j, 1] + E3r[j - 1] * xMP[j, 1]);
+                    E4r[j] = 2 * (-A1i[j - 1]*D2i[j - 1] + A1r[j - 1]*D2r[j - 1] - A2i[j - 1]*D4i[j - 1] + A2r[j - 1]*D4r[j - 1] - B2i[j - 1]*C4i[j - 1] + B2r[j - 1]*C4r[j - 1] - B3i[j - 1]*C2i[j - 1] + B3r[j - 1]*C2r[j - 1] - E4i[j - 1] * yMP[j, 1] + E4r[j - 1] * xMP[j, 1]);
+                    E5r[j] = 2 * (-A1i[j - 1]*D5i[j - 1] + A1r[j - 1]*D5r[j - 1] - A2i[j - 1]*D3i[j - 1] + A2r[j - 1]*D3r[j - 1] - B1i[j - 1]*C4i[j - 1] + B1r[j - 1]*C4r[j - 1] - B2i[j - 1]*C1i[j - 1] + B2r[j - 1]*C1r[j - 1] - B3i[j - 1]*C3i[j - 1] + B3r[j - 1]*C3r[j - 1] - E5i[j - 1] * yMP[j, 1] + E5r[j - 1] * xMP[j, 1]);
+                    E6r[j] = 2 * (-A1i[j - 1]*D4i[j - 1] + A1r[j - 1]*D4r[j - 1] - A2i[j - 1]*D5i[j - 1] + A2r[j - 1]*D5r[j - 1] - B1i[j - 1]*C2i[j - 1] + B1r[j - 1]*C2r[j - 1] - B2i[j - 1]*C3i[j - 1] + B2r[j - 1]*C3r[j - 1] - B3i[j - 1]*C4i[j - 1] + B3r[j - 1]*C4r[j - 1] - E6i[j - 1] * yMP[j, 1] + E6r[j - 1] * xMP[j, 1]);
                     
-                    D1i[j] = 2 * (A1i[j - 1]*C1r[j - 1] + A1r[j - 1]*C1i[j - 1] + B1i[j - 1]*B1r[j - 1] + D1i[j - 1] * xMP[j, 0 + 1] + D1r[j - 1] * yMP[j, 0 + 1]);
-                    D2i[j] =  2 * (A2i[j - 1]*C2r[j - 1] + A2r[j - 1]*C2i[j - 1] + B2i[j - 1]*B2r[j - 1] + D2i[j - 1] * xMP[j, 0 + 1] + D2r[j - 1] * yMP[j, 0 + 1]);
-                    D3i[j] = 2 * (A1i[j - 1]*C3r[j - 1] + A1r[j - 1]*C3i[j - 1] + A2i[j - 1]*C1r[j - 1] + A2r[j - 1]*C1i[j - 1] + B1i[j - 1]*B3r[j - 1] + B1r[j - 1]*B3i[j - 1] + D3i[j - 1] * xMP[j, 0 + 1] + D3r[j - 1] * yMP[j, 0 + 1]);
-                    D4i[j] = 2 * (A1i[j - 1]*C2r[j - 1] + A1r[j - 1]*C2i[j - 1] + A2i[j - 1]*C4r[j - 1] + A2r[j - 1]*C4i[j - 1] + B2i[j - 1]*B3r[j - 1] + B2r[j - 1]*B3i[j - 1] + D4i[j - 1] * xMP[j, 0 + 1] + D4r[j - 1] * yMP[j, 0 + 1]);
-                    D5i[j] = 2 * (A1i[j - 1]*C4r[j - 1] + A1r[j - 1]*C4i[j - 1] + A2i[j - 1]*C3r[j - 1] + A2r[j - 1]*C3i[j - 1] + B1i[j - 1]*B2r[j - 1] + B1r[j - 1]*B2i[j - 1] + B3i[j - 1]*B3r[j - 1] + D5i[j - 1] * xMP[j, 0 + 1] + D5r[j - 1] * yMP[j, 0 + 1]);
+                    D1i[j] = 2 * (A1i[j - 1]*C1r[j - 1] + A1r[j - 1]*C1i[j - 1] + B1i[j - 1]*B1r[j - 1] + D1i[j - 1] * xMP[j, 1] + D1r[j - 1] * yMP[j, 1]);
+                    D2i[j] =  2 * (A2i[j - 1]*C2r[j - 1] + A2r[j - 1]*C2i[j - 1] + B2i[j - 1]*B2r[j - 1] + D2i[j - 1] * xMP[j, 1] + D2r[j - 1] * yMP[j, 1]);
+                    D3i[j] = 2 * (A1i[j - 1]*C3r[j - 1] + A1r[j - 1]*C3i[j - 1] + A2i[j - 1]*C1r[j - 1] + A2r[j - 1]*C1i[j - 1] + B1i[j - 1]*B3r[j - 1] + B1r[j - 1]*B3i[j - 1] + D3i[j - 1] * xMP[j, 1] + D3r[j - 1] * yMP[j, 1]);
+                    D4i[j] = 2 * (A1i[j - 1]*C2r[j - 1] + A1r[j - 1]*C2i[j - 1] + A2i[j - 1]*C4r[j - 1] + A2r[j - 1]*C4i[j - 1] + B2i[j - 1]*B3r[j - 1] + B2r[j - 1]*B3i[j - 1] + D4i[j - 1] * xMP[j, 1] + D4r[j - 1] * yMP[j, 1]);
+                    D5i[j] = 2 * (A1i[j - 1]*C4r[j - 1] + A1r[j - 1]*C4i[j - 1] + A2i[j - 1]*C3r[j - 1] + A2r[j - 1]*C3i[j - 1] + B1i[j - 1]*B2r[j - 1] + B1r[j - 1]*B2i[j - 1] + B3i[j - 1]*B3r[j - 1] + D5i[j - 1] * xMP[j, 1] + D5r[j - 1] * yMP[j, 1]);
 
-                    E1i[j] = 2 * (A1i[j - 1]*D1r[j - 1] + A1r[j - 1]*D1i[j - 1] + B1i[j - 1]*C1r[j - 1] + B1r[j - 1]*C1i[j - 1] + E1i[j - 1] * xMP[j, 0 + 1] + E1r[j - 1] * yMP[j, 0 + 1]);
-                    E2i[j] = 2 * (A2i[j - 1]*D2r[j - 1] + A2r[j - 1]*D2i[j - 1] + B2i[j - 1]*C2r[j - 1] + B2r[j - 1]*C2i[j - 1] + E2i[j - 1] * xMP[j, 0 + 1] + E2r[j - 1] * yMP[j, 0 + 1]);
-                    E3i[j] = 2 * (A1i[j - 1]*D3r[j - 1] + A1r[j - 1]*D3i[j - 1] + A2i[j - 1]*D1r[j - 1] + A2r[j - 1]*D1i[j - 1] + B1i[j - 1]*C3r[j - 1] + B1r[j - 1]*C3i[j - 1] + B3i[j - 1]*C1r[j - 1] + B3r[j - 1]*C1i[j - 1] + E3i[j - 1] * xMP[j, 0 + 1] + E3r[j - 1] * yMP[j, 0 + 1]);
-                    E4i[j] = 2 * (A1i[j - 1]*D2r[j - 1] + A1r[j - 1]*D2i[j - 1] + A2i[j - 1]*D4r[j - 1] + A2r[j - 1]*D4i[j - 1] + B2i[j - 1]*C4r[j - 1] + B2r[j - 1]*C4i[j - 1] + B3i[j - 1]*C2r[j - 1] + B3r[j - 1]*C2i[j - 1] + E4i[j - 1] * xMP[j, 0 + 1] + E4r[j - 1] * yMP[j, 0 + 1]);
-                    E5i[j] = 2 * (A1i[j - 1]*D5r[j - 1] + A1r[j - 1]*D5i[j - 1] + A2i[j - 1]*D3r[j - 1] + A2r[j - 1]*D3i[j - 1] + B1i[j - 1]*C4r[j - 1] + B1r[j - 1]*C4i[j - 1] + B2i[j - 1]*C1r[j - 1] + B2r[j - 1]*C1i[j - 1] + B3i[j - 1]*C3r[j - 1] + B3r[j - 1]*C3i[j - 1] + E5i[j - 1] * xMP[j, 0 + 1] + E5r[j - 1] * yMP[j, 0 + 1]);
-                    E6i[j] = 2 * (A1i[j - 1]*D4r[j - 1] + A1r[j - 1]*D4i[j - 1] + A2i[j - 1]*D5r[j - 1] + A2r[j - 1]*D5i[j - 1] + B1i[j - 1]*C2r[j - 1] + B1r[j - 1]*C2i[j - 1] + B2i[j - 1]*C3r[j - 1] + B2r[j - 1]*C3i[j - 1] + B3i[j - 1]*C4r[j - 1] + B3r[j - 1]*C4i[j - 1] + E6i[j - 1] * xMP[j, 0 + 1] + E6r[j - 1] * yMP[j, 0 + 1]);
+                    E1i[j] = 2 * (A1i[j - 1]*D1r[j - 1] + A1r[j - 1]*D1i[j - 1] + B1i[j - 1]*C1r[j - 1] + B1r[j - 1]*C1i[j - 1] + E1i[j - 1] * xMP[j, 1] + E1r[j - 1] * yMP[j, 1]);
+                    E2i[j] = 2 * (A2i[j - 1]*D2r[j - 1] + A2r[j - 1]*D2i[j - 1] + B2i[j - 1]*C2r[j - 1] + B2r[j - 1]*C2i[j - 1] + E2i[j - 1] * xMP[j, 1] + E2r[j - 1] * yMP[j, 1]);
+                    E3i[j] = 2 * (A1i[j - 1]*D3r[j - 1] + A1r[j - 1]*D3i[j - 1] + A2i[j - 1]*D1r[j - 1] + A2r[j - 1]*D1i[j - 1] + B1i[j - 1]*C3r[j - 1] + B1r[j - 1]*C3i[j - 1] + B3i[j - 1]*C1r[j - 1] + B3r[j - 1]*C1i[j - 1] + E3i[j - 1] * xMP[j, 1] + E3r[j - 1] * yMP[j, 1]);
+                    E4i[j] = 2 * (A1i[j - 1]*D2r[j - 1] + A1r[j - 1]*D2i[j - 1] + A2i[j - 1]*D4r[j - 1] + A2r[j - 1]*D4i[j - 1] + B2i[j - 1]*C4r[j - 1] + B2r[j - 1]*C4i[j - 1] + B3i[j - 1]*C2r[j - 1] + B3r[j - 1]*C2i[j - 1] + E4i[j - 1] * xMP[j, 1] + E4r[j - 1] * yMP[j, 1]);
+                    E5i[j] = 2 * (A1i[j - 1]*D5r[j - 1] + A1r[j - 1]*D5i[j - 1] + A2i[j - 1]*D3r[j - 1] + A2r[j - 1]*D3i[j - 1] + B1i[j - 1]*C4r[j - 1] + B1r[j - 1]*C4i[j - 1] + B2i[j - 1]*C1r[j - 1] + B2r[j - 1]*C1i[j - 1] + B3i[j - 1]*C3r[j - 1] + B3r[j - 1]*C3i[j - 1] + E5i[j - 1] * xMP[j, 1] + E5r[j - 1] * yMP[j, 1]);
+                    E6i[j] = 2 * (A1i[j - 1]*D4r[j - 1] + A1r[j - 1]*D4i[j - 1] + A2i[j - 1]*D5r[j - 1] + A2r[j - 1]*D5i[j - 1] + B1i[j - 1]*C2r[j - 1] + B1r[j - 1]*C2i[j - 1] + B2i[j - 1]*C3r[j - 1] + B2r[j - 1]*C3i[j - 1] + B3i[j - 1]*C4r[j - 1] + B3r[j - 1]*C4i[j - 1] + E6i[j - 1] * xMP[j, 1] + E6r[j - 1] * yMP[j, 1]);
 
                     // Overflow in the order 4 or 5 terms only ends the order 5 series. The lower
                     // orders stay valid, so the order 3 loop carries on from here.
@@ -191,263 +191,258 @@ namespace FraqcelLib {
                         double.IsInfinity(E3i[j]) || double.IsInfinity(E3r[j]) || double.IsInfinity(E2i[j]) || double.IsInfinity(E2r[j]) || double.IsInfinity(E1i[j]) || double.IsInfinity(E1r[j]) || 
                         double.IsInfinity(D5i[j]) || double.IsInfinity(D5r[j]) || double.IsInfinity(D4i[j]) || double.IsInfinity(D4r[j]) || double.IsInfinity(D3i[j]) || double.IsInfinity(D3r[j]) || 
                         double.IsInfinity(D2i[j]) || double.IsInfinity(D2r[j]) || double.IsInfinity(D1i[j]) || double.IsInfinity(D1r[j])) {
-                            breakLoop1 = true;
+                            seriesOverflow = true;
                         break;
                     }
                 }
-                if (breakLoop1) {
+                if (seriesOverflow) {
                     // An order 4 or 5 overflow sets j1, the last usable order 5 index, and reopens
-                    // the order 3 loop from total + 1. An order 1 to 3 overflow sets j2 directly.
-                    if (!flag2) {
-                        j1 = jL1 - 1;
-                        breakLoop1 = false;
-                        flag3 = false;
-                        total = jL1;
+                    // the order 3 loop from order5End + 1. An order 1 to 3 overflow sets j2 directly.
+                    if (!order3Overflow) {
+                        j1 = jLast - 1;
+                        seriesOverflow = false;
+                        order5Complete = false;
+                        order5End = jLast;
                     } else {
-                        j2 = jL1 - 1;
-                        jL1--;
+                        j2 = jLast - 1;
+                        jLast--;
                     }
                 }
                 // order 3
-                if (!flag3) {
+                if (!order5Complete) {
                     // Continues only the order 1 to 3 coefficients past the point where order 5
                     // overflowed. D* and E* beyond j1 are never read.
-                    for (int j = total + 1; j <= iteration - 1; j++) {
-                        jL1 = j;
+                    for (int j = order5End + 1; j <= iteration - 1; j++) {
+                        jLast = j;
 
                         if ((j + 1) % 2 == 1) {
-                            temp = -1;
+                            paritySign = -1;
                         } else {
-                            temp = 1;
+                            paritySign = 1;
                         }
 
-                        A1r[j] = 2 * (-A1i[j - 1] * yMP[j,0 + 1] + A1r[j - 1] * xMP[j,0 + 1]) + temp;
-                        A2r[j] = 2 * (-A2i[j - 1] * yMP[j,0 + 1] + A2r[j - 1] * xMP[j,0 + 1]);
+                        A1r[j] = 2 * (-A1i[j - 1] * yMP[j, 1] + A1r[j - 1] * xMP[j, 1]) + paritySign;
+                        A2r[j] = 2 * (-A2i[j - 1] * yMP[j, 1] + A2r[j - 1] * xMP[j, 1]);
                     
-                        B1r[j] = -A1i[j - 1]*A1i[j - 1] + A1r[j - 1]*A1r[j - 1] + 2 * (-B1i[j - 1] * yMP[j,0 + 1] + B1r[j - 1] * xMP[j,0 + 1]);
-                        B2r[j] = -A2i[j - 1]*A2i[j - 1] + A2r[j - 1]*A2r[j - 1] + 2 * (-B2i[j - 1] * yMP[j,0 + 1] + B2r[j - 1] * xMP[j,0 + 1]);
-                        B3r[j] = 2 * (-A1i[j - 1]*A2i[j - 1] + A1r[j - 1]*A2r[j - 1] - B3i[j - 1] * yMP[j,0 + 1] + B3r[j - 1] * xMP[j,0 + 1]);
+                        B1r[j] = -A1i[j - 1]*A1i[j - 1] + A1r[j - 1]*A1r[j - 1] + 2 * (-B1i[j - 1] * yMP[j, 1] + B1r[j - 1] * xMP[j, 1]);
+                        B2r[j] = -A2i[j - 1]*A2i[j - 1] + A2r[j - 1]*A2r[j - 1] + 2 * (-B2i[j - 1] * yMP[j, 1] + B2r[j - 1] * xMP[j, 1]);
+                        B3r[j] = 2 * (-A1i[j - 1]*A2i[j - 1] + A1r[j - 1]*A2r[j - 1] - B3i[j - 1] * yMP[j, 1] + B3r[j - 1] * xMP[j, 1]);
 
-                        C1r[j] = 2 * (-A1i[j - 1]*B1i[j - 1] + A1r[j - 1]*B1r[j - 1] - C1i[j - 1] * yMP[j, 0 + 1] + C1r[j - 1] * xMP[j, 0 + 1]);
-                        C2r[j] = 2 * (-A2i[j - 1]*B2i[j - 1] + A2r[j - 1]*B2r[j - 1] - C2i[j - 1] * yMP[j, 0 + 1] + C2r[j - 1] * xMP[j, 0 + 1]);
-                        C3r[j] = 2 * (-A1i[j - 1]*B3i[j - 1] + A1r[j - 1]*B3r[j - 1] - A2i[j - 1]*B1i[j - 1] + A2r[j - 1]*B1r[j - 1] - C3i[j - 1] * yMP[j, 0 + 1] + C3r[j - 1] * xMP[j, 0 + 1]);
-                        C4r[j] = 2 * (-A1i[j - 1]*B2i[j - 1] + A1r[j - 1]*B2r[j - 1] - A2i[j - 1]*B3i[j - 1] + A2r[j - 1]*B3r[j - 1] - C4i[j - 1] * yMP[j, 0 + 1] + C4r[j - 1] * xMP[j, 0 + 1]);
+                        C1r[j] = 2 * (-A1i[j - 1]*B1i[j - 1] + A1r[j - 1]*B1r[j - 1] - C1i[j - 1] * yMP[j, 1] + C1r[j - 1] * xMP[j, 1]);
+                        C2r[j] = 2 * (-A2i[j - 1]*B2i[j - 1] + A2r[j - 1]*B2r[j - 1] - C2i[j - 1] * yMP[j, 1] + C2r[j - 1] * xMP[j, 1]);
+                        C3r[j] = 2 * (-A1i[j - 1]*B3i[j - 1] + A1r[j - 1]*B3r[j - 1] - A2i[j - 1]*B1i[j - 1] + A2r[j - 1]*B1r[j - 1] - C3i[j - 1] * yMP[j, 1] + C3r[j - 1] * xMP[j, 1]);
+                        C4r[j] = 2 * (-A1i[j - 1]*B2i[j - 1] + A1r[j - 1]*B2r[j - 1] - A2i[j - 1]*B3i[j - 1] + A2r[j - 1]*B3r[j - 1] - C4i[j - 1] * yMP[j, 1] + C4r[j - 1] * xMP[j, 1]);
 
-                        A1i[j] = 2 * (A1i[j - 1] * xMP[j,0 + 1] + A1r[j - 1] * yMP[j,0 + 1]);
-                        A2i[j] = 2 * (A2i[j - 1] * xMP[j,0 + 1] + A2r[j - 1] * yMP[j,0 + 1]) + temp;
+                        A1i[j] = 2 * (A1i[j - 1] * xMP[j, 1] + A1r[j - 1] * yMP[j, 1]);
+                        A2i[j] = 2 * (A2i[j - 1] * xMP[j, 1] + A2r[j - 1] * yMP[j, 1]) + paritySign;
 
-                        B1i[j] = 2 * (A1i[j - 1]*A1r[j - 1] + B1i[j - 1] * xMP[j,0 + 1] + B1r[j - 1] * yMP[j,0 + 1]);
-                        B2i[j] = 2 * (A2i[j - 1]*A2r[j - 1] + B2i[j - 1] * xMP[j,0 + 1] + B2r[j - 1] * yMP[j,0 + 1]);
-                        B3i[j] = 2 * (A1i[j - 1]*A2r[j - 1] + A1r[j - 1]*A2i[j - 1] + B3i[j - 1] * xMP[j,0 + 1] + B3r[j - 1] * yMP[j,0 + 1]);
+                        B1i[j] = 2 * (A1i[j - 1]*A1r[j - 1] + B1i[j - 1] * xMP[j, 1] + B1r[j - 1] * yMP[j, 1]);
+                        B2i[j] = 2 * (A2i[j - 1]*A2r[j - 1] + B2i[j - 1] * xMP[j, 1] + B2r[j - 1] * yMP[j, 1]);
+                        B3i[j] = 2 * (A1i[j - 1]*A2r[j - 1] + A1r[j - 1]*A2i[j - 1] + B3i[j - 1] * xMP[j, 1] + B3r[j - 1] * yMP[j, 1]);
 
-                        C1i[j] = 2 * (A1i[j - 1]*B1r[j - 1] + A1r[j - 1]*B1i[j - 1] + C1i[j - 1] * xMP[j, 0 + 1] + C1r[j - 1] * yMP[j, 0 + 1]);
-                        C2i[j] = 2 * (A2i[j - 1]*B2r[j - 1] + A2r[j - 1]*B2i[j - 1] + C2i[j - 1] * xMP[j, 0 + 1] + C2r[j - 1] * yMP[j, 0 + 1]);
-                        C3i[j] = 2 * (A1i[j - 1]*B3r[j - 1] + A1r[j - 1]*B3i[j - 1] + A2i[j - 1]*B1r[j - 1] + A2r[j - 1]*B1i[j - 1] + C3i[j - 1] * xMP[j, 0 + 1] + C3r[j - 1] * yMP[j, 0 + 1]);
-                        C4i[j] = 2 * (A1i[j - 1]*B2r[j - 1] + A1r[j - 1]*B2i[j - 1] + A2i[j - 1]*B3r[j - 1] + A2r[j - 1]*B3i[j - 1] + C4i[j - 1] * xMP[j, 0 + 1] + C4r[j - 1] * yMP[j, 0 + 1]);
+                        C1i[j] = 2 * (A1i[j - 1]*B1r[j - 1] + A1r[j - 1]*B1i[j - 1] + C1i[j - 1] * xMP[j, 1] + C1r[j - 1] * yMP[j, 1]);
+                        C2i[j] = 2 * (A2i[j - 1]*B2r[j - 1] + A2r[j - 1]*B2i[j - 1] + C2i[j - 1] * xMP[j, 1] + C2r[j - 1] * yMP[j, 1]);
+                        C3i[j] = 2 * (A1i[j - 1]*B3r[j - 1] + A1r[j - 1]*B3i[j - 1] + A2i[j - 1]*B1r[j - 1] + A2r[j - 1]*B1i[j - 1] + C3i[j - 1] * xMP[j, 1] + C3r[j - 1] * yMP[j, 1]);
+                        C4i[j] = 2 * (A1i[j - 1]*B2r[j - 1] + A1r[j - 1]*B2i[j - 1] + A2i[j - 1]*B3r[j - 1] + A2r[j - 1]*B3i[j - 1] + C4i[j - 1] * xMP[j, 1] + C4r[j - 1] * yMP[j, 1]);
 
                         if (double.IsInfinity(C4i[j]) || double.IsInfinity(C4r[j]) || double.IsInfinity(C3i[j]) || double.IsInfinity(C3r[j]) || double.IsInfinity(C2i[j]) || double.IsInfinity(C2r[j]) || 
                             double.IsInfinity(C1i[j]) || double.IsInfinity(C1r[j]) || double.IsInfinity(B3i[j]) || double.IsInfinity(B3r[j]) || double.IsInfinity(B2i[j]) || double.IsInfinity(B2r[j]) || 
                             double.IsInfinity(B1i[j]) || double.IsInfinity(B1r[j]) || double.IsInfinity(A2i[j]) || double.IsInfinity(A2r[j]) || double.IsInfinity(A1i[j]) || double.IsInfinity(A1r[j]) ) {
-                                breakLoop1 = true;
+                                seriesOverflow = true;
                             break;
                         }
                     }
-                    if (breakLoop1) {
-                        j2 = jL1 - 1;
-                        jL1--;
+                    if (seriesOverflow) {
+                        j2 = jLast - 1;
+                        jLast--;
                     }
                 }
             }
             // Without an overflow, j1 and j2 are still 0 and take the last index reached, so both
             // series may be used up to the end of the reference orbit.
-            if (j2 == 0) j2 = jL1;
-            if (j1 == 0) j1 = jL1;
+            if (j2 == 0) j2 = jLast;
+            if (j1 == 0) j1 = jLast;
             // Too few usable coefficients, so iterate every pixel from the start.
-            if (jL1 < 10) skipSeriesFlag = true;
+            if (jLast < 10) skipSeriesFlag = true;
 
             if (!skipSeriesFlag) {
                 // Test the series at the four corners of the region. These have the largest
                 // offsets from the reference, so a term count that holds there is taken for the
                 // whole image.
                 for (int j = 1; j <= 4; j++) {
-                    int lrRef;
-                    int lcRef;
-                    double lzrP;
-                    double lziP;
+                    int cornerRow;
+                    int cornerCol;
                     if (j == 1) {
-                        lrRef = rr1;
-                        lcRef = cc1;
+                        cornerRow = rr1;
+                        cornerCol = cc1;
                     } else if (j == 2) {
-                        lrRef = rr1;
-                        lcRef = cc2;
+                        cornerRow = rr1;
+                        cornerCol = cc2;
                     } else if (j == 3) {
-                        lrRef = rr2;
-                        lcRef = cc1;
+                        cornerRow = rr2;
+                        cornerCol = cc1;
                     } else {
-                        lrRef = rr2;
-                        lcRef = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
-                    lzrP = x0 + scaleTerm * lcRef;
-                    lziP = y0 - scaleTerm * lrRef;
                     double[] Zr = new double[iteration], Zi= new double[iteration];
-                    double zAr, zAi, zA1;
-                    int j922 = 1;
-                    double zrPA = lzrP, ziPA = lziP;
+                    double zAr, zAi, dzArNext;
+                    int cornerSteps = 1;
+                    double zrCorner, ziCorner;
                     // Corner offset from the reference point. The direct perturbation orbit Zr/Zi
                     // below is the exact value the series must reproduce.
-                    double deltaCr2 = lcRef * scaleTerm, deltaCi2 = -lrRef * scaleTerm;
+                    double deltaCr = cornerCol * scaleTerm, deltaCi = -cornerRow * scaleTerm;
                     // The perturbed orbit starts at minus the offset, matching the start used for
                     // pixels without a series skip.
-                    double dzAr = -deltaCr2, dzAi = -deltaCi2;
-                    double dzr7 = -deltaCr2, dzi7 = -deltaCi2;
-                    bool flag9 = false;
-                    Zr[0] = dzr7;
-                    Zi[0] = dzi7;
+                    double dzAr = -deltaCr, dzAi = -deltaCi;
+                    bool flagBreak = false;
+                    Zr[0] = -deltaCr;
+                    Zi[0] = -deltaCi;
                     // Direct perturbation of the corner orbit. It stops early on a glitch
                     // candidate, on escape of the full value, or when the delta exceeds
-                    // divThreshold. j922 records how far the comparison may go.
-                    for (int n = 1; n <= jL1 - 1; n++) {
-                        j922 = n;
-                        zAr = xMP[n,0 + 1];
-                        zAi = yMP[n,0 + 1];
-                        zrPA = dzAr + zAr;
-                        ziPA = dzAi + zAi;
-                        if (zrPA * zrPA + ziPA * ziPA < glitchDetect[n,0 + 1]) {
-                            flag9 = true;
+                    // divThreshold. cornerSteps records how far the comparison may go.
+                    for (int n = 1; n <= jLast - 1; n++) {
+                        cornerSteps = n;
+                        zAr = xMP[n, 1];
+                        zAi = yMP[n, 1];
+                        zrCorner = dzAr + zAr;
+                        ziCorner = dzAi + zAi;
+                        if (zrCorner * zrCorner + ziCorner * ziCorner < glitchDetect[n, 1]) {
+                            flagBreak = true;
                             break;
-                        } else if (zrPA * zrPA + ziPA * ziPA > bailout) {
-                            flag9 = true;
+                        } else if (zrCorner * zrCorner + ziCorner * ziCorner > bailout) {
+                            flagBreak = true;
                             break;
                         }
                         if ((n + 1) % 2 == 1) {
-                            zA1 = 2 * (zAr * dzAr - zAi * dzAi) + dzAr * dzAr - dzAi * dzAi - deltaCr2; // Even order
-                            dzAi = 2 * (zAr * dzAi + zAi * dzAr + dzAr * dzAi) - deltaCi2;
+                            dzArNext = 2 * (zAr * dzAr - zAi * dzAi) + dzAr * dzAr - dzAi * dzAi - deltaCr; // Even order
+                            dzAi = 2 * (zAr * dzAi + zAi * dzAr + dzAr * dzAi) - deltaCi;
                         } else {
-                            zA1 = 2 * (zAr * dzAr - zAi * dzAi) + dzAr * dzAr - dzAi * dzAi + deltaCr2; //Odd order
-                            dzAi = 2 * (zAr * dzAi + zAi * dzAr + dzAr * dzAi) + deltaCi2;
+                            dzArNext = 2 * (zAr * dzAr - zAi * dzAi) + dzAr * dzAr - dzAi * dzAi + deltaCr; //Odd order
+                            dzAi = 2 * (zAr * dzAi + zAi * dzAr + dzAr * dzAi) + deltaCi;
                         }
                         
-                        dzAr = zA1;
+                        dzAr = dzArNext;
                         if (dzAr * dzAr + dzAi * dzAi > divThreshold)
                         {
-                            flag9 = true;
+                            flagBreak = true;
                             break;
                         }
                         Zr[n] = dzAr;
                         Zi[n] = dzAi;
                     }
                     // A run that ended without a break counts its last step as usable.
-                    if (!flag9) j922++;
+                    if (!flagBreak) cornerSteps++;
 
                     // A corner orbit shorter than 11 steps leaves too few terms to test, so the
                     // series is dropped for the whole image.
-                    if (j922 < 11) {
+                    if (cornerSteps < 11) {
                         skipSeriesFlag = true;
                         skipNumber = 0;
                         break;
                     }
 
-                    int loopArg1 = Math.Min(j2 - 1, j922 - 1);
-                    int j9 = 1;
-                    flag9 = false;
+                    int order3Bound = Math.Min(j2 - 1, cornerSteps - 1);
+                    int validTerms = 1;
+                    flagBreak = false;
                     // Find the first iteration where the order 3 series departs from the exact
                     // corner orbit by more than seriesTolerance in relative terms. For example, Zr
-                    // = 1e-6 and c9r = 1.0001e-6 give a relative error of 1e-4.
-                    for (int n1 = 1; n1 <= loopArg1 - 1; n1++) {  //terms of c for which to check error
-                        j9 = n1 + 1;
-                        double c9r = A1r[n1] * deltaCr2 + A2r[n1] * deltaCi2 +  // First order
-                                        B1r[n1] * deltaCr2 * deltaCr2 + B2r[n1] * deltaCi2 * deltaCi2 + B3r[n1] * deltaCr2 * deltaCi2 + // 2nd order
-                                        C1r[n1] * deltaCr2 * deltaCr2 * deltaCr2 + C2r[n1] * deltaCi2 * deltaCi2 * deltaCi2 + C3r[n1] * deltaCr2 * deltaCr2 * deltaCi2 + C4r[n1] * deltaCr2 * deltaCi2 * deltaCi2; // 3rd
-                        double c9i = A1i[n1] * deltaCr2 + A2i[n1] * deltaCi2 + // First order
-                                    B1i[n1] * deltaCr2 * deltaCr2 + B2i[n1] * deltaCi2 * deltaCi2 + 
-                                    B3i[n1] * deltaCr2 * deltaCi2 + // 2nd order
-                                    C1i[n1] * deltaCr2 * deltaCr2 * deltaCr2 + C2i[n1] * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    C3i[n1] * deltaCr2 * deltaCr2 * deltaCi2 + C4i[n1] * deltaCr2 * deltaCi2 * deltaCi2; // 3rd
+                    // = 1e-6 and seriesR = 1.0001e-6 give a relative error of 1e-4.
+                    for (int n1 = 1; n1 <= order3Bound - 1; n1++) {  //terms of c for which to check error
+                        validTerms = n1 + 1;
+                        double seriesR = A1r[n1] * deltaCr + A2r[n1] * deltaCi +  // First order
+                                        B1r[n1] * deltaCr * deltaCr + B2r[n1] * deltaCi * deltaCi + B3r[n1] * deltaCr * deltaCi + // 2nd order
+                                        C1r[n1] * deltaCr * deltaCr * deltaCr + C2r[n1] * deltaCi * deltaCi * deltaCi + C3r[n1] * deltaCr * deltaCr * deltaCi + C4r[n1] * deltaCr * deltaCi * deltaCi; // 3rd
+                        double seriesI = A1i[n1] * deltaCr + A2i[n1] * deltaCi + // First order
+                                    B1i[n1] * deltaCr * deltaCr + B2i[n1] * deltaCi * deltaCi + 
+                                    B3i[n1] * deltaCr * deltaCi + // 2nd order
+                                    C1i[n1] * deltaCr * deltaCr * deltaCr + C2i[n1] * deltaCi * deltaCi * deltaCi + 
+                                    C3i[n1] * deltaCr * deltaCr * deltaCi + C4i[n1] * deltaCr * deltaCi * deltaCi; // 3rd
 
                         //check for zeroes
                         if (Zr[n1] == 0 || Zi[n1] == 0) {
-                            flag9 = true;
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zr[n1] - c9r) / Zr[n1]) > seriesTolerance) {
-                            flag9 = true;
+                        if (Math.Abs((Zr[n1] - seriesR) / Zr[n1]) > seriesTolerance) {
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zi[n1] - c9i) / Zi[n1]) > seriesTolerance) {
-                            flag9 = true;
+                        if (Math.Abs((Zi[n1] - seriesI) / Zi[n1]) > seriesTolerance) {
+                            flagBreak = true;
                             break;
                         }
                     }
                     // After a failure, step back to the last index that passed.
-                    if (flag9) j9--;
+                    if (flagBreak) validTerms--;
 
 //Next, we run a variant on the same process for the order 5 series, up to
 //the value of j1.  The order 5 series is generally accurate for at least
 //100 terms; we just need to find out how many.
-                    if (j == 1) jA = j9;
-                    else if (j9 < jA) jA = j9;
+                    if (j == 1) jA = validTerms;
+                    else if (validTerms < jA) jA = validTerms;
 
-                    int loopArg2 = Math.Min(j1 - 1, j922 - 1);
-                    int j10 = j9;
+                    int order5Bound = Math.Min(j1 - 1, cornerSteps - 1);
+                    int order5Start = validTerms;
                     if (jB == -1) {
-                        j10 = loopArg2 + 1;
+                        order5Start = order5Bound + 1;
                     }
 
-                    flag9 = false;
-                    // The order 5 test starts where the order 3 test stopped. Indices below j10
+                    flagBreak = false;
+                    // The order 5 test starts where the order 3 test stopped. Indices below order5Start
                     // are taken as already checked, since a higher order series is at least as
                     // accurate there.
-                    for (int n1 = j10 - 1; n1 <= loopArg2-1; n1++) {
-                        j9 = n1 + 1;
-                        double c9r = A1r[n1] * deltaCr2 + A2r[n1] * deltaCi2 + // First order
-                                    B1r[n1] * deltaCr2 * deltaCr2 + B2r[n1] * deltaCi2 * deltaCi2 + 
-                                    B3r[n1] * deltaCr2 * deltaCi2 + // 2nd order
-                                    C1r[n1] * deltaCr2 * deltaCr2 * deltaCr2 + C2r[n1] * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    C3r[n1] * deltaCr2 * deltaCr2 * deltaCi2 + C4r[n1] * deltaCr2 * deltaCi2 * deltaCi2 + // 3rd
-                                    D1r[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 + D2r[n1] * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    D3r[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 + 
-                                    D4r[n1] * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    D5r[n1] * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 + // 4th
-                                    E1r[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 + E2r[n1] * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    E3r[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 +  
-                                    E4r[n1] * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    E5r[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 +  
-                                    E6r[n1] * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2; // 5th
-                        double c9i = A1i[n1] * deltaCr2 + A2i[n1] * deltaCi2 + // First order
-                                    B1i[n1] * deltaCr2 * deltaCr2 + B2i[n1] * deltaCi2 * deltaCi2 + B3i[n1] * deltaCr2 * deltaCi2 + // 2nd order
-                                    C1i[n1] * deltaCr2 * deltaCr2 * deltaCr2 + C2i[n1] * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    C3i[n1] * deltaCr2 * deltaCr2 * deltaCi2 + C4i[n1] * deltaCr2 * deltaCi2 * deltaCi2 + // 3rd
-                                    D1i[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 + D2i[n1] * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    D3i[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 + D4i[n1] * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    D5i[n1] * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 + // 4th
-                                    E1i[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 + E2i[n1] * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    E3i[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 +  
-                                    E4i[n1] * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2 * deltaCi2 + 
-                                    E5i[n1] * deltaCr2 * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 +  
-                                    E6i[n1] * deltaCr2 * deltaCr2 * deltaCi2 * deltaCi2 * deltaCi2; // 5th
+                    for (int n1 = order5Start - 1; n1 <= order5Bound-1; n1++) {
+                        validTerms = n1 + 1;
+                        double seriesR = A1r[n1] * deltaCr + A2r[n1] * deltaCi + // First order
+                                    B1r[n1] * deltaCr * deltaCr + B2r[n1] * deltaCi * deltaCi + 
+                                    B3r[n1] * deltaCr * deltaCi + // 2nd order
+                                    C1r[n1] * deltaCr * deltaCr * deltaCr + C2r[n1] * deltaCi * deltaCi * deltaCi + 
+                                    C3r[n1] * deltaCr * deltaCr * deltaCi + C4r[n1] * deltaCr * deltaCi * deltaCi + // 3rd
+                                    D1r[n1] * deltaCr * deltaCr * deltaCr * deltaCr + D2r[n1] * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    D3r[n1] * deltaCr * deltaCr * deltaCr * deltaCi + 
+                                    D4r[n1] * deltaCr * deltaCi * deltaCi * deltaCi + 
+                                    D5r[n1] * deltaCr * deltaCr * deltaCi * deltaCi + // 4th
+                                    E1r[n1] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2r[n1] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    E3r[n1] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi +  
+                                    E4r[n1] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    E5r[n1] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi +  
+                                    E6r[n1] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi; // 5th
+                        double seriesI = A1i[n1] * deltaCr + A2i[n1] * deltaCi + // First order
+                                    B1i[n1] * deltaCr * deltaCr + B2i[n1] * deltaCi * deltaCi + B3i[n1] * deltaCr * deltaCi + // 2nd order
+                                    C1i[n1] * deltaCr * deltaCr * deltaCr + C2i[n1] * deltaCi * deltaCi * deltaCi + 
+                                    C3i[n1] * deltaCr * deltaCr * deltaCi + C4i[n1] * deltaCr * deltaCi * deltaCi + // 3rd
+                                    D1i[n1] * deltaCr * deltaCr * deltaCr * deltaCr + D2i[n1] * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    D3i[n1] * deltaCr * deltaCr * deltaCr * deltaCi + D4i[n1] * deltaCr * deltaCi * deltaCi * deltaCi + 
+                                    D5i[n1] * deltaCr * deltaCr * deltaCi * deltaCi + // 4th
+                                    E1i[n1] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2i[n1] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    E3i[n1] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi +  
+                                    E4i[n1] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + 
+                                    E5i[n1] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi +  
+                                    E6i[n1] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi; // 5th
 
                         //check for zeroes
                         if (Zr[n1] == 0 || Zi[n1] == 0) {
-                            flag9 = true;
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zr[n1] - c9r) / Zr[n1]) > seriesTolerance) {
-                            flag9 = true;
+                        if (Math.Abs((Zr[n1] - seriesR) / Zr[n1]) > seriesTolerance) {
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zi[n1] - c9i) / Zi[n1]) > seriesTolerance) {
-                            flag9 = true;
+                        if (Math.Abs((Zi[n1] - seriesI) / Zi[n1]) > seriesTolerance) {
+                            flagBreak = true;
                             break;
                         }
                     }
                     // No order 5 index passed beyond where order 3 stopped, so this corner gives
                     // no order 5 count.
-                    if (j9 == j10) j9 = 0;
+                    if (validTerms == order5Start) validTerms = 0;
 
-                    if (flag9)j9--;
+                    if (flagBreak)validTerms--;
                     // jB is the minimum order 5 count over the corners, in the same way as jA.
-                    if (j == 1) jB = j9;
-                    else if (j9 < jB) jB = j9;
+                    if (j == 1) jB = validTerms;
+                    else if (validTerms < jB) jB = validTerms;
 
                     // If neither series holds for at least 5 terms at this corner, the skip would
                     // gain nothing, so the series is dropped.
@@ -487,7 +482,7 @@ namespace FraqcelLib {
             // batches. For example, r = 10 and 3 loops give batches of 4, 3 and 3 rows.
             int numRowsPerLoop = r / numOuterLoops;
             int numRowsRemainder = r % numOuterLoops;
-            int total11 = 0;
+            int rowEnd = 0;
             for (int j = 0; j < numOuterLoops; j++) {
                 int count;
                 if (j < numRowsRemainder) {
@@ -495,63 +490,63 @@ namespace FraqcelLib {
                 } else {
                     count = numRowsPerLoop;
                 }
-                total11 += count;
+                rowEnd += count;
                 // Each batch runs in parallel, and the calling thread waits for it before updating
                 // the status bar. The Excel object is therefore only touched between batches.
-                Parallel.For(total11 - count, total11, options, ri => {
-                    // c is the row offset from the reference in full-resolution rows.
-                    int c = res * ri + rr1;
+                Parallel.For(rowEnd - count, rowEnd, options, ri => {
+                    // row is the offset from the reference in full-resolution rows.
+                    int row = res * ri + rr1;
                     double rowCoord = ziP - pixelStepP * ri;
                     // Starts one step left of the first column because the step is added at the
                     // top of each column.
                     double colCoord = zrP - pixelStepP;
-                    double ba, bb, za = 0, zr = 0;
-                    double temp1;
-                    double zi7 = 0;
+                    double zrRef, ziRef, zrFull = 0, zr = 0;
+                    double zrFullNext;
+                    double ziFull = 0;
                     double zi = 0;
-                    double zr0;
+                    double zrNext;
                     double zrD, ziD;
                     int n = 0;
-                    bool flagInit, flagTemp;
+                    bool flagNoRecalc, flagGlitched;
                     double iterFloatC = 0;
-                    double l2;
+                    double logMod;
                     for (int col = cc1; col <= cc2; col += res) {
-                        flagInit = false;
+                        flagNoRecalc = false;
                         colCoord += pixelStepP;
                         // The pixel at zero offset from the reference is skipped and left
                         // unchanged.
-                        if (col == 0 && c == 0) continue;
+                        if (col == 0 && row == 0) continue;
                         //Check to see if quick-pan was done
-                        if ((refreshType < 1 || (refreshType == 2 &&((Int32)imageDataTemp[rRef - 1 + c, cRef - 1 + col] == prevMaxIter ||  
+                        if ((refreshType < 1 || (refreshType == 2 &&((Int32)imageDataTemp[rRef - 1 + row, cRef - 1 + col] == prevMaxIter ||  
                                         refreshType == 2 && numPointsMP > 1)) ) ) {
                             if (refreshType == -1 && numPointsMP == 1) {
                                 // After a quick pan, quickPan decides whether the pixel already
                                 // holds a usable value and can be left alone.
-                                flagInit = quickPan(dr, dc, rRef + c, cRef + col, navSize);
+                                flagNoRecalc = quickPan(dr, dc, rRef + row, cRef + col, navSize);
                             }
                             // A correction pass only recomputes pixels flagged as glitched on the
                             // previous pass. Unflagged pixels are skipped.
-                            if (numPointsMP > 1 && prevGlitchFlag[rRef + c, cRef + col] == 0) {
-                                flagInit = true;
+                            if (numPointsMP > 1 && prevGlitchFlag[rRef + row, cRef + col] == 0) {
+                                flagNoRecalc = true;
                             }
                             
-                            if (!flagInit) {
+                            if (!flagNoRecalc) {
 //**** CHOICE OF STARTING POINT FOR ITERATION ****************************************
                                 int startingIter = skipNumber;
-                                int nn = 1;
+                                int loopStart = 1;
                                 bool flagHalve = false;
                                 bool flagLoop = true;
                                 // Pixel offset from the reference in plane units, with the
                                 // imaginary part negated because rows run downward.
                                 zrD = col * scaleTerm; 
-                                ziD = -c * scaleTerm;
+                                ziD = -row * scaleTerm;
 
                         //       (does this point qualify for use?)
                                 //generally start at skipNumber (1 if no series).
                                 if (!skipSeriesFlag) {
                                     // Evaluate the series at startingIter. If the result exceeds
                                     // divThreshold or the full value has escaped, startingIter is
-                                    // halved once and tried again. A second failure breaks with nn
+                                    // halved once and tried again. A second failure breaks with loopStart
                                     // still 1, so the pixel is then iterated from the start.
                                     while (flagLoop) {
                                         flagLoop = false;
@@ -599,44 +594,44 @@ namespace FraqcelLib {
                                         }
 
                                         // Full orbit value is the reference plus the delta.
-                                        za = zr + xMP[startingIter,0 + 1];
-                                        zi7 = zi + yMP[startingIter,0 + 1];
+                                        zrFull = zr + xMP[startingIter, 1];
+                                        ziFull = zi + yMP[startingIter, 1];
 
-                                        if (za * za + zi7 * zi7 > bailout) {
+                                        if (zrFull * zrFull + ziFull * ziFull > bailout) {
                                             if (flagHalve && !flagLoop) break;
                                             flagHalve = true;
                                             flagLoop = true;
                                         }
                                         if (!flagLoop)
-                                            nn = startingIter;
+                                            loopStart = startingIter;
                                         else
                                             startingIter /= 2;
                                     }
                                 }
                                 // No usable skip, so start from minus the offset, matching Zr[0]
                                 // in the corner test.
-                                if (nn == 1) {
+                                if (loopStart == 1) {
                                     zr = -zrD;
                                     zi = -ziD;
                                 }
 //**** END OF CHOICE OF STARTING POINT FOR ITERATION *********************************
 
                                 // Z-iteration calculation begins here
-                                // loop from nn to iteration
-                                flagTemp = false;
+                                // loop from loopStart to iteration
+                                flagGlitched = false;
                                 // Perturbation loop: only the delta is iterated against the stored
                                 // reference orbit. The parity test must agree with the sign
                                 // convention used to build the series.
-                                for (int k = nn; k <= iteration; k++) {
+                                for (int k = loopStart; k <= iteration; k++) {
                                     n = k;
-                                    ba = xMP[k,0 + 1];
-                                    bb = yMP[k,0 + 1];
-                                    za = zr + ba;
-                                    zi7 = zi + bb;
+                                    zrRef = xMP[k, 1];
+                                    ziRef = yMP[k, 1];
+                                    zrFull = zr + zrRef;
+                                    ziFull = zi + ziRef;
                                     // check for glitch detection candidates
-                                    if (za * za + zi7 * zi7 < glitchDetect[k,0 + 1])
+                                    if (zrFull * zrFull + ziFull * ziFull < glitchDetect[k, 1])
                                     {
-                                        glitchFlagTemp[rRef + c, cRef + col] = 1;
+                                        glitchFlagTemp[rRef + row, cRef + col] = 1;
                                         // Interlocked because rows run on several threads.
                                         Interlocked.Increment(ref cntFlagGlitch);
                                         if (flagDebugGlitch) {
@@ -644,20 +639,20 @@ namespace FraqcelLib {
                                             // so that glitches are visible.
                                             iterFloatC = maxIter;
                                         }
-                                        flagTemp = true;
+                                        flagGlitched = true;
                                         break;
                                     }
-                                    if (za * za + zi7 * zi7 > bailout) break;
+                                    if (zrFull * zrFull + ziFull * ziFull > bailout) break;
 
                                     if ((k + 1) % 2 == 1) {
-                                        zr0 = 2 * (ba * zr - bb * zi) + zr * zr - zi * zi - zrD; // Even order
-                                        zi = 2 * (ba * zi + bb * zr + zr * zi) - ziD;
+                                        zrNext = 2 * (zrRef * zr - ziRef * zi) + zr * zr - zi * zi - zrD; // Even order
+                                        zi = 2 * (zrRef * zi + ziRef * zr + zr * zi) - ziD;
                                     } else {
-                                        zr0 = 2 * (ba * zr - bb * zi) + zr * zr - zi * zi + zrD; // Odd order
-                                        zi = 2 * (ba * zi + bb * zr + zr * zi) + ziD;
+                                        zrNext = 2 * (zrRef * zr - ziRef * zi) + zr * zr - zi * zi + zrD; // Odd order
+                                        zi = 2 * (zrRef * zi + ziRef * zr + zr * zi) + ziD;
                                     }
                                     
-                                    zr = zr0;
+                                    zr = zrNext;
                                     // A delta that grows past divThreshold is no longer small
                                     // relative to the reference. Iteration then continues from the
                                     // full value below.
@@ -666,44 +661,44 @@ namespace FraqcelLib {
                                     }  
                                 }
                                 
-                                if (!flagTemp) {
+                                if (!flagGlitched) {
                                     if (flagSmooth) {
                                         // Continue on the full value with the same alternating
                                         // sign, until |z|^2 reaches highBailout (2^20) or maxIter. The
                                         // large radius keeps the log-log smoothing accurate.
-                                        while ((za * za + zi7 * zi7) < highBailout && n < maxIter) {
+                                        while ((zrFull * zrFull + ziFull * ziFull) < highBailout && n < maxIter) {
                                             n++;
                                             if (n % 2 == 1) {
-                                                temp1 = za * za - zi7 * zi7 - colCoord;
-                                                zi7 = 2 * za * zi7 - rowCoord;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull - colCoord;
+                                                ziFull = 2 * zrFull * ziFull - rowCoord;
                                             } else {
-                                                temp1 = za * za - zi7 * zi7 + colCoord;
-                                                zi7 = 2 * za * zi7 + rowCoord;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull + colCoord;
+                                                ziFull = 2 * zrFull * ziFull + rowCoord;
                                             }
-                                            za = temp1;
+                                            zrFull = zrFullNext;
                                         }
                                         if (n < maxIter) {
                                             // Fractional escape count. At |z|^2 = 2^20,
                                             // log(|z|^2)/2/log 2 = 10 and log2(10) ≈ 3.32, so the
                                             // value is n + 1 - 3.32.
-                                            l2 = Math.Log(Math.Log(za * za + zi7 * zi7) / 2 / Math.Log(2)) / Math.Log(2);
-                                            iterFloatC = (double)n + 1 - l2;
+                                            logMod = Math.Log(Math.Log(zrFull * zrFull + ziFull * ziFull) / 2 / Math.Log(2)) / Math.Log(2);
+                                            iterFloatC = n + 1 - logMod;
                                             iterFloatC = Math.Round(iterFloatC, 3); // get rid of image artifacts from machine precision.
                                         } else
                                             iterFloatC = n;
                                     } else {
                                         // for non smoothing, we can carry on from where we left off.
-                                        while (za * za + zi7 * zi7 < 4 && n < maxIter) {
+                                        while (zrFull * zrFull + ziFull * ziFull < 4 && n < maxIter) {
                                             n++;
                                             if (n % 2 == 1)
                                             {
-                                                temp1 = za * za - zi7 * zi7 - colCoord;
-                                                zi7 = 2 * za * zi7 - rowCoord;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull - colCoord;
+                                                ziFull = 2 * zrFull * ziFull - rowCoord;
                                             } else {
-                                                temp1 = za * za - zi7 * zi7 + colCoord;
-                                                zi7 = 2 * za * zi7 + rowCoord;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull + colCoord;
+                                                ziFull = 2 * zrFull * ziFull + rowCoord;
                                             }
-                                            za = temp1;
+                                            zrFull = zrFullNext;
                                         }
                                         iterFloatC = n;
                                     }
@@ -712,7 +707,7 @@ namespace FraqcelLib {
                                 // A pixel that iterates beyond maxPastRef is also flagged as
                                 // unreliable. A value of 0 turns this check off.
                                 if (maxPastRef != 0 && n > maxPastRef) {
-                                    glitchFlagTemp[rRef + c, cRef + col] = 1;
+                                    glitchFlagTemp[rRef + row, cRef + col] = 1;
                                     Interlocked.Increment(ref cntFlagGlitch);
                                     if (flagDebugGlitch) {
                                         iterFloatC = maxIter;
@@ -722,12 +717,12 @@ namespace FraqcelLib {
                                 // At res > 1 the value is spread over the res-by-res block by
                                 // reduceResolution. Otherwise it is stored at the single cell,
                                 // with the -1 adjusting the image array's base index.
-                                if (flagTemp && !flagDebugGlitch) {
+                                if (flagGlitched && !flagDebugGlitch) {
                                     // A glitched pixel is left uncomputed for a later pass.
                                 } else if (res == 1) {                                    
-                                    imageDataTemp[rRef - 1 + c, cRef - 1 + col] = iterFloatC;
+                                    imageDataTemp[rRef - 1 + row, cRef - 1 + col] = iterFloatC;
                                 } else {
-                                    reduceResolution(ref imageDataTemp, rRef + c, cRef + col, iterFloatC, res);
+                                    reduceResolution(ref imageDataTemp, rRef + row, cRef + col, iterFloatC, res);
                                 }
                             }
                          }
