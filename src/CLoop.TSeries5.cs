@@ -95,17 +95,17 @@ namespace FraqcelLib
 
 
             //declare and initialize variables
-            double dTemp;
+            double paritySign;
             // -1 leaves Parallel.For unlimited. A non-negative flagDllOption reserves that many
             // logical processors, but only while at least one processor remains.
             int procCount = -1;
-            int defCount = Environment.ProcessorCount;
+            int coresTotal = Environment.ProcessorCount;
             string procInfo = "";
             if (flagDllOption > -1)
             {
-                if (defCount - flagDllOption > 0)
+                if (coresTotal - flagDllOption > 0)
                 {
-                    procCount = defCount - flagDllOption;
+                    procCount = coresTotal - flagDllOption;
                     procInfo = String.Format("      Degree of parallelism limited to {0}.", procCount);
                 }
             }
@@ -120,11 +120,11 @@ namespace FraqcelLib
             // previously glitched pixels.
             if (numPointsMP == 1)
             {
-                excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", defCount, procInfo);
+                excelApp.StatusBar = String.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", coresTotal, procInfo);
             }
             else
             {
-                excelApp.StatusBar = String.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", defCount, numPointsMP, procInfo);
+                excelApp.StatusBar = String.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", coresTotal, numPointsMP, procInfo);
             }
 
             //decide whether we will try to use a series expansion for faster calculations
@@ -166,14 +166,14 @@ namespace FraqcelLib
                     // parity rule, so all three must be changed together.
                     if ((n + 1) % 2 == 1)
                     {
-                        dTemp = -1;
+                        paritySign = -1;
                     }
                     else
                     {
-                        dTemp = 1;
+                        paritySign = 1;
                     }
 
-                    A1r[n] = 2 * (-A1i[n - 1] * yMP[n, 1] + A1r[n - 1] * xMP[n, 1]) + dTemp;
+                    A1r[n] = 2 * (-A1i[n - 1] * yMP[n, 1] + A1r[n - 1] * xMP[n, 1]) + paritySign;
                     A2r[n] = 2 * (-A2i[n - 1] * yMP[n, 1] + A2r[n - 1] * xMP[n, 1]);
                     B1r[n] = -A1i[n - 1] * A1i[n - 1] + A1r[n - 1] * A1r[n - 1] + 2 * (-B1i[n - 1] * yMP[n, 1] + B1r[n - 1] * xMP[n, 1]);
                     B2r[n] = -A2i[n - 1] * A2i[n - 1] + A2r[n - 1] * A2r[n - 1] + 2 * (-B2i[n - 1] * yMP[n, 1] + B2r[n - 1] * xMP[n, 1]);
@@ -186,7 +186,7 @@ namespace FraqcelLib
                     // Imaginary parts are computed after all real parts, but both read only index
                     // n - 1, so the order inside one n does not matter.
                     A1i[n] = 2 * (A1i[n - 1] * xMP[n, 1] + A1r[n - 1] * yMP[n, 1]);
-                    A2i[n] = 2 * (A2i[n - 1] * xMP[n, 1] + A2r[n - 1] * yMP[n, 1]) + dTemp;
+                    A2i[n] = 2 * (A2i[n - 1] * xMP[n, 1] + A2r[n - 1] * yMP[n, 1]) + paritySign;
                     B1i[n] = 2 * (A1i[n - 1] * A1r[n - 1] + B1i[n - 1] * xMP[n, 1] + B1r[n - 1] * yMP[n, 1]);
                     B2i[n] = 2 * (A2i[n - 1] * A2r[n - 1] + B2i[n - 1] * xMP[n, 1] + B2r[n - 1] * yMP[n, 1]);
                     B3i[n] = 2 * (A1i[n - 1] * A2r[n - 1] + A1r[n - 1] * A2i[n - 1] + B3i[n - 1] * xMP[n, 1] + B3r[n - 1] * yMP[n, 1]);
@@ -260,116 +260,111 @@ namespace FraqcelLib
                 {
                     // The skip count is the smallest one valid at all four corners of the area. If
                     // any corner fails, the series is disabled for every pixel.
-                    for (int COR = 1; COR <= 4; COR++)
+                    for (int corner = 1; corner <= 4; corner++)
                     {
-                        int r1Index = 0;
-                        int c1Index = 0;
-                        if (COR == 1)
+                        int cornerRow = 0;
+                        int cornerCol = 0;
+                        if (corner == 1)
                         {
-                            r1Index = rr1;
-                            c1Index = cc1;
+                            cornerRow = rr1;
+                            cornerCol = cc1;
                         }
 
-                        if (COR == 2)
+                        if (corner == 2)
                         {
-                            r1Index = rr1;
-                            c1Index = cc2;
+                            cornerRow = rr1;
+                            cornerCol = cc2;
                         }
 
-                        if (COR == 3)
+                        if (corner == 3)
                         {
-                            r1Index = rr2;
-                            c1Index = cc1;
+                            cornerRow = rr2;
+                            cornerCol = cc1;
                         }
 
-                        if (COR == 4)
+                        if (corner == 4)
                         {
-                            r1Index = rr2;
-                            c1Index = cc2;
+                            cornerRow = rr2;
+                            cornerCol = cc2;
                         }
-                        // crP and ciP are only starting values. Inside the loop xP and yP are
-                        // rebuilt from the offset.
-                        double crP = x0 + scaleTerm * c1Index;
-                        double ciP = y0 - scaleTerm * r1Index;
                         double[] xPrimary = new double[iteration];
                         double[] yPrimary = new double[iteration];
-                        double xPnew, yPnew, xPp1;
-                        int nn = 1;
-                        double xP = crP;
-                        double yP = ciP;
-                        // pSqr and qSqr are the corner's offset from the reference point. The
+                        double zrRef, ziRef, dzrNext;
+                        int cornerSteps = 1;
+                        double xP, yP;
+                        // deltaCr and deltaCi are the corner's offset from the reference point. The
                         // series is evaluated in the same offset, with imaginary as minus the row.
-                        double pSqr = scaleTerm * c1Index;
-                        double qSqr = -scaleTerm * r1Index;
-                        double pSqrN = -pSqr;
-                        double qSqrN = -qSqr;
-                        bool flagDivRef = false;
+                        double deltaCr = scaleTerm * cornerCol;
+                        double deltaCi = -scaleTerm * cornerRow;
+                        double dzr = -deltaCr;
+                        double dzi = -deltaCi;
+                        bool flagBreak = false;
 
                         // The directly iterated offset orbit starts at the negated offset. The
                         // per-pixel fallback uses the same start when no series skip is taken.
-                        xPrimary[0] = pSqrN;
-                        yPrimary[0] = qSqrN;
+                        xPrimary[0] = dzr;
+                        yPrimary[0] = dzi;
 
                         // Iterates the corner directly against the reference, only as far as the
                         // series coefficients are finite (n - 1).
-                        for (int NN = 1; NN <= n - 1; NN++)
+                        for (int step = 1; step <= n - 1; step++)
                         {
-                            nn = NN;
-                            xPnew = xMP[NN, 1];
-                            yPnew = yMP[NN, 1];
-                            xP = pSqrN + xPnew;
-                            yP = qSqrN + yPnew;
+                            cornerSteps = step;
+                            zrRef = xMP[step, 1];
+                            ziRef = yMP[step, 1];
+                            xP = dzr + zrRef;
+                            yP = dzi + ziRef;
 
                             //glitch detection
-                            if ((xP * xP + yP * yP) < glitchDetect[NN, 1])
+                            if ((xP * xP + yP * yP) < glitchDetect[step, 1])
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
                             if ((xP * xP + yP * yP) > bailout)
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
                             //Compute the new XPrimary and YPrimary sequence
-                            if ((NN + 1) % 2 == 1)
+                            if ((step + 1) % 2 == 1)
                             {
 
-                                xPp1 = 2 * (xPnew * pSqrN - yPnew * qSqrN) + pSqrN * pSqrN - qSqrN * qSqrN - pSqr;
-                                qSqrN = 2 * (xPnew * qSqrN + yPnew * pSqrN + pSqrN * qSqrN) - qSqr;
+                                dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi - deltaCr;
+                                dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) - deltaCi;
                             }
                             else
                             {
 
-                                xPp1 = 2 * (xPnew * pSqrN - yPnew * qSqrN) + pSqrN * pSqrN - qSqrN * qSqrN + pSqr;
-                                qSqrN = 2 * (xPnew * qSqrN + yPnew * pSqrN + pSqrN * qSqrN) + qSqr;
+                                dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + deltaCr;
+                                dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + deltaCi;
                             }
 
-                            pSqrN = xPp1;
+                            dzr = dzrNext;
 
                             //Check to see if glitching, if so, then exit
-                            if ((pSqrN * pSqrN + qSqrN * qSqrN) > divThreshold)
+                            if ((dzr * dzr + dzi * dzi) > divThreshold)
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
-                            xPrimary[NN] = pSqrN;
-                            yPrimary[NN] = qSqrN;
+                            xPrimary[step] = dzr;
+                            yPrimary[step] = dzi;
                         }
 
-                        // When the loop ran to the end without a break, nn is raised by one so
-                        // that, in both cases, nn - 1 is the last stored xPrimary index plus one.
-                        if (flagDivRef == false)
+                        // When the loop ran to the end without a break, cornerSteps is raised by one so
+                        // that, in both cases, cornerSteps - 1 is the last stored xPrimary index plus one.
+                        if (flagBreak == false)
                         {
-                            nn++;
+                            cornerSteps++;
                         }
 
                         // Fewer than 11 usable direct iterations at any corner makes the series
                         // test too short, so the series is dropped for the whole image.
-                        if (nn < 11)
+                        if (cornerSteps < 11)
                         {
                             skipSeriesFlag = true;
                             skipNumber = 0;
@@ -378,42 +373,42 @@ namespace FraqcelLib
 
                         // test validity of the series
                         int skipHolder = 1;
-                        flagDivRef = false;
-                        double pSqrZ, qSqrZ;
+                        flagBreak = false;
+                        double seriesR, seriesI;
                         // Compares the series value with the direct orbit, index by index, until
                         // the relative error of either part exceeds seriesTolerance.
-                        for (int NN = 1; NN <= nn - 2; NN++)
+                        for (int step = 1; step <= cornerSteps - 2; step++)
                         {
-                            skipHolder = NN + 1;
-                            pSqrZ = A1r[NN] * pSqr + A2r[NN] * qSqr +
-                                B1r[NN] * pSqr * pSqr + B2r[NN] * qSqr * qSqr + B3r[NN] * pSqr * qSqr +
-                                C1r[NN] * pSqr * pSqr * pSqr + C2r[NN] * qSqr * qSqr * qSqr + C3r[NN] * pSqr * pSqr * qSqr + C4r[NN] * pSqr * qSqr * qSqr +
-                                D1r[NN] * pSqr * pSqr * pSqr * pSqr + D2r[NN] * qSqr * qSqr * qSqr * qSqr + D3r[NN] * pSqr * pSqr * pSqr * qSqr + D4r[NN] * pSqr * qSqr * qSqr * qSqr + D5r[NN] * pSqr * pSqr * qSqr * qSqr +
-                                E1r[NN] * pSqr * pSqr * pSqr * pSqr * pSqr + E2r[NN] * qSqr * qSqr * qSqr * qSqr * qSqr + E3r[NN] * pSqr * pSqr * pSqr * pSqr * qSqr + E4r[NN] * pSqr * qSqr * qSqr * qSqr * qSqr + E5r[NN] * pSqr * pSqr * pSqr * qSqr * qSqr + E6r[NN] * pSqr * pSqr * qSqr * qSqr * qSqr;
+                            skipHolder = step + 1;
+                            seriesR = A1r[step] * deltaCr + A2r[step] * deltaCi +
+                                B1r[step] * deltaCr * deltaCr + B2r[step] * deltaCi * deltaCi + B3r[step] * deltaCr * deltaCi +
+                                C1r[step] * deltaCr * deltaCr * deltaCr + C2r[step] * deltaCi * deltaCi * deltaCi + C3r[step] * deltaCr * deltaCr * deltaCi + C4r[step] * deltaCr * deltaCi * deltaCi +
+                                D1r[step] * deltaCr * deltaCr * deltaCr * deltaCr + D2r[step] * deltaCi * deltaCi * deltaCi * deltaCi + D3r[step] * deltaCr * deltaCr * deltaCr * deltaCi + D4r[step] * deltaCr * deltaCi * deltaCi * deltaCi + D5r[step] * deltaCr * deltaCr * deltaCi * deltaCi +
+                                E1r[step] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2r[step] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3r[step] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi + E4r[step] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5r[step] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi + E6r[step] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
-                            qSqrZ = A1i[NN] * pSqr + A2i[NN] * qSqr +
-                                B1i[NN] * pSqr * pSqr + B2i[NN] * qSqr * qSqr + B3i[NN] * pSqr * qSqr +
-                                C1i[NN] * pSqr * pSqr * pSqr + C2i[NN] * qSqr * qSqr * qSqr + C3i[NN] * pSqr * pSqr * qSqr + C4i[NN] * pSqr * qSqr * qSqr +
-                                D1i[NN] * pSqr * pSqr * pSqr * pSqr + D2i[NN] * qSqr * qSqr * qSqr * qSqr + D3i[NN] * pSqr * pSqr * pSqr * qSqr + D4i[NN] * pSqr * qSqr * qSqr * qSqr + D5i[NN] * pSqr * pSqr * qSqr * qSqr +
-                                E1i[NN] * pSqr * pSqr * pSqr * pSqr * pSqr + E2i[NN] * qSqr * qSqr * qSqr * qSqr * qSqr + E3i[NN] * pSqr * pSqr * pSqr * pSqr * qSqr + E4i[NN] * pSqr * qSqr * qSqr * qSqr * qSqr + E5i[NN] * pSqr * pSqr * pSqr * qSqr * qSqr + E6i[NN] * pSqr * pSqr * qSqr * qSqr * qSqr;
+                            seriesI = A1i[step] * deltaCr + A2i[step] * deltaCi +
+                                B1i[step] * deltaCr * deltaCr + B2i[step] * deltaCi * deltaCi + B3i[step] * deltaCr * deltaCi +
+                                C1i[step] * deltaCr * deltaCr * deltaCr + C2i[step] * deltaCi * deltaCi * deltaCi + C3i[step] * deltaCr * deltaCr * deltaCi + C4i[step] * deltaCr * deltaCi * deltaCi +
+                                D1i[step] * deltaCr * deltaCr * deltaCr * deltaCr + D2i[step] * deltaCi * deltaCi * deltaCi * deltaCi + D3i[step] * deltaCr * deltaCr * deltaCr * deltaCi + D4i[step] * deltaCr * deltaCi * deltaCi * deltaCi + D5i[step] * deltaCr * deltaCr * deltaCi * deltaCi +
+                                E1i[step] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2i[step] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3i[step] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi + E4i[step] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5i[step] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi + E6i[step] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
                             // A zero reference value would divide by zero in the relative error,
                             // so it ends the test as a failure.
-                            if (xPrimary[NN] == 0 || yPrimary[NN] == 0)
+                            if (xPrimary[step] == 0 || yPrimary[step] == 0)
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
-                            if (Math.Abs((xPrimary[NN] - pSqrZ) / xPrimary[NN]) > seriesTolerance)
+                            if (Math.Abs((xPrimary[step] - seriesR) / xPrimary[step]) > seriesTolerance)
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
-                            if (Math.Abs((yPrimary[NN] - qSqrZ) / yPrimary[NN]) > seriesTolerance)
+                            if (Math.Abs((yPrimary[step] - seriesI) / yPrimary[step]) > seriesTolerance)
                             {
-                                flagDivRef = true;
+                                flagBreak = true;
                                 break;
                             }
 
@@ -422,7 +417,7 @@ namespace FraqcelLib
                         }
                         // On failure skipHolder points one past the last index that passed, so
                         // step back to it.
-                        if (flagDivRef == true)
+                        if (flagBreak == true)
                         {
                             skipHolder--;
                         }
@@ -438,7 +433,7 @@ namespace FraqcelLib
                         else
                         {
                             // The first corner sets the value and later corners can only lower it.
-                            if (COR == 1)
+                            if (corner == 1)
                             {
                                 skipNumber = skipHolder;
                             }
@@ -462,45 +457,45 @@ namespace FraqcelLib
 
 
             //now calculate the escape time values for the desired matrix of points
-            int outLp1, inLp2, outLp3, inLp4, outLp5;
-            // Rows are split into outLp1 sequential chunks, each run in parallel, so progress can
-            // be shown between chunks. Example: numRows 10, outLp1 3 gives inLp2 3 and outLp3 1,
+            int numOuterLoops, numRowsPerLoop, numRowsRemainder, rowsInLoop, rowEnd;
+            // Rows are split into numOuterLoops sequential chunks, each run in parallel, so progress can
+            // be shown between chunks. Example: numRows 10, numOuterLoops 3 gives numRowsPerLoop 3 and numRowsRemainder 1,
             // so the chunks hold 4, 3 and 3 rows.
-            outLp1 = getOuterLoopNum(numRows);
-            inLp2 = numRows / outLp1;
-            outLp3 = numRows % outLp1;
-            outLp5 = 0;
+            numOuterLoops = getOuterLoopNum(numRows);
+            numRowsPerLoop = numRows / numOuterLoops;
+            numRowsRemainder = numRows % numOuterLoops;
+            rowEnd = 0;
 
-            for (int outIndex = 0; outIndex < outLp1; outIndex++)
+            for (int outIndex = 0; outIndex < numOuterLoops; outIndex++)
             {
-                if (outIndex < outLp3)
+                if (outIndex < numRowsRemainder)
                 {
-                    inLp4 = inLp2 + 1;
+                    rowsInLoop = numRowsPerLoop + 1;
                 } else
                 {
-                    inLp4 = inLp2;
+                    rowsInLoop = numRowsPerLoop;
                 }
-                // outLp5 is the running end of the chunks. This chunk covers rows outLp5 - inLp4
-                // up to outLp5 - 1.
-                outLp5 += inLp4;
+                // rowEnd is the running end of the chunks. This chunk covers rows rowEnd - rowsInLoop
+                // up to rowEnd - 1.
+                rowEnd += rowsInLoop;
                 // Rows run in parallel. Shared counters are changed only through Interlocked, and
                 // each row writes its own pixels.
-                Parallel.For(outLp5 - inLp4, outLp5, parallelOptions, ri =>
+                Parallel.For(rowEnd - rowsInLoop, rowEnd, parallelOptions, ri =>
                 {
                     //Each thread creates their own copy
                     int r = res * ri + rr1;
                     double cImag = yiP - pixelStepP * ri;
                     // Starts one step left because the column loop adds the step before first use.
                     double cReal = xrP - pixelStepP;
-                    double crP, ciP, xP = 0, yP = 0, pSqrN = 0, qSqrN = 0, pSqrP1, qSqrP1, pSqrTemp, xTemp;
-                    bool exitLoopFlag, exitInFlag;
-                    double iterationD = 0, modP;
-                    int c, skipHolder, skipHolder2;
+                    double zrRef, ziRef, xP = 0, yP = 0, dzr = 0, dzi = 0, zrD, ziD, dzrNext, xTemp;
+                    bool flagNoRecalc, exitInFlag;
+                    double iterationD = 0, logMod;
+                    int c, skipHolder, loopStart;
                     bool flagRefDiverge;
 
                     for (c = cc1; c <= cc2; c += res)
                     {
-                        exitLoopFlag = false;
+                        flagNoRecalc = false;
                         cReal = cReal + pixelStepP;
 
                         // The pixel at offset (0, 0) is the reference point itself and is skipped.
@@ -512,32 +507,32 @@ namespace FraqcelLib
                             {
                                 if (refreshType == -1 && numPointsMP == 1)
                                 {
-                                    exitLoopFlag = quickPan(dr, dc, rRef + r, cRef + c, navSize);
+                                    flagNoRecalc = quickPan(dr, dc, rRef + r, cRef + c, navSize);
                                 }
                                 // On correction passes only pixels flagged in the previous pass
                                 // are recomputed.
                                 if (numPointsMP > 1 && prevGlitchFlag[rRef + r, cRef + c] == 0)
                                 {
-                                    exitLoopFlag = true;
+                                    flagNoRecalc = true;
                                 }
 
 
-                                if (exitLoopFlag == false)
+                                if (flagNoRecalc == false)
                                 {
                                     skipHolder = skipNumber;
-                                    skipHolder2 = 1;
+                                    loopStart = 1;
                                     flagRefDiverge = false;
                                     exitInFlag = true;
                                     // The pixel offset from the reference in plane units, with the
                                     // same sign convention as the corner test.
-                                    pSqrP1 = c * scaleTerm;
-                                    qSqrP1 = -r * scaleTerm;
+                                    zrD = c * scaleTerm;
+                                    ziD = -r * scaleTerm;
                                     //using the skipIterations, determin the next iteration value
                                     if (!skipSeriesFlag)
                                     {
                                         // Tries the full skip first. On the first overflow or
                                         // bailout it halves the skip and retries once. A second
-                                        // failure breaks with skipHolder2 still 1, which falls
+                                        // failure breaks with loopStart still 1, which falls
                                         // back to iterating from the start. Example: skipNumber 40
                                         // tries 40, then 20. If 20 also fails, iteration starts
                                         // from 1.
@@ -545,21 +540,21 @@ namespace FraqcelLib
                                         {
 
                                             exitInFlag = false;
-                                            pSqrN = A1r[skipHolder - 1] * pSqrP1 + A2r[skipHolder - 1] * qSqrP1 +
-                                                B1r[skipHolder - 1] * pSqrP1 * pSqrP1 + B2r[skipHolder - 1] * qSqrP1 * qSqrP1 + B3r[skipHolder - 1] * pSqrP1 * qSqrP1 +
-                                                C1r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 + C2r[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 + C3r[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 + C4r[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 +
-                                                D1r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 + D2r[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + D3r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 + D4r[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + D5r[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 +
-                                                E1r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 + E2r[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + E3r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 + E4r[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + E5r[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 + E6r[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1;
-                                            qSqrN = A1i[skipHolder - 1] * pSqrP1 + A2i[skipHolder - 1] * qSqrP1 +
-                                                B1i[skipHolder - 1] * pSqrP1 * pSqrP1 + B2i[skipHolder - 1] * qSqrP1 * qSqrP1 + B3i[skipHolder - 1] * pSqrP1 * qSqrP1 +
-                                                C1i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 + C2i[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 + C3i[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 + C4i[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 +
-                                                D1i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 + D2i[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + D3i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 + D4i[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + D5i[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 +
-                                                E1i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 + E2i[skipHolder - 1] * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + E3i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 + E4i[skipHolder - 1] * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 * qSqrP1 + E5i[skipHolder - 1] * pSqrP1 * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 + E6i[skipHolder - 1] * pSqrP1 * pSqrP1 * qSqrP1 * qSqrP1 * qSqrP1;
+                                            dzr = A1r[skipHolder - 1] * zrD + A2r[skipHolder - 1] * ziD +
+                                                B1r[skipHolder - 1] * zrD * zrD + B2r[skipHolder - 1] * ziD * ziD + B3r[skipHolder - 1] * zrD * ziD +
+                                                C1r[skipHolder - 1] * zrD * zrD * zrD + C2r[skipHolder - 1] * ziD * ziD * ziD + C3r[skipHolder - 1] * zrD * zrD * ziD + C4r[skipHolder - 1] * zrD * ziD * ziD +
+                                                D1r[skipHolder - 1] * zrD * zrD * zrD * zrD + D2r[skipHolder - 1] * ziD * ziD * ziD * ziD + D3r[skipHolder - 1] * zrD * zrD * zrD * ziD + D4r[skipHolder - 1] * zrD * ziD * ziD * ziD + D5r[skipHolder - 1] * zrD * zrD * ziD * ziD +
+                                                E1r[skipHolder - 1] * zrD * zrD * zrD * zrD * zrD + E2r[skipHolder - 1] * ziD * ziD * ziD * ziD * ziD + E3r[skipHolder - 1] * zrD * zrD * zrD * zrD * ziD + E4r[skipHolder - 1] * zrD * ziD * ziD * ziD * ziD + E5r[skipHolder - 1] * zrD * zrD * zrD * ziD * ziD + E6r[skipHolder - 1] * zrD * zrD * ziD * ziD * ziD;
+                                            dzi = A1i[skipHolder - 1] * zrD + A2i[skipHolder - 1] * ziD +
+                                                B1i[skipHolder - 1] * zrD * zrD + B2i[skipHolder - 1] * ziD * ziD + B3i[skipHolder - 1] * zrD * ziD +
+                                                C1i[skipHolder - 1] * zrD * zrD * zrD + C2i[skipHolder - 1] * ziD * ziD * ziD + C3i[skipHolder - 1] * zrD * zrD * ziD + C4i[skipHolder - 1] * zrD * ziD * ziD +
+                                                D1i[skipHolder - 1] * zrD * zrD * zrD * zrD + D2i[skipHolder - 1] * ziD * ziD * ziD * ziD + D3i[skipHolder - 1] * zrD * zrD * zrD * ziD + D4i[skipHolder - 1] * zrD * ziD * ziD * ziD + D5i[skipHolder - 1] * zrD * zrD * ziD * ziD +
+                                                E1i[skipHolder - 1] * zrD * zrD * zrD * zrD * zrD + E2i[skipHolder - 1] * ziD * ziD * ziD * ziD * ziD + E3i[skipHolder - 1] * zrD * zrD * zrD * zrD * ziD + E4i[skipHolder - 1] * zrD * ziD * ziD * ziD * ziD + E5i[skipHolder - 1] * zrD * zrD * zrD * ziD * ziD + E6i[skipHolder - 1] * zrD * zrD * ziD * ziD * ziD;
 
 
                                             //This loop detects if the reference orbit has exponded to infinity, so we can reduce the number of iterations
                                             //if that's the case, so glitches are less likely.
-                                            if ((pSqrN * pSqrN + qSqrN * qSqrN) > divThreshold)
+                                            if ((dzr * dzr + dzi * dzi) > divThreshold)
                                             {
                                                 if (flagRefDiverge == true)
                                                 {
@@ -568,8 +563,8 @@ namespace FraqcelLib
                                                 flagRefDiverge = true;
                                                 exitInFlag = true;
                                             }
-                                            xP = pSqrN + xMP[skipHolder, 1];
-                                            yP = qSqrN + yMP[skipHolder, 1];
+                                            xP = dzr + xMP[skipHolder, 1];
+                                            yP = dzi + yMP[skipHolder, 1];
 
                                             if (xP * xP + yP * yP > bailout)
                                             {
@@ -585,7 +580,7 @@ namespace FraqcelLib
                                             // direct loop resumes.
                                             if (!exitInFlag)
                                             {
-                                                skipHolder2 = skipHolder;
+                                                loopStart = skipHolder;
                                             }
                                             else
                                             {
@@ -599,25 +594,25 @@ namespace FraqcelLib
 
                                     // No series skip was used, so start from the same negated
                                     // offset as the corner test.
-                                    if (skipHolder2 == 1)
+                                    if (loopStart == 1)
                                     {
-                                        pSqrN = -pSqrP1;
-                                        qSqrN = -qSqrP1;
+                                        dzr = -zrD;
+                                        dzi = -ziD;
                                     }
 
 
                                     exitInFlag = false;
                                     // Complete orbit using non-series iteration
-                                    for (int SN = skipHolder2; SN <= iteration; SN++)
+                                    for (int k = loopStart; k <= iteration; k++)
                                     {
-                                        skipHolder = SN;
-                                        crP = xMP[SN, 1];
-                                        ciP = yMP[SN, 1];
-                                        xP = pSqrN + crP;
-                                        yP = qSqrN + ciP;
+                                        skipHolder = k;
+                                        zrRef = xMP[k, 1];
+                                        ziRef = yMP[k, 1];
+                                        xP = dzr + zrRef;
+                                        yP = dzi + ziRef;
 
                                         //glitch detection
-                                        if ((xP * xP + yP * yP) < glitchDetect[SN, 1])
+                                        if ((xP * xP + yP * yP) < glitchDetect[k, 1])
                                         {
                                             glitchFlagTemp[rRef + r, cRef + c] = 1;
                                             Interlocked.Increment(ref cntFlagGlitch);
@@ -641,23 +636,23 @@ namespace FraqcelLib
                                         }
 
                                         //Compute the new iteration
-                                        if ((SN + 1) % 2 == 1)
+                                        if ((k + 1) % 2 == 1)
                                         {
 
-                                            pSqrTemp = 2 * (crP * pSqrN - ciP * qSqrN) + pSqrN * pSqrN - qSqrN * qSqrN - pSqrP1;
-                                            qSqrN = 2 * (crP * qSqrN + ciP * pSqrN + pSqrN * qSqrN) - qSqrP1;
+                                            dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi - zrD;
+                                            dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) - ziD;
                                         }
                                         else
                                         {
 
-                                            pSqrTemp = 2 * (crP * pSqrN - ciP * qSqrN) + pSqrN * pSqrN - qSqrN * qSqrN + pSqrP1;
-                                            qSqrN = 2 * (crP * qSqrN + ciP * pSqrN + pSqrN * qSqrN) + qSqrP1;
+                                            dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + zrD;
+                                            dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + ziD;
                                         }
-                                        pSqrN = pSqrTemp;
+                                        dzr = dzrNext;
 
 
                                         //Check to see if glitching, if so, then exit
-                                        if ((pSqrN * pSqrN + qSqrN * qSqrN) > divThreshold)
+                                        if ((dzr * dzr + dzi * dzi) > divThreshold)
                                         {
                                             break;
                                         }
@@ -695,8 +690,8 @@ namespace FraqcelLib
                                                 // Example: a squared modulus of 2^20 gives ln(2^20)
                                                 // / 2 / ln 2 = 10, and log2(10) ≈ 3.32, so the value
                                                 // is skipHolder + 1 - 3.32.
-                                                modP = Math.Log(Math.Log(xP * xP + yP * yP) / 2 / Math.Log(2)) / Math.Log(2);
-                                                iterationD = skipHolder + 1 - modP;
+                                                logMod = Math.Log(Math.Log(xP * xP + yP * yP) / 2 / Math.Log(2)) / Math.Log(2);
+                                                iterationD = skipHolder + 1 - logMod;
                                                 iterationD = Math.Round(iterationD, 3);
                                             }
                                             else
@@ -776,12 +771,12 @@ namespace FraqcelLib
                 if (numPointsMP == 1)
                 {
                     // Progress counts completed chunks, not rows.
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (outIndex + 1) / Convert.ToDouble(outLp1), defCount, procInfo);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (outIndex + 1) / Convert.ToDouble(numOuterLoops), coresTotal, procInfo);
                 }
                 else
                 {
                     excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}",
-                                ((outIndex + 1) / Convert.ToDouble(outLp1)), defCount, numPointsMP, procInfo);
+                                ((outIndex + 1) / Convert.ToDouble(numOuterLoops)), coresTotal, numPointsMP, procInfo);
                 }
             } 
 
