@@ -228,98 +228,95 @@ namespace FraqcelLib
                 // Tests the series at the four corners of the rectangle. The number of iterations
                 // skipped is the smallest count for which the series holds at every corner, so one
                 // failing corner can turn the series off for the whole rectangle.
-                for (int ii = 1; ii <= 4; ii++)
+                for (int corner = 1; corner <= 4; corner++)
                 {
-                    int rrCorner = 0;
-                    int ccCorner = 0;
-                    if (ii == 1)
+                    int cornerRow = 0;
+                    int cornerCol = 0;
+                    if (corner == 1)
                     {
-                        rrCorner = rr1;
-                        ccCorner = cc1;
+                        cornerRow = rr1;
+                        cornerCol = cc1;
                     }
-                    else if (ii == 2)
+                    else if (corner == 2)
                     {
-                        rrCorner = rr1;
-                        ccCorner = cc2;
+                        cornerRow = rr1;
+                        cornerCol = cc2;
                     }
-                    else if (ii == 3)
+                    else if (corner == 3)
                     {
-                        rrCorner = rr2;
-                        ccCorner = cc1;
+                        cornerRow = rr2;
+                        cornerCol = cc1;
                     }
-                    else if (ii == 4)
+                    else if (corner == 4)
                     {
-                        rrCorner = rr2;
-                        ccCorner = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
-                    double zr = x0 + (scaleTerm * ccCorner);
-                    double zi = y0 - (scaleTerm * rrCorner);
                     double[] zrArray = new double[iteration];
                     double[] ziArray = new double[iteration];
                     double xtmp, ytmp;
-                    double xTemp, yTemp;
-                    int iterCalc = 1;
-                    double zrTemp = zr;
-                    double ziTemp = zi;
+                    double zrRef, ziRef;
+                    int cornerSteps = 1;
+                    double zrFull, ziFull;
                     // Corner references
-                    double xCorner = ccCorner * scaleTerm;
-                    double yCorner = -rrCorner * scaleTerm;
+                    double xCorner = cornerCol * scaleTerm;
+                    double yCorner = -cornerRow * scaleTerm;
                     // Direct perturbation iteration for the corner, started from the corner offset
                     // rotated once by theta. This gives the exact offsets that the series values
                     // are compared with.
-                    double preRotateCornerX = Math.Cos(theta) * xCorner - Math.Sin(theta) * yCorner;
-                    double preRotateCornerY = Math.Cos(theta) * yCorner + Math.Sin(theta) * xCorner;
+                    double dzr = Math.Cos(theta) * xCorner - Math.Sin(theta) * yCorner;
+                    double dzi = Math.Cos(theta) * yCorner + Math.Sin(theta) * xCorner;
                     bool flagEarlyStop = false;
                     // Seed with 0 iteration, so the array values start at 1
-                    zrArray[0] = preRotateCornerX;
-                    ziArray[0] = preRotateCornerY;
+                    zrArray[0] = dzr;
+                    ziArray[0] = dzi;
 
                     for (int iterNum = 1; iterNum <= numIter - 1; iterNum++)
                     {
-                        iterCalc = iterNum;
-                        xTemp = xMP[iterNum, 1];
-                        yTemp = yMP[iterNum, 1];
-                        zrTemp = preRotateCornerX + xTemp;
-                        ziTemp = preRotateCornerY + yTemp;
+                        cornerSteps = iterNum;
+                        zrRef = xMP[iterNum, 1];
+                        ziRef = yMP[iterNum, 1];
+                        zrFull = dzr + zrRef;
+                        ziFull = dzi + ziRef;
                         // Stops when the full value comes near the glitch-detection threshold, or
                         // when it passes bailout or divThreshold. Offsets past that point are not
                         // valid for comparison.
-                        if (zrTemp * zrTemp + ziTemp * ziTemp < glitchDetect[iterNum, 1])
+                        if (zrFull * zrFull + ziFull * ziFull < glitchDetect[iterNum, 1])
                         {
                             flagEarlyStop = true;
                             break;
                         }
-                        if (zrTemp * zrTemp + ziTemp * ziTemp > bailout)
+                        if (zrFull * zrFull + ziFull * ziFull > bailout)
                         {
                             flagEarlyStop = true;
                             break;
                         }
                         // One perturbation step: 2*Z*d + d^2 plus the corner offset rotated by
                         // theta*(n+1). Here Z is the reference orbit and d is the offset.
-                        xtmp = 2 * ((xTemp * preRotateCornerX - yTemp * preRotateCornerY)) + preRotateCornerX * preRotateCornerX - preRotateCornerY * preRotateCornerY
+                        xtmp = 2 * ((zrRef * dzr - ziRef * dzi)) + dzr * dzr - dzi * dzi
                             + xCorner * Math.Cos(theta * (iterNum + 1)) - yCorner * Math.Sin(theta * (iterNum + 1));
-                        preRotateCornerY = 2 * ((xTemp * preRotateCornerY + yTemp * preRotateCornerX + preRotateCornerX * preRotateCornerY))
+                        dzi = 2 * ((zrRef * dzi + ziRef * dzr + dzr * dzi))
                             + xCorner * Math.Sin(theta * (iterNum + 1)) + yCorner * Math.Cos(theta * (iterNum + 1));
-                        preRotateCornerX = xtmp;
-                        if ((preRotateCornerX * preRotateCornerX + preRotateCornerY * preRotateCornerY) > divThreshold)
+                        dzr = xtmp;
+                        if ((dzr * dzr + dzi * dzi) > divThreshold)
                         {
                             flagEarlyStop = true;
                             break;
                         }
                         // zrArray[n] holds the offset after step n. This is the value the series
                         // coefficients at index n should reproduce.
-                        zrArray[iterNum] = preRotateCornerX;
-                        ziArray[iterNum] = preRotateCornerY;
+                        zrArray[iterNum] = dzr;
+                        ziArray[iterNum] = dzi;
                     }
                     // If no early exit hit, increment break increment
                     if (!flagEarlyStop)
                     {
-                        // When the loop ran to the end without stopping, iterCalc is bumped so
+                        // When the loop ran to the end without stopping, cornerSteps is bumped so
                         // that the comparison loop covers the last stored entry as well.
-                        iterCalc += 1;
+                        cornerSteps += 1;
                     }
                     /// If overall iterations is only 11, then skipping more than 10 iterations would skip the entire section.
-                    if (iterCalc < 11)
+                    if (cornerSteps < 11)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -327,14 +324,14 @@ namespace FraqcelLib
                     }
                     else
                     {
-                        int iter2 = 1;
+                        int validTerms = 1;
                         flagEarlyStop = false;
                         // Compares the series with the direct offsets at each iteration. The
                         // series is trusted until its relative error, in either the real or the
                         // imaginary part, exceeds seriesTolerance.
-                        for (int iterNum = 1; iterNum <= iterCalc - 2; iterNum++)
+                        for (int iterNum = 1; iterNum <= cornerSteps - 2; iterNum++)
                         {
-                            iter2 = iterNum + 1;
+                            validTerms = iterNum + 1;
                             xtmp = (A1r[iterNum] * xCorner + A2r[iterNum] * yCorner + B1r[iterNum] * xCorner * xCorner + B2r[iterNum] * yCorner * yCorner
                                 + B3r[iterNum] * xCorner * yCorner + C1r[iterNum] * xCorner * xCorner * xCorner
                                 + C2r[iterNum] * yCorner * yCorner * yCorner + C3r[iterNum] * xCorner * xCorner * yCorner
@@ -374,11 +371,11 @@ namespace FraqcelLib
                         /// Advance to next iteration unless reached failure of series on iteration 1; then we want to say it's iteration 1.
                         if (flagEarlyStop)
                         {
-                            // On failure, iter2 is stepped back to the last iteration that passed.
-                            iter2 += -1;
+                            // On failure, validTerms is stepped back to the last iteration that passed.
+                            validTerms += -1;
                         }
                         /// skip some series flag if i)series didnt calce at all, or ii) series don't last beyond cutoff
-                        if (iter2 < 5)
+                        if (validTerms < 5)
                         {
                             skipSeriesFlag = true;
                             skipNumber = 0;
@@ -386,17 +383,17 @@ namespace FraqcelLib
                         }
                         else
                         {
-                            if (ii == 1)
+                            if (corner == 1)
                             {
-                                skipNumber = iter2;
+                                skipNumber = validTerms;
                             }
                             else
                             {
                                 // Keeps the minimum over the corners, so the skip is valid at all
                                 // four.
-                                if (iter2 < skipNumber)
+                                if (validTerms < skipNumber)
                                 {
-                                    skipNumber = iter2;
+                                    skipNumber = validTerms;
                                 }
                             }
                         }
@@ -411,68 +408,68 @@ namespace FraqcelLib
             int outerLoopNum = getOuterLoopNum(r);
             // The first remainderLoop batches take one extra row. For example, 11 rows in 4
             // batches run as 3, 3, 3 and 2 rows.
-            int iLoops = r / outerLoopNum;
+            int rowsPerLoop = r / outerLoopNum;
             int remainderLoop = r % outerLoopNum;
-            int iLoopsTemp;
-            int tempCall = 0;
-            for (int ll = 0; ll < outerLoopNum; ll++)
+            int rowsInLoop;
+            int rowEnd = 0;
+            for (int outerIndex = 0; outerIndex < outerLoopNum; outerIndex++)
             {
                 /// Remainder loop logic for perfect progress bar output
-                if (ll < remainderLoop)
+                if (outerIndex < remainderLoop)
                 {
-                    iLoopsTemp = iLoops + 1;
+                    rowsInLoop = rowsPerLoop + 1;
                 }
                 else
                 {
-                    iLoopsTemp = iLoops;
+                    rowsInLoop = rowsPerLoop;
                 }
-                tempCall += iLoopsTemp;
+                rowEnd += rowsInLoop;
                 // Each parallel body handles one row ri. Rows write to distinct cells of the temp
                 // arrays, and cntFlagGlitch is changed only through Interlocked.
-                Parallel.For(tempCall - iLoopsTemp, tempCall, options, ri =>
+                Parallel.For(rowEnd - rowsInLoop, rowEnd, options, ri =>
                 {
                 /// Upgrade the while loop to a parallelized for loop
-                    int rrTemp = res * ri + rr1;
+                    int row = res * ri + rr1;
                     // Absolute coordinates of the pixel, which the plain iteration uses once the
                     // offset form has escaped.
-                    double ziTemp = ziP - (pixelStepP * (ri));
-                    double zrTemp = zrP - pixelStepP;
-                    double xTemp, yTemp;
-                    double xcTemp;
-                    double xc, yc;
+                    double cImag = ziP - (pixelStepP * (ri));
+                    double cReal = zrP - pixelStepP;
+                    double zrRef, ziRef;
+                    double dzrNext;
+                    double cosN, sinN;
                     double zrTemp2 = 0;
                     double ziTemp2 = 0;
-                    double zrPixelOffset = 0;
-                    double ziPixelOffset = 0;
-                    double remainderResult = 0;
-                    int numIter2 = 0;
-                    bool flagLoopSkip2;
-                    bool flagLoopSkip3;
-                    double final = 0;
-                    double zrTemp2Prev = 0;
-                    double ziTemp2Prev = 0;
-                    int ccTemp = cc1;
-                    while (ccTemp <= cc2)
+                    double zrFull = 0;
+                    double ziFull = 0;
+                    double iterValue = 0;
+                    int iter = 0;
+                    bool flagGlitched;
+                    bool flagHalve;
+                    double logMod = 0;
+                    double dzr = 0;
+                    double dzi = 0;
+                    int col = cc1;
+                    while (col <= cc2)
                     {
-                        flagLoopSkip2 = false;
-                        zrTemp += pixelStepP;
+                        flagGlitched = false;
+                        cReal += pixelStepP;
 
                     /// Always skip center pixel, it's the reference point and takes no time!
-                        if ((ccTemp == 0) && (rrTemp == 0))
+                        if ((col == 0) && (row == 0))
                         {
                             /// Do nothing
                         }
                         else
                         {
                             /// If in single-point mode, we need to check for NaN. If in multi-point mode, we can check array of glitch flag
-                            if ((refreshType < 1) || ((refreshType == 2) && ((int)(imageDataTemp[rRef - 1 + rrTemp, cRef - 1 + ccTemp]) == prevMaxIter)) || ((refreshType == 2) && (numPointsMP > 1)))
+                            if ((refreshType < 1) || ((refreshType == 2) && ((int)(imageDataTemp[rRef - 1 + row, cRef - 1 + col]) == prevMaxIter)) || ((refreshType == 2) && (numPointsMP > 1)))
                             {
                             /// Auto-detection with panning
-                                if ((refreshType == -1) && (numPointsMP == 1) && (quickPan(dr, dc, rRef + rrTemp, cRef + ccTemp, navSize) == true))
+                                if ((refreshType == -1) && (numPointsMP == 1) && (quickPan(dr, dc, rRef + row, cRef + col, navSize) == true))
                                 {
                                     /// Don't do anything... already populated NaN with panned result
                                 }
-                                else if ((numPointsMP > 1) && (prevGlitchFlag[rRef + rrTemp, cRef + ccTemp] == 0))
+                                else if ((numPointsMP > 1) && (prevGlitchFlag[rRef + row, cRef + col] == 0))
                                 {
                                     /// Don't do anything, no glitch here
                                 }
@@ -482,129 +479,129 @@ namespace FraqcelLib
                                     // estimated offset or the full value is too large, it halves
                                     // the count once and retries. A second failure falls back to
                                     // normal iteration from iteration 1.
-                                    int skipNumber2S = skipNumber;
-                                    int skipNumberFinal = 1;
-                                    flagLoopSkip3 = false;
-                                    bool skipSeriesFlag2Condition = true;
-                                    zrTemp2 = ccTemp * scaleTerm;
-                                    ziTemp2 = -rrTemp * scaleTerm;
+                                    int startingIter = skipNumber;
+                                    int loopStart = 1;
+                                    flagHalve = false;
+                                    bool flagLoop = true;
+                                    zrTemp2 = col * scaleTerm;
+                                    ziTemp2 = -row * scaleTerm;
                                     if (!skipSeriesFlag)
                                     {
-                                        while (skipSeriesFlag2Condition)
+                                        while (flagLoop)
                                         {
-                                            skipSeriesFlag2Condition = false;
-                                            // Series evaluated at index skipNumber2S - 1 gives the
-                                            // offset to add to the reference at skipNumber2S. That
+                                            flagLoop = false;
+                                            // Series evaluated at index startingIter - 1 gives the
+                                            // offset to add to the reference at startingIter. That
                                             // keeps iteration below starting at the matching
                                             // reference index.
-                                            zrTemp2Prev = A1r[skipNumber2S - 1] * zrTemp2 + A2r[skipNumber2S - 1] * ziTemp2 + B1r[skipNumber2S - 1] * zrTemp2 * zrTemp2
-                                                + B2r[skipNumber2S - 1] * ziTemp2 * ziTemp2 + B3r[skipNumber2S - 1] * zrTemp2 * ziTemp2 + C1r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2
-                                                + C2r[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 + C3r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 + C4r[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2
-                                                + D1r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 + D2r[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + D3r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 + D4r[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + D5r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 + E1r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2
-                                                + E2r[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + E3r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2
-                                                + E4r[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + E5r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2
-                                                + E6r[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2;
-                                            ziTemp2Prev = A1i[skipNumber2S - 1] * zrTemp2 + A2i[skipNumber2S - 1] * ziTemp2 + B1i[skipNumber2S - 1] * zrTemp2 * zrTemp2
-                                                + B2i[skipNumber2S - 1] * ziTemp2 * ziTemp2 + B3i[skipNumber2S - 1] * zrTemp2 * ziTemp2 + C1i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2
-                                                + C2i[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 + C3i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 + C4i[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2
-                                                + D1i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 + D2i[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + D3i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 + D4i[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + D5i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 + E1i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2
-                                                + E2i[skipNumber2S - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + E3i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2
-                                                + E4i[skipNumber2S - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
-                                                + E5i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2
-                                                + E6i[skipNumber2S - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2;
-                                            if ((zrTemp2Prev * zrTemp2Prev + ziTemp2Prev * ziTemp2Prev) > divThreshold)
+                                            dzr = A1r[startingIter - 1] * zrTemp2 + A2r[startingIter - 1] * ziTemp2 + B1r[startingIter - 1] * zrTemp2 * zrTemp2
+                                                + B2r[startingIter - 1] * ziTemp2 * ziTemp2 + B3r[startingIter - 1] * zrTemp2 * ziTemp2 + C1r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2
+                                                + C2r[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 + C3r[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 + C4r[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2
+                                                + D1r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 + D2r[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + D3r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 + D4r[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + D5r[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 + E1r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2
+                                                + E2r[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + E3r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2
+                                                + E4r[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + E5r[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2
+                                                + E6r[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2;
+                                            dzi = A1i[startingIter - 1] * zrTemp2 + A2i[startingIter - 1] * ziTemp2 + B1i[startingIter - 1] * zrTemp2 * zrTemp2
+                                                + B2i[startingIter - 1] * ziTemp2 * ziTemp2 + B3i[startingIter - 1] * zrTemp2 * ziTemp2 + C1i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2
+                                                + C2i[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 + C3i[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 + C4i[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2
+                                                + D1i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 + D2i[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + D3i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 + D4i[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + D5i[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 + E1i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2
+                                                + E2i[startingIter - 1] * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + E3i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2
+                                                + E4i[startingIter - 1] * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2 * ziTemp2
+                                                + E5i[startingIter - 1] * zrTemp2 * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2
+                                                + E6i[startingIter - 1] * zrTemp2 * zrTemp2 * ziTemp2 * ziTemp2 * ziTemp2;
+                                            if ((dzr * dzr + dzi * dzi) > divThreshold)
                                             {
-                                                if (flagLoopSkip3)
+                                                if (flagHalve)
                                                 {
                                                     break;
                                                 }
                                                 else
                                                 {
-                                                    flagLoopSkip3 = true;
-                                                    skipSeriesFlag2Condition = true;
+                                                    flagHalve = true;
+                                                    flagLoop = true;
                                                 }
                                             }
-                                            zrPixelOffset = zrTemp2Prev + xMP[skipNumber2S, 1];
-                                            ziPixelOffset = ziTemp2Prev + yMP[skipNumber2S, 1];
-                                            if (zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset > bailout)
+                                            zrFull = dzr + xMP[startingIter, 1];
+                                            ziFull = dzi + yMP[startingIter, 1];
+                                            if (zrFull * zrFull + ziFull * ziFull > bailout)
                                             {
-                                                if (flagLoopSkip3 && !skipSeriesFlag2Condition)
+                                                if (flagHalve && !flagLoop)
                                                 {
                                                     break;
                                                 }
                                                 else
                                                 {
-                                                    flagLoopSkip3 = true;
-                                                    skipSeriesFlag2Condition = true;
+                                                    flagHalve = true;
+                                                    flagLoop = true;
                                                 }
                                             }
-                                            if (!skipSeriesFlag2Condition)
+                                            if (!flagLoop)
                                             {
-                                                skipNumberFinal = skipNumber2S;
+                                                loopStart = startingIter;
                                             }
                                             else
                                             {
                                                 // Integer halving. For example, 37 becomes 18.
-                                                // flagLoopSkip3 limits this to a single retry.
-                                                skipNumber2S = skipNumber2S / 2;
+                                                // flagHalve limits this to a single retry.
+                                                startingIter = startingIter / 2;
                                             }
                                         }
                                     }
                                     // Without a usable skip, the offset starts as the pixel offset
                                     // rotated once by theta, the same as the corner seed above.
-                                    if (skipNumberFinal == 1)
+                                    if (loopStart == 1)
                                     {
-                                        zrTemp2Prev = zrTemp2 * Math.Cos(theta) - ziTemp2 * Math.Sin(theta);
-                                        ziTemp2Prev = zrTemp2 * Math.Sin(theta) + ziTemp2 * Math.Cos(theta);
+                                        dzr = zrTemp2 * Math.Cos(theta) - ziTemp2 * Math.Sin(theta);
+                                        dzi = zrTemp2 * Math.Sin(theta) + ziTemp2 * Math.Cos(theta);
                                     }
-                                    flagLoopSkip2 = false;
+                                    flagGlitched = false;
                                     // Perturbation iteration against the reference orbit, which
                                     // needs xMP and yMP to hold at least iteration + 1 rows. This
                                     // loop stops at escape, at divThreshold, or at a glitch.
-                                    for (int l = skipNumberFinal; l <= iteration; l++)
+                                    for (int l = loopStart; l <= iteration; l++)
                                     {
-                                        numIter2 = l;
-                                        xTemp = xMP[l, 1];
-                                        yTemp = yMP[l, 1];
-                                        zrPixelOffset = zrTemp2Prev + xTemp;
-                                        ziPixelOffset = ziTemp2Prev + yTemp;
+                                        iter = l;
+                                        zrRef = xMP[l, 1];
+                                        ziRef = yMP[l, 1];
+                                        zrFull = dzr + zrRef;
+                                        ziFull = dzi + ziRef;
                                         // The full value has come too close to the
                                         // glitch-detection threshold for this iteration, so the
                                         // offset can no longer be trusted. The pixel is flagged
                                         // for correction and no count is stored, except in debug
                                         // mode, where maxIter is stored to mark it.
-                                        if (zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset < glitchDetect[l, 1])
+                                        if (zrFull * zrFull + ziFull * ziFull < glitchDetect[l, 1])
                                         {
                                         /// Glitch
-                                            glitchFlagTemp[rRef + rrTemp, cRef + ccTemp] = 1;
+                                            glitchFlagTemp[rRef + row, cRef + col] = 1;
                                         /// Increment count of how many cross-hair flags we get for later use (overall
                                         //  glitch detection in-program, or multiple glitch centers for glitchfixer)
                                             System.Threading.Interlocked.Increment(ref cntFlagGlitch);
                                             if (flagDebugGlitch)
                                             {
-                                                remainderResult = maxIter;
+                                                iterValue = maxIter;
                                             }
-                                            flagLoopSkip2 = true;
+                                            flagGlitched = true;
                                             break;
                                         }
-                                        if (zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset > bailout)
+                                        if (zrFull * zrFull + ziFull * ziFull > bailout)
                                         {
                                             break;
                                         }
                                         // Same step as the corner loop: 2*Z*d + d^2 + rotated
                                         // pixel offset. The imaginary part is computed before
-                                        // zrTemp2Prev is overwritten.
-                                        xcTemp = 2 * ((xTemp * zrTemp2Prev - yTemp * ziTemp2Prev)) + zrTemp2Prev * zrTemp2Prev - ziTemp2Prev * ziTemp2Prev + zrTemp2 * Math.Cos(theta * (l + 1)) - ziTemp2 * Math.Sin(theta * (l + 1));
-                                        ziTemp2Prev = 2 * ((xTemp * ziTemp2Prev + yTemp * zrTemp2Prev + zrTemp2Prev * ziTemp2Prev)) + zrTemp2 * Math.Sin(theta * (l + 1)) + ziTemp2 * Math.Cos(theta * (l + 1));
-                                        zrTemp2Prev = xcTemp;
-                                        if ((zrTemp2Prev * zrTemp2Prev + ziTemp2Prev * ziTemp2Prev) > divThreshold)
+                                        // dzr is overwritten.
+                                        dzrNext = 2 * ((zrRef * dzr - ziRef * dzi)) + dzr * dzr - dzi * dzi + zrTemp2 * Math.Cos(theta * (l + 1)) - ziTemp2 * Math.Sin(theta * (l + 1));
+                                        dzi = 2 * ((zrRef * dzi + ziRef * dzr + dzr * dzi)) + zrTemp2 * Math.Sin(theta * (l + 1)) + ziTemp2 * Math.Cos(theta * (l + 1));
+                                        dzr = dzrNext;
+                                        if ((dzr * dzr + dzi * dzi) > divThreshold)
                                         {
                                             break;
                                         }
@@ -612,47 +609,47 @@ namespace FraqcelLib
                                     // When the offset escapes or passes divThreshold, iteration
                                     // continues without the reference, on the full value, until
                                     // bailout 4 or maxIter.
-                                    if (!flagLoopSkip2)
+                                    if (!flagGlitched)
                                     {
                                         if (!flagSmooth)
                                         {
                                             /// if not smooth, proceed with tradtional maxIter
-                                            while ((zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset < 4) && (numIter2 < maxIter))
+                                            while ((zrFull * zrFull + ziFull * ziFull < 4) && (iter < maxIter))
                                             {
-                                                numIter2++;
-                                                xc = Math.Cos(theta * numIter2);
-                                                yc = Math.Sin(theta * numIter2);
+                                                iter++;
+                                                cosN = Math.Cos(theta * iter);
+                                                sinN = Math.Sin(theta * iter);
                                                 // Full iteration z^2 + c rotated by theta*n, using
-                                                // the absolute coordinates zrTemp and ziTemp.
-                                                zrTemp2 = zrPixelOffset * zrPixelOffset - ziPixelOffset * ziPixelOffset + zrTemp * xc - ziTemp * yc;
-                                                ziPixelOffset = 2 * zrPixelOffset * ziPixelOffset + zrTemp * yc + ziTemp * xc;
-                                                zrPixelOffset = zrTemp2;
+                                                // the absolute coordinates cReal and cImag.
+                                                zrTemp2 = zrFull * zrFull - ziFull * ziFull + cReal * cosN - cImag * sinN;
+                                                ziFull = 2 * zrFull * ziFull + cReal * sinN + cImag * cosN;
+                                                zrFull = zrTemp2;
                                             }
-                                            remainderResult = numIter2;
+                                            iterValue = iter;
                                         }
                                         else
                                         {
                                             // highBailout = 1024 * 1024 is the limit for log smooth coloring
-                                            while ((zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset < highBailout) && (numIter2 < maxIter))
+                                            while ((zrFull * zrFull + ziFull * ziFull < highBailout) && (iter < maxIter))
                                             {
-                                                numIter2++;
-                                                xc = Math.Cos(theta * numIter2);
-                                                yc = Math.Sin(theta * numIter2);
-                                                zrTemp2 = zrPixelOffset * zrPixelOffset - ziPixelOffset * ziPixelOffset + zrTemp * xc - ziTemp * yc;
-                                                ziPixelOffset = 2 * zrPixelOffset * ziPixelOffset + zrTemp * yc + ziTemp * xc;
-                                                zrPixelOffset = zrTemp2;
+                                                iter++;
+                                                cosN = Math.Cos(theta * iter);
+                                                sinN = Math.Sin(theta * iter);
+                                                zrTemp2 = zrFull * zrFull - ziFull * ziFull + cReal * cosN - cImag * sinN;
+                                                ziFull = 2 * zrFull * ziFull + cReal * sinN + cImag * cosN;
+                                                zrFull = zrTemp2;
                                             }
-                                            if (numIter2 < maxIter)
+                                            if (iter < maxIter)
                                             {
                                             /// Escaped before hitting maxIter
-                                                final = Math.Log(Math.Log(zrPixelOffset * zrPixelOffset + ziPixelOffset * ziPixelOffset) / 2 / Math.Log(2)) / Math.Log(2);
-                                                remainderResult = numIter2 + 1 - final;
-                                                remainderResult = Math.Round(remainderResult, 3);
+                                                logMod = Math.Log(Math.Log(zrFull * zrFull + ziFull * ziFull) / 2 / Math.Log(2)) / Math.Log(2);
+                                                iterValue = iter + 1 - logMod;
+                                                iterValue = Math.Round(iterValue, 3);
                                             }
                                             else
                                             {
                                             /// Hit maxIter without escaping
-                                                remainderResult = numIter2;
+                                                iterValue = iter;
                                             }
                                         }
                                     }
@@ -661,37 +658,37 @@ namespace FraqcelLib
                                     // of 0 turns this check off.
                                     if (maxPastRef != 0)
                                     {
-                                        if (numIter2 > maxPastRef)
+                                        if (iter > maxPastRef)
                                         {
-                                            glitchFlagTemp[rRef + rrTemp, cRef + ccTemp] = 1;
+                                            glitchFlagTemp[rRef + row, cRef + col] = 1;
                                             System.Threading.Interlocked.Increment(ref cntFlagGlitch);
                                             if (flagDebugGlitch)
                                             {
-                                                remainderResult = maxIter;
+                                                iterValue = maxIter;
                                             }
                                         }
                                     }
                                     // Image cells are offset by one from the glitch-flag cells,
                                     // which is also why the pixel selection above indexes
                                     // imageDataTemp at rRef - 1.
-                                    if (flagLoopSkip2 && !flagDebugGlitch)
+                                    if (flagGlitched && !flagDebugGlitch)
                                     {
                                         // A glitched pixel is left uncomputed for a later pass.
                                     }
                                     else if (res == 1)
                                     {
                                     /// Set iteration count
-                                        imageDataTemp[rRef - 1 + rrTemp, cRef - 1 + ccTemp] = remainderResult;
+                                        imageDataTemp[rRef - 1 + row, cRef - 1 + col] = iterValue;
                                     }
                                     else
                                     {
                                     /// Reduce resolution if applicable
-                                        reduceResolution(ref imageDataTemp, rRef + rrTemp, cRef + ccTemp, remainderResult, res);
+                                        reduceResolution(ref imageDataTemp, rRef + row, cRef + col, iterValue, res);
                                     }
                                 }
                             }
                         }
-                        ccTemp += res;
+                        col += res;
                     }
                     return;
 
@@ -700,13 +697,13 @@ namespace FraqcelLib
                 if (numPointsMP == 1)
                 {
                     // Progress is reported after each batch. For example, batch 2 of 4 shows 50%.
-                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(ll + 1) / outerLoopNum, numCores, footerLimit);
+                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, numCores, footerLimit);
                 }
                 else
                 {
-                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(ll + 1) / outerLoopNum, numCores, numPointsMP, footerLimit);
+                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / outerLoopNum, numCores, numPointsMP, footerLimit);
                 }
-            } /// for ll
+            } /// for outerIndex
             // Repopulate data onto original array (This is to avoid Excel's annoying habit of recalc-on-value-change)
             copyArray(ref imageData, imageDataTemp);
             copyArray(ref glitchFlag, glitchFlagTemp);
