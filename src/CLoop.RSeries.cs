@@ -29,7 +29,7 @@ namespace FraqcelLib
             double zrP = x0 + scaleTerm * cc1;
             double ziP = y0 - scaleTerm * rr1;
 
-            int i1, i3, numRowsInGroup, remainderRows, innerLoopCntr, innerLoopEnd, rowEnd, outerLoopNum;
+            int validTerms, order5Start, numRowsInGroup, remainderRows, outerIndex, rowsInGroup, rowEnd, outerLoopNum;
             double tempD, tempD2;
             double[,] imageDataTemp;
 
@@ -84,13 +84,13 @@ namespace FraqcelLib
             double[] E5i = new double[iteration];
             double[] E6i = new double[iteration];
 
-            int maxOrder3M = 0;
-            int maxOrder4M = 0;
+            int order5Limit = 0;
+            int order3Limit = 0;
             bool useOrder3Flag = false;
 
-            int maxOrder3M1 = 0;
-            int maxOrder3M0 = 0;
-            int glitchCorrectM0 = 0;
+            int checkBound = 0;
+            int order3Terms = 0;
+            int order5Terms = 0;
             int order3StartM = 0;
 
             int bailout = 4;
@@ -282,21 +282,21 @@ namespace FraqcelLib
                 }
 
 
-                // On a 4th/5th-order overflow at step m, order 4 stays usable up to m-1, and
+                // On a 4th/5th-order overflow at step m, order 5 stays usable up to m-1, and
                 // orders 1..3 are rerun from step m without the D and E terms. On a low-order
                 // overflow, both limits stop at m-1.
                 if (foundError == true)
                 {
                     if (lowOrderFlag == false)
                     {
-                        maxOrder3M = maxCalcM - 1;
+                        order5Limit = maxCalcM - 1;
                         foundError = false;
                         seriesRegularFlag = false;
                         order3StartM = maxCalcM;
                     }
                     else
                     {
-                        maxOrder4M = maxCalcM - 1;
+                        order3Limit = maxCalcM - 1;
                         maxCalcM--;
                     }
                 }
@@ -346,7 +346,7 @@ namespace FraqcelLib
 
                     if (foundError == true)
                     {
-                        maxOrder4M = maxCalcM - 1;
+                        order3Limit = maxCalcM - 1;
                         maxCalcM--;
                     }
                 }
@@ -354,13 +354,13 @@ namespace FraqcelLib
 
             // A limit still at zero means no overflow was met, so it defaults to the last computed
             // step.
-            if (maxOrder4M == 0)
+            if (order3Limit == 0)
             {
-                maxOrder4M = maxCalcM;
+                order3Limit = maxCalcM;
             }
-            if (maxOrder3M == 0)
+            if (order5Limit == 0)
             {
-                maxOrder3M = maxCalcM;
+                order5Limit = maxCalcM;
             }
             // Also catches a series that overflowed before step 10.
             if (maxCalcM < 10)
@@ -378,66 +378,63 @@ namespace FraqcelLib
                 // The four corners of the region. Each is iterated directly by perturbation and
                 // compared with the series, and the smallest usable step count over the corners is
                 // kept.
-                for (int k = 1; k <= 4; k++)
+                for (int corner = 1; corner <= 4; corner++)
                 {
-                    int r1 = 0;
-                    int c1 = 0;
-                    if (k == 1)
+                    int cornerRow = 0;
+                    int cornerCol = 0;
+                    if (corner == 1)
                     {
-                        r1 = rr1;
-                        c1 = cc1;
-                    } else if (k == 2)
+                        cornerRow = rr1;
+                        cornerCol = cc1;
+                    } else if (corner == 2)
                     {
-                        r1 = rr1;
-                        c1 = cc2;
-                    } else if (k == 3)
+                        cornerRow = rr1;
+                        cornerCol = cc2;
+                    } else if (corner == 3)
                     {
-                        r1 = rr2;
-                        c1 = cc1;
-                    } else if (k == 4)
+                        cornerRow = rr2;
+                        cornerCol = cc1;
+                    } else if (corner == 4)
                     {
-                        r1 = rr2;
-                        c1 = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
-                    double cx0r = x0 + scaleTerm * c1;
-                    double cy0r = y0 - scaleTerm * r1;
                     double[] checkCx = new double[iteration];
                     double[] checkCy = new double[iteration];
-                    double testCxP, testCyP;
-                    int order3MLimit = 1;
-                    double cxNew = cx0r;
-                    double cyNew = cy0r;
+                    double zrRef, ziRef;
+                    int cornerSteps = 1;
+                    double zrFull, ziFull;
                     // The offset is measured from the grid origin. The reference orbit belongs to
                     // the pixel at column 0, row 0, which is why that pixel is excluded in the
                     // main loop.
-                    double cDiffR = c1 * scaleTerm;
-                    double cDiffI = -r1 * scaleTerm;
+                    double deltaCr = cornerCol * scaleTerm;
+                    double deltaCi = -cornerRow * scaleTerm;
                     double cosD = Math.Cos(theta);
                     double sinD = Math.Sin(theta);
                     // The first perturbed value is the offset rotated by theta, matching the
                     // first-step terms of the series.
-                    double deltaCxR = cDiffR * cosD - cDiffI * sinD;
-                    double deltaCxI = cDiffR * sinD + cDiffI * cosD;
+                    double dzr = deltaCr * cosD - deltaCi * sinD;
+                    double dzi = deltaCr * sinD + deltaCi * cosD;
 
                     bool foundFlag = false;
-                    checkCx[0] = deltaCxR;
-                    checkCy[0] = deltaCxI;
+                    checkCx[0] = dzr;
+                    checkCy[0] = dzi;
                     // checkCx[m] holds the directly iterated offset for reference point m+1. The
                     // loop stops early on a glitch, on bailout, or on an offset larger than
-                    // divThreshold, leaving order3MLimit at the last step reached.
+                    // divThreshold, leaving cornerSteps at the last step reached.
                     for (int m = 1; m <= maxCalcM - 1; m++)
                     {
-                        order3MLimit = m;
-                        testCxP = xMP[m, 1];
-                        testCyP = yMP[m, 1];
-                        cxNew = deltaCxR + testCxP;
-                        cyNew = deltaCxI + testCyP;
-                        if (cxNew * cxNew + cyNew * cyNew < glitchDetect[m, 1])
+                        cornerSteps = m;
+                        zrRef = xMP[m, 1];
+                        ziRef = yMP[m, 1];
+                        zrFull = dzr + zrRef;
+                        ziFull = dzi + ziRef;
+                        if (zrFull * zrFull + ziFull * ziFull < glitchDetect[m, 1])
                         {
                             foundFlag = true;
                             break;
                         }
-                        else if ((cxNew * cxNew + cyNew * cyNew > bailout))
+                        else if ((zrFull * zrFull + ziFull * ziFull > bailout))
                         {
                             foundFlag = true;
                             break;
@@ -445,19 +442,19 @@ namespace FraqcelLib
 
                         cosD = Math.Cos(theta * (m + 1));
                         sinD = Math.Sin(theta * (m + 1));
-                        tempD = 2 * (testCxP * deltaCxR - testCyP * deltaCxI) + deltaCxR * deltaCxR - deltaCxI * deltaCxI + cDiffR * cosD - cDiffI * sinD;
-                        deltaCxI = 2 * (testCxP * deltaCxI + testCyP * deltaCxR + deltaCxR * deltaCxI) + cDiffR * sinD + cDiffI * cosD;
-                        deltaCxR = tempD;
+                        tempD = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + deltaCr * cosD - deltaCi * sinD;
+                        dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + deltaCr * sinD + deltaCi * cosD;
+                        dzr = tempD;
 
-                        if (deltaCxR * deltaCxR + deltaCxI * deltaCxI > divThreshold)
+                        if (dzr * dzr + dzi * dzi > divThreshold)
                         {
                             foundFlag = true;
                             break;
                         }
                         else
                         {
-                            checkCx[m] = deltaCxR;
-                            checkCy[m] = deltaCxI;
+                            checkCx[m] = dzr;
+                            checkCy[m] = dzi;
                         }
                     }
 
@@ -465,35 +462,35 @@ namespace FraqcelLib
                     {
                         // Running to the end without a stop means every step up to maxCalcM-1 was
                         // recorded, so the limit moves one past it.
-                        order3MLimit++;
+                        cornerSteps++;
                     }
 
                     // *** order 3 test ***
-                    if (order3MLimit < 11)
+                    if (cornerSteps < 11)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
                         break;
                     }
 
-                    maxOrder3M1 = Math.Min(maxOrder4M - 1, order3MLimit - 1);
-                    i1 = 1;
+                    checkBound = Math.Min(order3Limit - 1, cornerSteps - 1);
+                    validTerms = 1;
                     foundFlag = false;
 
                     // Order-3 test: the relative error of each part must stay within
-                    // seriesTolerance. i1 ends as one past the last step that passed.
-                    for (int i = 1; i <= maxOrder3M1 - 1; i++)
+                    // seriesTolerance. validTerms ends as one past the last step that passed.
+                    for (int i = 1; i <= checkBound - 1; i++)
                     {
-                        i1 = i + 1;
-                        tempD = A1r[i] * cDiffR + A2r[i] * cDiffI +
-                                    B1r[i] * cDiffR * cDiffR + B2r[i] * cDiffI * cDiffI + B3r[i] * cDiffR * cDiffI +
-                                    C1r[i] * cDiffR * cDiffR * cDiffR + C2r[i] * cDiffI * cDiffI * cDiffI +
-                                    C3r[i] * cDiffR * cDiffR * cDiffI + C4r[i] * cDiffR * cDiffI * cDiffI;
+                        validTerms = i + 1;
+                        tempD = A1r[i] * deltaCr + A2r[i] * deltaCi +
+                                    B1r[i] * deltaCr * deltaCr + B2r[i] * deltaCi * deltaCi + B3r[i] * deltaCr * deltaCi +
+                                    C1r[i] * deltaCr * deltaCr * deltaCr + C2r[i] * deltaCi * deltaCi * deltaCi +
+                                    C3r[i] * deltaCr * deltaCr * deltaCi + C4r[i] * deltaCr * deltaCi * deltaCi;
 
-                        tempD2 = A1i[i] * cDiffR + A2i[i] * cDiffI +
-                                         B1i[i] * cDiffR * cDiffR + B2i[i] * cDiffI * cDiffI + B3i[i] * cDiffR * cDiffI +
-                                         C1i[i] * cDiffR * cDiffR * cDiffR + C2i[i] * cDiffI * cDiffI * cDiffI +
-                                         C3i[i] * cDiffR * cDiffR * cDiffI + C4i[i] * cDiffR * cDiffI * cDiffI;
+                        tempD2 = A1i[i] * deltaCr + A2i[i] * deltaCi +
+                                         B1i[i] * deltaCr * deltaCr + B2i[i] * deltaCi * deltaCi + B3i[i] * deltaCr * deltaCi +
+                                         C1i[i] * deltaCr * deltaCr * deltaCr + C2i[i] * deltaCi * deltaCi * deltaCi +
+                                         C3i[i] * deltaCr * deltaCr * deltaCi + C4i[i] * deltaCr * deltaCi * deltaCi;
 
                         // A zero in either part would divide by zero in the relative error, so it
                         // counts as a failure.
@@ -516,55 +513,55 @@ namespace FraqcelLib
 
                     if (foundFlag == true)
                     {
-                        i1--;
+                        validTerms--;
                     }
                     // The first corner sets the minimum, and later corners can only lower it.
-                    if (k == 1)
+                    if (corner == 1)
                     {
-                        maxOrder3M0 = i1;
+                        order3Terms = validTerms;
                     }
-                    else if (i1 < maxOrder3M0)
+                    else if (validTerms < order3Terms)
                     {
-                        maxOrder3M0 = i1;
+                        order3Terms = validTerms;
                     }
 
-                    //*** order 4 test ***
-                    maxOrder3M1 = Math.Min(maxOrder3M - 1, order3MLimit - 1);
-                    i3 = i1;
+                    //*** order 5 test ***
+                    checkBound = Math.Min(order5Limit - 1, cornerSteps - 1);
+                    order5Start = validTerms;
 
-                    // A previous corner with no order-4 gain is marked -1. Starting past the end
+                    // A previous corner with no order-5 gain is marked -1. Starting past the end
                     // skips the loop, so this corner also yields -1.
-                    if (glitchCorrectM0 == -1)
+                    if (order5Terms == -1)
                     {
-                        i3 = maxOrder3M1 + 1;
+                        order5Start = checkBound + 1;
                     }
 
                     foundFlag = false;
-                    for (int i = i3 - 1; i <= maxOrder3M1 - 1; i++)
+                    for (int i = order5Start - 1; i <= checkBound - 1; i++)
                     {
-                        i1 = i + 1;
+                        validTerms = i + 1;
 
-                        tempD = A1r[i] * cDiffR + A2r[i] * cDiffI +
-                            B1r[i] * cDiffR * cDiffR + B2r[i] * cDiffI * cDiffI + B3r[i] * cDiffR * cDiffI +
-                            C1r[i] * cDiffR * cDiffR * cDiffR + C2r[i] * cDiffI * cDiffI * cDiffI +
-                            C3r[i] * cDiffR * cDiffR * cDiffI + C4r[i] * cDiffR * cDiffI * cDiffI +
-                            D1r[i] * cDiffR * cDiffR * cDiffR * cDiffR + D2r[i] * cDiffI * cDiffI * cDiffI * cDiffI +
-                            D3r[i] * cDiffR * cDiffR * cDiffR * cDiffI + D4r[i] * cDiffR * cDiffI * cDiffI * cDiffI +
-                            D5r[i] * cDiffR * cDiffR * cDiffI * cDiffI + E1r[i] * cDiffR * cDiffR * cDiffR * cDiffR * cDiffR +
-                            E2r[i] * cDiffI * cDiffI * cDiffI * cDiffI * cDiffI + E3r[i] * cDiffR * cDiffR * cDiffR * cDiffR * cDiffI +
-                            E4r[i] * cDiffR * cDiffI * cDiffI * cDiffI * cDiffI + E5r[i] * cDiffR * cDiffR * cDiffR * cDiffI * cDiffI +
-                            E6r[i] * cDiffR * cDiffR * cDiffI * cDiffI * cDiffI;
+                        tempD = A1r[i] * deltaCr + A2r[i] * deltaCi +
+                            B1r[i] * deltaCr * deltaCr + B2r[i] * deltaCi * deltaCi + B3r[i] * deltaCr * deltaCi +
+                            C1r[i] * deltaCr * deltaCr * deltaCr + C2r[i] * deltaCi * deltaCi * deltaCi +
+                            C3r[i] * deltaCr * deltaCr * deltaCi + C4r[i] * deltaCr * deltaCi * deltaCi +
+                            D1r[i] * deltaCr * deltaCr * deltaCr * deltaCr + D2r[i] * deltaCi * deltaCi * deltaCi * deltaCi +
+                            D3r[i] * deltaCr * deltaCr * deltaCr * deltaCi + D4r[i] * deltaCr * deltaCi * deltaCi * deltaCi +
+                            D5r[i] * deltaCr * deltaCr * deltaCi * deltaCi + E1r[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr +
+                            E2r[i] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3r[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi +
+                            E4r[i] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5r[i] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi +
+                            E6r[i] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
-                        tempD2 = A1i[i] * cDiffR + A2i[i] * cDiffI +
-                            B1i[i] * cDiffR * cDiffR + B2i[i] * cDiffI * cDiffI + B3i[i] * cDiffR * cDiffI +
-                            C1i[i] * cDiffR * cDiffR * cDiffR + C2i[i] * cDiffI * cDiffI * cDiffI +
-                            C3i[i] * cDiffR * cDiffR * cDiffI + C4i[i] * cDiffR * cDiffI * cDiffI +
-                            D1i[i] * cDiffR * cDiffR * cDiffR * cDiffR + D2i[i] * cDiffI * cDiffI * cDiffI * cDiffI +
-                            D3i[i] * cDiffR * cDiffR * cDiffR * cDiffI + D4i[i] * cDiffR * cDiffI * cDiffI * cDiffI +
-                            D5i[i] * cDiffR * cDiffR * cDiffI * cDiffI + E1i[i] * cDiffR * cDiffR * cDiffR * cDiffR * cDiffR +
-                            E2i[i] * cDiffI * cDiffI * cDiffI * cDiffI * cDiffI + E3i[i] * cDiffR * cDiffR * cDiffR * cDiffR * cDiffI +
-                            E4i[i] * cDiffR * cDiffI * cDiffI * cDiffI * cDiffI + E5i[i] * cDiffR * cDiffR * cDiffR * cDiffI * cDiffI +
-                            E6i[i] * cDiffR * cDiffR * cDiffI * cDiffI * cDiffI;
+                        tempD2 = A1i[i] * deltaCr + A2i[i] * deltaCi +
+                            B1i[i] * deltaCr * deltaCr + B2i[i] * deltaCi * deltaCi + B3i[i] * deltaCr * deltaCi +
+                            C1i[i] * deltaCr * deltaCr * deltaCr + C2i[i] * deltaCi * deltaCi * deltaCi +
+                            C3i[i] * deltaCr * deltaCr * deltaCi + C4i[i] * deltaCr * deltaCi * deltaCi +
+                            D1i[i] * deltaCr * deltaCr * deltaCr * deltaCr + D2i[i] * deltaCi * deltaCi * deltaCi * deltaCi +
+                            D3i[i] * deltaCr * deltaCr * deltaCr * deltaCi + D4i[i] * deltaCr * deltaCi * deltaCi * deltaCi +
+                            D5i[i] * deltaCr * deltaCr * deltaCi * deltaCi + E1i[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr +
+                            E2i[i] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3i[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi +
+                            E4i[i] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5i[i] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi +
+                            E6i[i] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
 
                         if (checkCx[i] == 0d || checkCy[i] == 0d)
@@ -584,28 +581,28 @@ namespace FraqcelLib
                         }
                     }
 
-                    // If the loop never advanced, order 4 gave nothing beyond order 3. i1 becomes
-                    // 0, or -1 after the failure decrement, and lowers glitchCorrectM0 to match.
-                    if (i1 == i3)
+                    // If the loop never advanced, order 5 gave nothing beyond order 3. validTerms becomes
+                    // 0, or -1 after the failure decrement, and lowers order5Terms to match.
+                    if (validTerms == order5Start)
                     {
-                        i1 = 0;
+                        validTerms = 0;
                     }
                     if (foundFlag == true)
                     {
-                        i1--;
+                        validTerms--;
                     }
-                    if (k == 1)
+                    if (corner == 1)
                     {
-                        glitchCorrectM0 = i1;
+                        order5Terms = validTerms;
                     }
-                    else if (i1 < glitchCorrectM0)
+                    else if (validTerms < order5Terms)
                     {
-                        glitchCorrectM0 = i1;
+                        order5Terms = validTerms;
                     }
 
                     // If neither order reaches 5 steps at some corner, the series is not used.
                     // skipNumber 0 means every pixel starts from step 1.
-                    if (Math.Max(maxOrder3M0, glitchCorrectM0) < 5)
+                    if (Math.Max(order3Terms, order5Terms) < 5)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -615,17 +612,17 @@ namespace FraqcelLib
 
                 if (skipSeriesFlag == false)
                 {
-                    // Order 4/5 is used only if it saves at least 10 more steps than order 3. For
-                    // example, 40 for order 3 and 48 for order 4 picks order 3 with a skip of 40,
-                    // while 40 and 52 picks order 4 with a skip of 52.
-                    if (maxOrder3M0 > glitchCorrectM0 - 10)
+                    // Order 5 is used only if it saves at least 10 more steps than order 3. For
+                    // example, 40 for order 3 and 48 for order 5 picks order 3 with a skip of 40,
+                    // while 40 and 52 picks order 5 with a skip of 52.
+                    if (order3Terms > order5Terms - 10)
                     {
-                        skipNumber = maxOrder3M0;
+                        skipNumber = order3Terms;
                         useOrder3Flag = true;
                     }
                     else
                     {
-                        skipNumber = glitchCorrectM0;
+                        skipNumber = order5Terms;
                         useOrder3Flag = false;
                     }
                 }
@@ -647,49 +644,49 @@ namespace FraqcelLib
             numRowsInGroup = r / outerLoopNum;
             remainderRows = r % outerLoopNum;
             rowEnd = 0;
-            for (innerLoopCntr = 0; innerLoopCntr < outerLoopNum; innerLoopCntr++)
+            for (outerIndex = 0; outerIndex < outerLoopNum; outerIndex++)
             {
-                if (innerLoopCntr < remainderRows)
+                if (outerIndex < remainderRows)
                 {
-                    innerLoopEnd = numRowsInGroup + 1;
+                    rowsInGroup = numRowsInGroup + 1;
                 }
                 else
                 {
-                    innerLoopEnd = numRowsInGroup;
+                    rowsInGroup = numRowsInGroup;
                 }
 
-                rowEnd += innerLoopEnd;
+                rowEnd += rowsInGroup;
 
-                Parallel.For(rowEnd - innerLoopEnd, rowEnd, parallelOptions1, (i) => //***********
+                Parallel.For(rowEnd - rowsInGroup, rowEnd, parallelOptions1, (i) => //***********
                 {
-                    // r2 is the offset in full-resolution rows. i counts computed rows.
-                    int r2 = res * i + rr1;
-                    double ciP = ziP - pixelStepP * i;
+                    // row is the offset in full-resolution rows. i counts computed rows.
+                    int row = res * i + rr1;
+                    double cImag = ziP - pixelStepP * i;
                     // Starts one step left of cc1 because it is advanced before each pixel is
                     // used.
-                    double crP = zrP - pixelStepP;
-                    double ztmp, mhat;
+                    double cReal = zrP - pixelStepP;
+                    double zrRef, ziRef;
                     double zr = 0d;
                     double zi = 0d;
-                    double cx = 0d;
-                    double cy = 0d;
-                    double dcr, dci;
+                    double dzr = 0d;
+                    double dzi = 0d;
+                    double zrD, ziD;
                     int iterN = 0;
-                    bool glitchFoundFlag;
+                    bool flagGlitched;
                     double mu = 0d;
-                    double log_zn, nu, cosD, sinD, temp_mx;
+                    double log_zn, nu, cosD, sinD, zrNext;
 
-                    for (int j = cc1; j <= cc2; j = j + res)
+                    for (int col = cc1; col <= cc2; col = col + res)
                     {
-                        crP += pixelStepP;
+                        cReal += pixelStepP;
                         // The pixel at offset zero is the reference point itself and is left as it
                         // is.
-                        if (!(j == 0 && r2 == 0))
+                        if (!(col == 0 && row == 0))
                         {
                             // A pixel is computed when refreshType is below 1. With refreshType 2,
                             // it is also computed when its stored value equals prevMaxIter, or on
                             // any correction pass. All other pixels keep their existing value.
-                            if (!(refreshType < 1 || (refreshType == 2 && (int)imageDataTemp[rRef - 1 + r2, cRef - 1 + j] == prevMaxIter) || (refreshType == 2 && numPointsMP > 1)))
+                            if (!(refreshType < 1 || (refreshType == 2 && (int)imageDataTemp[rRef - 1 + row, cRef - 1 + col] == prevMaxIter) || (refreshType == 2 && numPointsMP > 1)))
                             {
                                 continue;
                             }
@@ -697,147 +694,147 @@ namespace FraqcelLib
                             // value.
                             if (refreshType == -1 && numPointsMP == 1)
                             {
-                                if (quickPan(dr, dc, rRef + r2, cRef + j, navSize))
+                                if (quickPan(dr, dc, rRef + row, cRef + col, navSize))
                                 {
                                     continue;
                                 }
                             }
                             // On a correction pass, only pixels flagged in the previous pass are
                             // recomputed.
-                            if (numPointsMP > 1 && prevGlitchFlag[rRef + r2, cRef + j] == 0)
+                            if (numPointsMP > 1 && prevGlitchFlag[rRef + row, cRef + col] == 0)
                             {
                                 continue;
                             }
 
-                            int testM = skipNumber;
-                            int calcM = 1;
-                            bool glitchFlagM = false;
-                            bool calcMFlag = true;
+                            int startingIter = skipNumber;
+                            int loopStart = 1;
+                            bool flagHalve = false;
+                            bool flagLoop = true;
 
-                            dcr = j * scaleTerm;
-                            dci = -r2 * scaleTerm;
+                            zrD = col * scaleTerm;
+                            ziD = -row * scaleTerm;
 
                             if (skipSeriesFlag == false)
                             {
-                                // Tries to jump testM steps with the series. If the result is too
-                                // large or has escaped, testM is halved and tried once more. A
-                                // second failure leaves calcM at 1, so the pixel is iterated from
+                                // Tries to jump startingIter steps with the series. If the result is too
+                                // large or has escaped, startingIter is halved and tried once more. A
+                                // second failure leaves loopStart at 1, so the pixel is iterated from
                                 // the start. For example, a skip of 40 retries at 20.
-                                while (calcMFlag == true)
+                                while (flagLoop == true)
                                 {
-                                    calcMFlag = false;
-                                    // Coefficient index testM-1 gives the offset at reference
-                                    // point testM, which is then added below.
+                                    flagLoop = false;
+                                    // Coefficient index startingIter-1 gives the offset at reference
+                                    // point startingIter, which is then added below.
                                     if (useOrder3Flag == true)
                                     {
-                                        cx = A1r[testM - 1] * dcr + A2r[testM - 1] * dci +
-                                                   B1r[testM - 1] * dcr * dcr + B2r[testM - 1] * dci * dci + B3r[testM - 1] * dcr * dci +
-                                                   C1r[testM - 1] * dcr * dcr * dcr + C2r[testM - 1] * dci * dci * dci +
-                                                   C3r[testM - 1] * dcr * dcr * dci + C4r[testM - 1] * dcr * dci * dci;
+                                        dzr = A1r[startingIter - 1] * zrD + A2r[startingIter - 1] * ziD +
+                                                   B1r[startingIter - 1] * zrD * zrD + B2r[startingIter - 1] * ziD * ziD + B3r[startingIter - 1] * zrD * ziD +
+                                                   C1r[startingIter - 1] * zrD * zrD * zrD + C2r[startingIter - 1] * ziD * ziD * ziD +
+                                                   C3r[startingIter - 1] * zrD * zrD * ziD + C4r[startingIter - 1] * zrD * ziD * ziD;
 
-                                        cy = A1i[testM - 1] * dcr + A2i[testM - 1] * dci +
-                                                   B1i[testM - 1] * dcr * dcr + B2i[testM - 1] * dci * dci + B3i[testM - 1] * dcr * dci +
-                                                   C1i[testM - 1] * dcr * dcr * dcr + C2i[testM - 1] * dci * dci * dci +
-                                                   C3i[testM - 1] * dcr * dcr * dci + C4i[testM - 1] * dcr * dci * dci;
+                                        dzi = A1i[startingIter - 1] * zrD + A2i[startingIter - 1] * ziD +
+                                                   B1i[startingIter - 1] * zrD * zrD + B2i[startingIter - 1] * ziD * ziD + B3i[startingIter - 1] * zrD * ziD +
+                                                   C1i[startingIter - 1] * zrD * zrD * zrD + C2i[startingIter - 1] * ziD * ziD * ziD +
+                                                   C3i[startingIter - 1] * zrD * zrD * ziD + C4i[startingIter - 1] * zrD * ziD * ziD;
                                     }
                                     else
                                     {
-                                        cx = A1r[testM - 1] * dcr + A2r[testM - 1] * dci +
-                                                B1r[testM - 1] * dcr * dcr + B2r[testM - 1] * dci * dci + B3r[testM - 1] * dcr * dci +
-                                                C1r[testM - 1] * dcr * dcr * dcr + C2r[testM - 1] * dci * dci * dci +
-                                                C3r[testM - 1] * dcr * dcr * dci + C4r[testM - 1] * dcr * dci * dci +
-                                                D1r[testM - 1] * dcr * dcr * dcr * dcr + D2r[testM - 1] * dci * dci * dci * dci +
-                                                D3r[testM - 1] * dcr * dcr * dcr * dci + D4r[testM - 1] * dcr * dci * dci * dci +
-                                                D5r[testM - 1] * dcr * dcr * dci * dci + E1r[testM - 1] * dcr * dcr * dcr * dcr * dcr +
-                                                E2r[testM - 1] * dci * dci * dci * dci * dci + E3r[testM - 1] * dcr * dcr * dcr * dcr * dci +
-                                                E4r[testM - 1] * dcr * dci * dci * dci * dci + E5r[testM - 1] * dcr * dcr * dcr * dci * dci +
-                                                E6r[testM - 1] * dcr * dcr * dci * dci * dci;
+                                        dzr = A1r[startingIter - 1] * zrD + A2r[startingIter - 1] * ziD +
+                                                B1r[startingIter - 1] * zrD * zrD + B2r[startingIter - 1] * ziD * ziD + B3r[startingIter - 1] * zrD * ziD +
+                                                C1r[startingIter - 1] * zrD * zrD * zrD + C2r[startingIter - 1] * ziD * ziD * ziD +
+                                                C3r[startingIter - 1] * zrD * zrD * ziD + C4r[startingIter - 1] * zrD * ziD * ziD +
+                                                D1r[startingIter - 1] * zrD * zrD * zrD * zrD + D2r[startingIter - 1] * ziD * ziD * ziD * ziD +
+                                                D3r[startingIter - 1] * zrD * zrD * zrD * ziD + D4r[startingIter - 1] * zrD * ziD * ziD * ziD +
+                                                D5r[startingIter - 1] * zrD * zrD * ziD * ziD + E1r[startingIter - 1] * zrD * zrD * zrD * zrD * zrD +
+                                                E2r[startingIter - 1] * ziD * ziD * ziD * ziD * ziD + E3r[startingIter - 1] * zrD * zrD * zrD * zrD * ziD +
+                                                E4r[startingIter - 1] * zrD * ziD * ziD * ziD * ziD + E5r[startingIter - 1] * zrD * zrD * zrD * ziD * ziD +
+                                                E6r[startingIter - 1] * zrD * zrD * ziD * ziD * ziD;
 
-                                        cy = A1i[testM - 1] * dcr + A2i[testM - 1] * dci +
-                                               B1i[testM - 1] * dcr * dcr + B2i[testM - 1] * dci * dci + B3i[testM - 1] * dcr * dci +
-                                               C1i[testM - 1] * dcr * dcr * dcr + C2i[testM - 1] * dci * dci * dci +
-                                               C3i[testM - 1] * dcr * dcr * dci + C4i[testM - 1] * dcr * dci * dci +
-                                               D1i[testM - 1] * dcr * dcr * dcr * dcr + D2i[testM - 1] * dci * dci * dci * dci +
-                                               D3i[testM - 1] * dcr * dcr * dcr * dci + D4i[testM - 1] * dcr * dci * dci * dci +
-                                               D5i[testM - 1] * dcr * dcr * dci * dci + E1i[testM - 1] * dcr * dcr * dcr * dcr * dcr +
-                                               E2i[testM - 1] * dci * dci * dci * dci * dci + E3i[testM - 1] * dcr * dcr * dcr * dcr * dci +
-                                               E4i[testM - 1] * dcr * dci * dci * dci * dci + E5i[testM - 1] * dcr * dcr * dcr * dci * dci +
-                                               E6i[testM - 1] * dcr * dcr * dci * dci * dci;
+                                        dzi = A1i[startingIter - 1] * zrD + A2i[startingIter - 1] * ziD +
+                                               B1i[startingIter - 1] * zrD * zrD + B2i[startingIter - 1] * ziD * ziD + B3i[startingIter - 1] * zrD * ziD +
+                                               C1i[startingIter - 1] * zrD * zrD * zrD + C2i[startingIter - 1] * ziD * ziD * ziD +
+                                               C3i[startingIter - 1] * zrD * zrD * ziD + C4i[startingIter - 1] * zrD * ziD * ziD +
+                                               D1i[startingIter - 1] * zrD * zrD * zrD * zrD + D2i[startingIter - 1] * ziD * ziD * ziD * ziD +
+                                               D3i[startingIter - 1] * zrD * zrD * zrD * ziD + D4i[startingIter - 1] * zrD * ziD * ziD * ziD +
+                                               D5i[startingIter - 1] * zrD * zrD * ziD * ziD + E1i[startingIter - 1] * zrD * zrD * zrD * zrD * zrD +
+                                               E2i[startingIter - 1] * ziD * ziD * ziD * ziD * ziD + E3i[startingIter - 1] * zrD * zrD * zrD * zrD * ziD +
+                                               E4i[startingIter - 1] * zrD * ziD * ziD * ziD * ziD + E5i[startingIter - 1] * zrD * zrD * zrD * ziD * ziD +
+                                               E6i[startingIter - 1] * zrD * zrD * ziD * ziD * ziD;
                                     }
-                                    if ((cx * cx + cy * cy > divThreshold))
+                                    if ((dzr * dzr + dzi * dzi > divThreshold))
                                     {
-                                        if (glitchFlagM == true)
+                                        if (flagHalve == true)
                                         {
                                             break;
                                         }
                                         else
                                         {
-                                            glitchFlagM = true;
-                                            calcMFlag = true;
+                                            flagHalve = true;
+                                            flagLoop = true;
                                         }
                                     }
-                                    zr = cx + xMP[testM, 1];
-                                    zi = cy + yMP[testM, 1];
+                                    zr = dzr + xMP[startingIter, 1];
+                                    zi = dzi + yMP[startingIter, 1];
                                     if ((zr * zr + zi * zi > bailout))
                                     {
-                                        if (glitchFlagM == true && calcMFlag == false)
+                                        if (flagHalve == true && flagLoop == false)
                                         {
                                             break;
                                         }
                                         else
                                         {
-                                            glitchFlagM = true;
-                                            calcMFlag = true;
+                                            flagHalve = true;
+                                            flagLoop = true;
                                         }
                                     }
 
-                                    if (calcMFlag == false)
+                                    if (flagLoop == false)
                                     {
-                                        calcM = testM;
+                                        loopStart = startingIter;
                                     }
                                     else
                                     {
-                                        testM = testM / 2;
+                                        startingIter = startingIter / 2;
                                     }
                                 }
                             }
 
                             // Without a series jump, iteration starts from the offset rotated by
                             // theta, as in the corner check.
-                            if (calcM == 1)
+                            if (loopStart == 1)
                             {
                                 cosD = Math.Cos(theta);
                                 sinD = Math.Sin(theta);
-                                cx = dcr * cosD - dci * sinD;
-                                cy = dcr * sinD + dci * cosD;
+                                dzr = zrD * cosD - ziD * sinD;
+                                dzi = zrD * sinD + ziD * cosD;
                             }
 
-                            glitchFoundFlag = false;
+                            flagGlitched = false;
                             // Perturbation loop along the reference orbit up to its end at
                             // iteration. Each pixel's variables are local to the lambda, so rows
                             // can run in parallel.
-                            for (int n = calcM; n <= iteration; n++)
+                            for (int n = loopStart; n <= iteration; n++)
                             {
                                 iterN = n;
-                                ztmp = xMP[n, 1];
-                                mhat = yMP[n, 1];
+                                zrRef = xMP[n, 1];
+                                ziRef = yMP[n, 1];
 
-                                zr = cx + ztmp;
-                                zi = cy + mhat;
+                                zr = dzr + zrRef;
+                                zi = dzi + ziRef;
                                 // A full value smaller than the reference's glitchDetect level
                                 // marks the pixel for correction with another reference. The
                                 // counter is shared across threads, so it is incremented with
                                 // Interlocked.
                                 if (zr * zr + zi * zi < glitchDetect[n, 1])
                                 {
-                                    glitchFlagTemp[rRef + r2, cRef + j] = 1;
+                                    glitchFlagTemp[rRef + row, cRef + col] = 1;
                                     Interlocked.Increment(ref cntFlagGlitch);
 
                                     if (flagDebugGlitch == true)
                                     {
                                         mu = maxIter;
                                     }
-                                    glitchFoundFlag = true;
+                                    flagGlitched = true;
                                     break;
                                 }
 
@@ -850,13 +847,13 @@ namespace FraqcelLib
                                 // reference point n+1.
                                 cosD = Math.Cos(theta * (n + 1));
                                 sinD = Math.Sin(theta * (n + 1));
-                                temp_mx = 2 * (ztmp * cx - mhat * cy) + cx * cx - cy * cy + dcr * cosD - dci * sinD;
-                                cy = 2 * (ztmp * cy + mhat * cx + cx * cy) + dcr * sinD + dci * cosD;
-                                cx = temp_mx;
+                                zrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + zrD * cosD - ziD * sinD;
+                                dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + zrD * sinD + ziD * cosD;
+                                dzr = zrNext;
 
                                 // Once the offset exceeds divThreshold, iteration continues
                                 // directly with the full value z below.
-                                if (cx * cx + cy * cy > divThreshold)
+                                if (dzr * dzr + dzi * dzi > divThreshold)
                                 {
                                     break;
                                 }
@@ -864,7 +861,7 @@ namespace FraqcelLib
 
                             // Continues directly from the last full z with the pixel's own c.
                             // iterN carries on from where the perturbation stopped.
-                            if (glitchFoundFlag == false)
+                            if (flagGlitched == false)
                             {
                                 if (flagSmooth == true)
                                 {
@@ -875,9 +872,9 @@ namespace FraqcelLib
                                         iterN++;
                                         cosD = Math.Cos(theta * iterN);
                                         sinD = Math.Sin(theta * iterN);
-                                        temp_mx = zr * zr - zi * zi + crP * cosD - ciP * sinD;
-                                        zi = 2 * zr * zi + crP * sinD + ciP * cosD;
-                                        zr = temp_mx;
+                                        zrNext = zr * zr - zi * zi + cReal * cosD - cImag * sinD;
+                                        zi = 2 * zr * zi + cReal * sinD + cImag * cosD;
+                                        zr = zrNext;
                                     }
 
                                     if (iterN < maxIter)
@@ -904,9 +901,9 @@ namespace FraqcelLib
                                         iterN++;
                                         cosD = Math.Cos(theta * iterN);
                                         sinD = Math.Sin(theta * iterN);
-                                        temp_mx = zr * zr - zi * zi + crP * cosD - ciP * sinD;
-                                        zi = 2 * zr * zi + crP * sinD + ciP * cosD;
-                                        zr = temp_mx;
+                                        zrNext = zr * zr - zi * zi + cReal * cosD - cImag * sinD;
+                                        zi = 2 * zr * zi + cReal * sinD + cImag * cosD;
+                                        zr = zrNext;
                                     }
                                     mu = iterN;
                                 }
@@ -918,7 +915,7 @@ namespace FraqcelLib
                             {
                                 if (iterN > maxPastRef)
                                 {
-                                    glitchFlagTemp[rRef + r2, cRef + j] = 1;
+                                    glitchFlagTemp[rRef + row, cRef + col] = 1;
                                     Interlocked.Increment(ref cntFlagGlitch);
 
                                     if (flagDebugGlitch == true)
@@ -931,17 +928,17 @@ namespace FraqcelLib
                             // At res 1 each pixel fills one cell. Otherwise reduceResolution
                             // spreads mu over the res-by-res block. Indices here are one less than
                             // in glitchFlagTemp.
-                            if (glitchFoundFlag && !flagDebugGlitch)
+                            if (flagGlitched && !flagDebugGlitch)
                             {
                                 // A glitched pixel is left uncomputed for a later pass.
                             }
                             else if (res == 1)
                             {
-                                imageDataTemp[rRef + r2 - 1, cRef + j - 1] = mu;
+                                imageDataTemp[rRef + row - 1, cRef + col - 1] = mu;
                             }
                             else
                             {
-                                reduceResolution(ref imageDataTemp, rRef + r2, cRef + j, mu, res);
+                                reduceResolution(ref imageDataTemp, rRef + row, cRef + col, mu, res);
                             }
                         }
                     }
@@ -950,11 +947,11 @@ namespace FraqcelLib
                 {
                     // Reports the fraction of row groups completed. For example, after the 2nd of
                     // 4 groups it shows 50%.
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(innerLoopCntr+1)/(double)outerLoopNum),numLogicalProcessors,limitStringText);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(outerIndex+1)/(double)outerLoopNum),numLogicalProcessors,limitStringText);
                 }
                 else
                 {
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(innerLoopCntr+1)/(double)outerLoopNum),numLogicalProcessors, numPointsMP,limitStringText);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(outerIndex+1)/(double)outerLoopNum),numLogicalProcessors, numPointsMP,limitStringText);
                 }
             }
             // The caller's arrays change only here, after every group has finished.
