@@ -29,8 +29,8 @@ namespace FraqcelLib
             bool skipSeriesFlag = false;
             
             // for the reference point:
-            bool flagContinueOuter = false;
-            int idx2 = 0;
+            bool seriesOverflow = false;
+            int maxSeriesCalc = 0;
             int skipNumber = 0;
 
             double[] A1r = new double[iteration];
@@ -74,12 +74,12 @@ namespace FraqcelLib
 
             // for parallelism
 
-            double aT, bT, cT, dT;
+            double cosN, sinN, cosTheta, sinTheta;
 
             int degreeOfPara = -1;
             int procCnt = System.Environment.ProcessorCount;
 
-            string stuffAdd = "";
+            string statusBarReport = "";
 
             // flagDllOption is the number of logical processors to hold back. For example, 8
             // processors with option 2 gives 6 workers. The default of -1 means no limit for
@@ -87,7 +87,7 @@ namespace FraqcelLib
             if (flagDllOption > -1 && procCnt - flagDllOption > 0)
             {
                 degreeOfPara = procCnt - flagDllOption;
-                stuffAdd = string.Format("      Degree of parallelism limited to {0}.", degreeOfPara);
+                statusBarReport = string.Format("      Degree of parallelism limited to {0}.", degreeOfPara);
             }
             var options = new ParallelOptions();
             options.MaxDegreeOfParallelism = degreeOfPara;
@@ -95,11 +95,11 @@ namespace FraqcelLib
             excelApp = (Microsoft.Office.Interop.Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             if (numPointsMP == 1)
             {
-                excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", procCnt, stuffAdd);
+                excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", procCnt, statusBarReport);
             }
             else
             {
-                excelApp.StatusBar = string.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", procCnt, numPointsMP, stuffAdd);
+                excelApp.StatusBar = string.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", procCnt, numPointsMP, statusBarReport);
             }
 
 
@@ -123,36 +123,36 @@ namespace FraqcelLib
 
             if (!skipSeriesFlag)
             {
-                aT = Math.Cos(theta * 2);
-                bT = Math.Sin(theta * 2);
-                cT = Math.Cos(theta);
-                dT = Math.Sin(theta);
+                cosN = Math.Cos(theta * 2);
+                sinN = Math.Sin(theta * 2);
+                cosTheta = Math.Cos(theta);
+                sinTheta = Math.Sin(theta);
 
                 // A_n's and B_n's are sequences of doubles
-                A1r[1] = 2 * (cT * xMP[1, 1] - dT * yMP[1, 1]) + aT;
-                A2r[1] = -2 * (dT * xMP[1, 1] + cT * yMP[1, 1]) - bT;
-                B1r[1] = cT * cT - dT * dT;
+                A1r[1] = 2 * (cosTheta * xMP[1, 1] - sinTheta * yMP[1, 1]) + cosN;
+                A2r[1] = -2 * (sinTheta * xMP[1, 1] + cosTheta * yMP[1, 1]) - sinN;
+                B1r[1] = cosTheta * cosTheta - sinTheta * sinTheta;
                 B2r[1] = -B1r[1];
-                B3r[1] = -4 * cT * dT;
+                B3r[1] = -4 * cosTheta * sinTheta;
                 A1i[1] = -A2r[1];
                 A2i[1] = A1r[1];
-                B1i[1] = 2 * cT * dT;
+                B1i[1] = 2 * cosTheta * sinTheta;
                 B2i[1] = -B1i[1];
                 B3i[1] = 2 * B1r[1];
 
                 // Every coefficient at i depends only on the coefficients at i-1 and the reference
-                // point at i, so this loop must run in increasing order. idx2 records how far it
+                // point at i, so this loop must run in increasing order. maxSeriesCalc records how far it
                 // got.
                 for (int i = 2; i <= iteration - 1; i++)
                 {
-                    idx2 = i;
+                    maxSeriesCalc = i;
 
-                    aT = Math.Cos(theta * (i + 1));
-                    bT = Math.Sin(theta * (i + 1));
+                    cosN = Math.Cos(theta * (i + 1));
+                    sinN = Math.Sin(theta * (i + 1));
 
                     // A_n's and B_n's are sequences of doubles
-                    A1r[i] = 2 * (-A1i[i - 1] * yMP[i, 1] + A1r[i - 1] * xMP[i, 1]) + aT;
-                    A2r[i] = 2 * (-A2i[i - 1] * yMP[i, 1] + A2r[i - 1] * xMP[i, 1]) - bT;
+                    A1r[i] = 2 * (-A1i[i - 1] * yMP[i, 1] + A1r[i - 1] * xMP[i, 1]) + cosN;
+                    A2r[i] = 2 * (-A2i[i - 1] * yMP[i, 1] + A2r[i - 1] * xMP[i, 1]) - sinN;
                     B1r[i] = -A1i[i - 1] * A1i[i - 1] + A1r[i - 1] * A1r[i - 1] + 2 * (-B1i[i - 1] * yMP[i, 1] + B1r[i - 1] * xMP[i, 1]);
                     B2r[i] = -A2i[i - 1] * A2i[i - 1] + A2r[i - 1] * A2r[i - 1] + 2 * (-B2i[i - 1] * yMP[i, 1] + B2r[i - 1] * xMP[i, 1]);
                     B3r[i] = 2 * (-A1i[i - 1] * A2i[i - 1] + A1r[i - 1] * A2r[i - 1] - B3i[i - 1] * yMP[i, 1] + B3r[i - 1] * xMP[i, 1]);
@@ -161,8 +161,8 @@ namespace FraqcelLib
                     C3r[i] = 2 * (-A1i[i - 1] * B3i[i - 1] + A1r[i - 1] * B3r[i - 1] - A2i[i - 1] * B1i[i - 1] + A2r[i - 1] * B1r[i - 1] - C3i[i - 1] * yMP[i, 1] + C3r[i - 1] * xMP[i, 1]);
                     C4r[i] = 2 * (-A1i[i - 1] * B2i[i - 1] + A1r[i - 1] * B2r[i - 1] - A2i[i - 1] * B3i[i - 1] + A2r[i - 1] * B3r[i - 1] - C4i[i - 1] * yMP[i, 1] + C4r[i - 1] * xMP[i, 1]);
 
-                    A1i[i] = 2 * (A1i[i - 1] * xMP[i, 1] + A1r[i - 1] * yMP[i, 1]) + bT;
-                    A2i[i] = 2 * (A2i[i - 1] * xMP[i, 1] + A2r[i - 1] * yMP[i, 1]) + aT;
+                    A1i[i] = 2 * (A1i[i - 1] * xMP[i, 1] + A1r[i - 1] * yMP[i, 1]) + sinN;
+                    A2i[i] = 2 * (A2i[i - 1] * xMP[i, 1] + A2r[i - 1] * yMP[i, 1]) + cosN;
                     B1i[i] = 2 * (A1i[i - 1] * A1r[i - 1] + B1i[i - 1] * xMP[i, 1] + B1r[i - 1] * yMP[i, 1]);
                     B2i[i] = 2 * (A2i[i - 1] * A2r[i - 1] + B2i[i - 1] * xMP[i, 1] + B2r[i - 1] * yMP[i, 1]);
                     B3i[i] = 2 * (A1i[i - 1] * A2r[i - 1] + A1r[i - 1] * A2i[i - 1] + B3i[i - 1] * xMP[i, 1] + B3r[i - 1] * yMP[i, 1]);
@@ -175,21 +175,21 @@ namespace FraqcelLib
                     // index onward is unusable.
                     if (double.IsInfinity(C4i[i]) || double.IsInfinity(C4r[i]) || double.IsInfinity(C3i[i]) || double.IsInfinity(C3r[i]) || double.IsInfinity(C2i[i]) || double.IsInfinity(C2r[i]) || double.IsInfinity(C1i[i]) || double.IsInfinity(C1r[i]) || double.IsInfinity(B3i[i]) || double.IsInfinity(B3r[i]) || double.IsInfinity(B2i[i]) || double.IsInfinity(B2r[i]) || double.IsInfinity(B1i[i]) || double.IsInfinity(B1r[i]) || double.IsInfinity(A2i[i]) || double.IsInfinity(A2r[i]) || double.IsInfinity(A1i[i]) || double.IsInfinity(A1r[i]))
                     {
-                        flagContinueOuter = true;
+                        seriesOverflow = true;
                         break;
                     }
 
                 }
 
-                // After an overflow, idx2 drops to the last fully finite index. If that index
+                // After an overflow, maxSeriesCalc drops to the last fully finite index. If that index
                 // would be under 10, the series is not worth using.
-                if (flagContinueOuter)
+                if (seriesOverflow)
                 {
-                    if (idx2 < 10)
+                    if (maxSeriesCalc < 10)
                     {
                         skipSeriesFlag = true;
                     }
-                    idx2 = idx2 - 1;
+                    maxSeriesCalc = maxSeriesCalc - 1;
                 }
                 
             }
@@ -199,178 +199,175 @@ namespace FraqcelLib
                 // The series is checked at the four corners of the region: (rr1,cc1), (rr1,cc2),
                 // (rr2,cc1) and (rr2,cc2). skipNumber ends as the smallest valid skip among them,
                 // so one skip count serves every pixel.
-                for (int ii = 1; ii <= 4; ii++)
+                for (int corner = 1; corner <= 4; corner++)
                 {
 
-                    int r1x = 0;
-                    int c1x = 0;
+                    int cornerRow = 0;
+                    int cornerCol = 0;
 
-                    if (ii == 1)
+                    if (corner == 1)
                     {
-                        r1x = rr1;
-                        c1x = cc1;
+                        cornerRow = rr1;
+                        cornerCol = cc1;
                     }
-                    else if (ii == 2)
+                    else if (corner == 2)
                     {
-                        r1x = rr1;
-                        c1x = cc2;
+                        cornerRow = rr1;
+                        cornerCol = cc2;
                     }
-                    else if (ii == 3)
+                    else if (corner == 3)
                     {
-                        r1x = rr2;
-                        c1x = cc1;
+                        cornerRow = rr2;
+                        cornerCol = cc1;
                     }
-                    else if (ii == 4)
+                    else if (corner == 4)
                     {
-                        r1x = rr2;
-                        c1x = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
 
 
 
-                    double zr1x = x0 + scaleTerm * c1x;  // complex pixel value for first pixel
-                    double zi1x = y0 - scaleTerm * r1x;
 
-                    double[] e1rCorr = new double[iteration];
-                    double[] e2rCorr = new double[iteration];
+                    double[] dzrExact = new double[iteration];
+                    double[] dziExact = new double[iteration];
 
 
-                    double cr, ci;
+                    double zrRef, ziRef;
 
-                    int i0 = 1;
-                    double zrTemp = zr1x;
-                    double ziTemp = zi1x;
-                    // zrx and zix are the corner's offset from the reference point in the complex
+                    int cornerSteps = 1;
+                    double zrFull, ziFull;
+                    // deltaCr and deltaCi are the corner's offset from the reference point in the complex
                     // plane. They are the delta that the series is evaluated at.
-                    double zrx = c1x * scaleTerm;
-                    double zix = -r1x * scaleTerm;
+                    double deltaCr = cornerCol * scaleTerm;
+                    double deltaCi = -cornerRow * scaleTerm;
 
-                    aT = Math.Cos(theta); // coords of cos of first pixel point
-                    bT = Math.Sin(theta); // coords of sin of first pixel point
-                    double x1rx = zrx * aT - zix * bT;
-                    double x1ix = zrx * bT + zix * aT;
-                    bool flagBegin = false;
-                    e1rCorr[0] = x1rx;
-                    e2rCorr[0] = x1ix;
+                    cosN = Math.Cos(theta); // coords of cos of first pixel point
+                    sinN = Math.Sin(theta); // coords of sin of first pixel point
+                    double dzr = deltaCr * cosN - deltaCi * sinN;
+                    double dzi = deltaCr * sinN + deltaCi * cosN;
+                    bool flagBreak = false;
+                    dzrExact[0] = dzr;
+                    dziExact[0] = dzi;
 
                     // The corner's perturbation is iterated directly, and each step is stored in
-                    // e1rCorr/e2rCorr as the value the series must reproduce. The loop stops early
+                    // dzrExact/dziExact as the value the series must reproduce. The loop stops early
                     // on a glitch, on bailout, or when the delta grows past divThreshold.
-                    for (int i = 1; i <= idx2 - 1; i++)
+                    for (int i = 1; i <= maxSeriesCalc - 1; i++)
                     {
-                        i0 = i;
+                        cornerSteps = i;
 
-                        cr = xMP[i, 1];
-                        ci = yMP[i, 1];
-                        zrTemp = x1rx + cr;
-                        ziTemp = x1ix + ci;
-                        if (zrTemp * zrTemp + ziTemp * ziTemp < glitchDetect[i, 1])
+                        zrRef = xMP[i, 1];
+                        ziRef = yMP[i, 1];
+                        zrFull = dzr + zrRef;
+                        ziFull = dzi + ziRef;
+                        if (zrFull * zrFull + ziFull * ziFull < glitchDetect[i, 1])
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        if (zrTemp * zrTemp + ziTemp * ziTemp > bailout)
+                        if (zrFull * zrFull + ziFull * ziFull > bailout)
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        aT = Math.Cos(theta * (i + 1));
-                        bT = Math.Sin(theta * (i + 1));
-                        // x1r/x1i contains "x" part of z/c
-                        double x1rxTemp = (2 * (cr * x1rx - ci * x1ix)) + x1rx * x1rx - x1ix * x1ix + zrx * aT - zix * bT;
+                        cosN = Math.Cos(theta * (i + 1));
+                        sinN = Math.Sin(theta * (i + 1));
+                        // dzr/dzi hold the delta of z from the reference orbit
+                        double dzrNext = (2 * (zrRef * dzr - ziRef * dzi)) + dzr * dzr - dzi * dzi + deltaCr * cosN - deltaCi * sinN;
 
-                        x1ix = (2 * (cr * x1ix + ci * x1rx + x1rx * x1ix)) + zrx * bT + zix * aT;
+                        dzi = (2 * (zrRef * dzi + ziRef * dzr + dzr * dzi)) + deltaCr * sinN + deltaCi * cosN;
 
-                        x1rx = x1rxTemp;
+                        dzr = dzrNext;
 
-                        if (x1rx * x1rx + x1ix * x1ix > divThreshold)
+                        if (dzr * dzr + dzi * dzi > divThreshold)
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        e1rCorr[i] = x1rx;
-                        e2rCorr[i] = x1ix;
+                        dzrExact[i] = dzr;
+                        dziExact[i] = dzi;
 
                     }//for i
-                    // If the loop ran to the end without breaking, i0 is moved one past the last
+                    // If the loop ran to the end without breaking, cornerSteps is moved one past the last
                     // stored step, so the count of usable steps stays the same as in the breaking
                     // case.
-                    if (!flagBegin)
+                    if (!flagBreak)
                     {
-                        i0 = i0 + 1;
+                        cornerSteps = cornerSteps + 1;
                     }
 
                     // Fewer than about 10 directly computed steps leave too little to compare
                     // against, so the series is turned off for the whole image.
-                    if (i0 < 11)
+                    if (cornerSteps < 11)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
                         break;
                     }
 
-                    int jj = 1;
-                    flagBegin = false;
-                    // jj becomes the first step at which the series and the direct values disagree
+                    int validTerms = 1;
+                    flagBreak = false;
+                    // validTerms becomes the first step at which the series and the direct values disagree
                     // beyond seriesTolerance, taken as a relative error in each component.
-                    for (int j = 1; j <= i0 - 2; j++)
+                    for (int j = 1; j <= cornerSteps - 2; j++)
                     {
-                        jj = j + 1;
-                        double z1r = A1r[j] * zrx + A2r[j] * zix + B1r[j] * zrx * zrx + B2r[j] * zix * zix + B3r[j] * zrx * zix + C1r[j] * zrx * zrx * zrx + C2r[j] * zix * zix * zix + C3r[j] * zrx * zrx * zix + C4r[j] * zrx * zix * zix;
-                        double z1i = A1i[j] * zrx + A2i[j] * zix + B1i[j] * zrx * zrx + B2i[j] * zix * zix + B3i[j] * zrx * zix + C1i[j] * zrx * zrx * zrx + C2i[j] * zix * zix * zix + C3i[j] * zrx * zrx * zix + C4i[j] * zrx * zix * zix;
+                        validTerms = j + 1;
+                        double seriesR = A1r[j] * deltaCr + A2r[j] * deltaCi + B1r[j] * deltaCr * deltaCr + B2r[j] * deltaCi * deltaCi + B3r[j] * deltaCr * deltaCi + C1r[j] * deltaCr * deltaCr * deltaCr + C2r[j] * deltaCi * deltaCi * deltaCi + C3r[j] * deltaCr * deltaCr * deltaCi + C4r[j] * deltaCr * deltaCi * deltaCi;
+                        double seriesI = A1i[j] * deltaCr + A2i[j] * deltaCi + B1i[j] * deltaCr * deltaCr + B2i[j] * deltaCi * deltaCi + B3i[j] * deltaCr * deltaCi + C1i[j] * deltaCr * deltaCr * deltaCr + C2i[j] * deltaCi * deltaCi * deltaCi + C3i[j] * deltaCr * deltaCr * deltaCi + C4i[j] * deltaCr * deltaCi * deltaCi;
 
                         // A relative error cannot be formed when a direct component is exactly
                         // zero, so the comparison stops there.
-                        if (e1rCorr[j] == 0 || e2rCorr[j] == 0)
+                        if (dzrExact[j] == 0 || dziExact[j] == 0)
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        if (Math.Abs((e1rCorr[j] - z1r) / e1rCorr[j]) > seriesTolerance)
+                        if (Math.Abs((dzrExact[j] - seriesR) / dzrExact[j]) > seriesTolerance)
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        if (Math.Abs((e2rCorr[j] - z1i) / e2rCorr[j]) > seriesTolerance)
+                        if (Math.Abs((dziExact[j] - seriesI) / dziExact[j]) > seriesTolerance)
                         {
-                            flagBegin = true;
+                            flagBreak = true;
                             break;
                         }
 
                     }//for j
-                    // After a break, jj steps back to the last index that still matched.
-                    if (flagBegin)
+                    // After a break, validTerms steps back to the last index that still matched.
+                    if (flagBreak)
                     {
-                        jj = jj - 1;
+                        validTerms = validTerms - 1;
                     }
 
                     // A skip of fewer than 5 iterations is not worth the risk. The series is
                     // dropped and skipNumber is reset to 0 for all pixels.
-                    if (jj < 5)
+                    if (validTerms < 5)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
                         break;
                     }
 
-                    if (ii == 1)
+                    if (corner == 1)
                     {
-                        skipNumber = jj;
+                        skipNumber = validTerms;
                     }
                     else
                     {
-                        if (jj < skipNumber)
+                        if (validTerms < skipNumber)
 	                    {
-                            skipNumber = jj;
+                            skipNumber = validTerms;
 	                    }
                     }
 
-                }//for ii
+                }//for corner
             }//skipSeries
 
 
@@ -380,134 +377,134 @@ namespace FraqcelLib
             }
 
             int outerLoopNum = 0;
-            int innerLoopNum = 0;
+            int rowsPerLoop = 0;
             int remainderLoop = 0;
-            int ubGlobalAdjust = 0;
-            int numInnerLoopsParallel;
+            int rowEnd = 0;
+            int rowsInLoop;
 
             // Rows are split into outerLoopNum batches so the status bar can move forward between
             // them. For example, r = 10 with 3 batches gives sizes 4, 3 and 3, over the row ranges
             // [0,4), [4,7) and [7,10).
             outerLoopNum = getOuterLoopNum(r);
 
-            innerLoopNum = r / outerLoopNum;
+            rowsPerLoop = r / outerLoopNum;
 
             remainderLoop = r % outerLoopNum;
-            ubGlobalAdjust = 0;
-            for (int variable = 0; variable < outerLoopNum; variable++)
+            rowEnd = 0;
+            for (int outerIndex = 0; outerIndex < outerLoopNum; outerIndex++)
             {
-                if (variable < remainderLoop)
+                if (outerIndex < remainderLoop)
                 {
-                    numInnerLoopsParallel = innerLoopNum + 1;
+                    rowsInLoop = rowsPerLoop + 1;
                 }
                 else
                 {
-                    numInnerLoopsParallel = innerLoopNum;
+                    rowsInLoop = rowsPerLoop;
                 }
-                ubGlobalAdjust = ubGlobalAdjust + numInnerLoopsParallel;
+                rowEnd = rowEnd + rowsInLoop;
 
 
-            Parallel.For(ubGlobalAdjust - numInnerLoopsParallel, ubGlobalAdjust, options, ri => {
-                // c is this row's offset from the reference row. The imaginary part of c decreases
+            Parallel.For(rowEnd - rowsInLoop, rowEnd, options, ri => {
+                // row is the offset from the reference row. The imaginary part of c decreases
                 // as rows go down.
-                int c = res * ri + rr1;
-                double zi = ziP - pixelStepP * ri;
+                int row = res * ri + rr1;
+                double cImag = ziP - pixelStepP * ri;
                 // This starts one pixel step to the left, because it is incremented before its
                 // first use.
-                double ciTemp = zrP - pixelStepP;
+                double cReal = zrP - pixelStepP;
 
-                double xc = 0, yc = 0, xn = 0, yn = 0, yt = 0, N = 0;
-                double zrTemp, ziTemp, cosT, sinT;
+                double zrFull = 0, ziFull = 0, dzr = 0, dzi = 0, yt = 0, N = 0;
+                double zrRef, ziRef, cosT, sinT;
                 int iterations = 0;
-                bool flagBreak;
-                bool flagNot = false;
-                double zr1 = 0;
-                double zi1 = 0;
+                bool flagHalve;
+                bool flagNoRecalc = false;
+                double zrD = 0;
+                double ziD = 0;
 
-                int c1x = cc1;
-                while (c1x <= cc2)
+                int col = cc1;
+                while (col <= cc2)
                 {
 
-                    flagNot = false;
+                    flagNoRecalc = false;
 
-                    ciTemp = ciTemp + pixelStepP;
+                    cReal = cReal + pixelStepP;
 
                     // The pixel at offset (0,0) is skipped.
-                    if (c1x != 0 || c != 0)
+                    if (col != 0 || row != 0)
                     {
                         // A pixel is computed when refreshType is below 1, or in mode 2 when the
                         // old value equals prevMaxIter or this is a correction pass.
-                        if ((refreshType < 1) || (refreshType == 2 && (int)imageDataTemp[rRef - 1 + c, cRef - 1 + c1x] == prevMaxIter) || (refreshType == 2 && (numPointsMP > 1)))
+                        if ((refreshType < 1) || (refreshType == 2 && (int)imageDataTemp[rRef - 1 + row, cRef - 1 + col] == prevMaxIter) || (refreshType == 2 && (numPointsMP > 1)))
                         {
                             if ((refreshType == -1) && (numPointsMP == 1))
                             {
-                                flagNot = quickPan(dr, dc, rRef + c, cRef + c1x, navSize);
+                                flagNoRecalc = quickPan(dr, dc, rRef + row, cRef + col, navSize);
                             }
                             // In a correction pass, only pixels that were flagged as glitched in
                             // the previous pass are recomputed.
-                            if ((numPointsMP > 1) && (prevGlitchFlag[rRef + c, cRef + c1x] == 0))
+                            if ((numPointsMP > 1) && (prevGlitchFlag[rRef + row, cRef + col] == 0))
                             {
-                                flagNot = true;
+                                flagNoRecalc = true;
                             }
 
-                            if (!flagNot)
+                            if (!flagNoRecalc)
                             {
-                                int j1x = skipNumber;
-                                int j1xMax = 1;
-                                flagBreak = false;
-                                bool tryNextRegular = true;
+                                int iterStep = skipNumber;
+                                int loopStart = 1;
+                                flagHalve = false;
+                                bool flagLoop = true;
 
-                                zr1 = c1x * scaleTerm;
-                                zi1 = -c * scaleTerm;
+                                zrD = col * scaleTerm;
+                                ziD = -row * scaleTerm;
 
                                 if (!skipSeriesFlag)
                                 {
 
-                                    // The series is tried at j1x = skipNumber. If the result
+                                    // The series is tried at iterStep = skipNumber. If the result
                                     // exceeds divThreshold or escapes, it is retried once at half
                                     // that skip, for example 40 then 20. A second failure leaves
-                                    // j1xMax at 1, which means no skip.
-                                    while (tryNextRegular)
+                                    // loopStart at 1, which means no skip.
+                                    while (flagLoop)
                                     {
 
-                                        tryNextRegular = false;
+                                        flagLoop = false;
 
-                                        xn = A1r[j1x - 1] * zr1 + A2r[j1x - 1] * zi1 + B1r[j1x - 1] * zr1 * zr1 + B2r[j1x - 1] * zi1 * zi1 + B3r[j1x - 1] * zr1 * zi1 + C1r[j1x - 1] * zr1 * zr1 * zr1 + C2r[j1x - 1] * zi1 * zi1 * zi1 + C3r[j1x - 1] * zr1 * zr1 * zi1 + C4r[j1x - 1] * zr1 * zi1 * zi1;
-                                        yn = A1i[j1x - 1] * zr1 + A2i[j1x - 1] * zi1 + B1i[j1x - 1] * zr1 * zr1 + B2i[j1x - 1] * zi1 * zi1 + B3i[j1x - 1] * zr1 * zi1 + C1i[j1x - 1] * zr1 * zr1 * zr1 + C2i[j1x - 1] * zi1 * zi1 * zi1 + C3i[j1x - 1] * zr1 * zr1 * zi1 + C4i[j1x - 1] * zr1 * zi1 * zi1;
+                                        dzr = A1r[iterStep - 1] * zrD + A2r[iterStep - 1] * ziD + B1r[iterStep - 1] * zrD * zrD + B2r[iterStep - 1] * ziD * ziD + B3r[iterStep - 1] * zrD * ziD + C1r[iterStep - 1] * zrD * zrD * zrD + C2r[iterStep - 1] * ziD * ziD * ziD + C3r[iterStep - 1] * zrD * zrD * ziD + C4r[iterStep - 1] * zrD * ziD * ziD;
+                                        dzi = A1i[iterStep - 1] * zrD + A2i[iterStep - 1] * ziD + B1i[iterStep - 1] * zrD * zrD + B2i[iterStep - 1] * ziD * ziD + B3i[iterStep - 1] * zrD * ziD + C1i[iterStep - 1] * zrD * zrD * zrD + C2i[iterStep - 1] * ziD * ziD * ziD + C3i[iterStep - 1] * zrD * zrD * ziD + C4i[iterStep - 1] * zrD * ziD * ziD;
 
-                                        if (xn * xn + yn * yn > divThreshold)
+                                        if (dzr * dzr + dzi * dzi > divThreshold)
                                         {
-                                            if (flagBreak)
+                                            if (flagHalve)
                                             {
                                                 break;
                                             }
-                                            flagBreak = true;
-                                            tryNextRegular = true;
+                                            flagHalve = true;
+                                            flagLoop = true;
                                         }
 
-                                        // The series gives the delta at step j1x, and the
+                                        // The series gives the delta at step iterStep, and the
                                         // reference point at the same index is added to it to give
                                         // the full value.
-                                        xc = xn + xMP[j1x, 1];
-                                        yc = yn + yMP[j1x, 1];
+                                        zrFull = dzr + xMP[iterStep, 1];
+                                        ziFull = dzi + yMP[iterStep, 1];
 
-                                        if (xc * xc + yc * yc > bailout)
+                                        if (zrFull * zrFull + ziFull * ziFull > bailout)
                                         {
-                                            if (flagBreak && !tryNextRegular)
+                                            if (flagHalve && !flagLoop)
                                             {
                                                 break;
                                             }
-                                            flagBreak = true;
-                                            tryNextRegular = true;
+                                            flagHalve = true;
+                                            flagLoop = true;
                                         }
 
-                                        if (!tryNextRegular)
+                                        if (!flagLoop)
                                         {
-                                            j1xMax = j1x;
+                                            loopStart = iterStep;
                                         }
                                         else
                                         {
-                                            j1x = j1x / 2;
+                                            iterStep = iterStep / 2;
                                         }
 
                                     }//while
@@ -515,69 +512,69 @@ namespace FraqcelLib
 
                                 // Without a usable skip, iteration starts at step 1 from the
                                 // rotated delta of c alone.
-                                if (j1xMax == 1)
+                                if (loopStart == 1)
                                 {
                                     cosT = Math.Cos(theta);
                                     sinT = Math.Sin(theta);
-                                    xn = zr1 * cosT - zi1 * sinT;
-                                    yn = zr1 * sinT + zi1 * cosT;
+                                    dzr = zrD * cosT - ziD * sinT;
+                                    dzi = zrD * sinT + ziD * cosT;
                                 }
 
-                                bool flagGlitch2 = false;
+                                bool flagGlitched = false;
                                 // This reads the reference orbit up to index iteration, so xMP,
                                 // yMP and glitchDetect need at least iteration+1 rows.
-                                for (int j1xLoop = j1xMax; j1xLoop <= iteration; j1xLoop++)
+                                for (int k = loopStart; k <= iteration; k++)
                                 {
-                                    j1x = j1xLoop;
-                                    iterations = j1xLoop;
+                                    iterStep = k;
+                                    iterations = k;
 
-                                    zrTemp = xMP[j1x, 1];
-                                    ziTemp = yMP[j1x, 1];
+                                    zrRef = xMP[iterStep, 1];
+                                    ziRef = yMP[iterStep, 1];
 
-                                    xc = xn + zrTemp;
-                                    yc = yn + ziTemp;
+                                    zrFull = dzr + zrRef;
+                                    ziFull = dzi + ziRef;
 
                                     // A full value smaller than the reference's glitch threshold
                                     // means the perturbation has lost precision. The pixel is
                                     // marked for a new reference. Interlocked is needed because
                                     // rows run in parallel.
-                                    if (xc * xc + yc * yc < glitchDetect[j1x, 1])
+                                    if (zrFull * zrFull + ziFull * ziFull < glitchDetect[iterStep, 1])
                                     {
-                                        glitchFlagTemp[rRef + c, cRef + c1x] = 1;
+                                        glitchFlagTemp[rRef + row, cRef + col] = 1;
                                         Interlocked.Increment(ref cntFlagGlitch);
                                         if (flagDebugGlitch)
                                         {
                                             N = maxIter;
                                         }
-                                        flagGlitch2 = true;
+                                        flagGlitched = true;
                                         break;
                                     }
 
-                                    if (xc * xc + yc * yc > bailout)
+                                    if (zrFull * zrFull + ziFull * ziFull > bailout)
                                     {
                                         break;
                                     }
 
-                                    cosT = Math.Cos(theta * (j1x + 1));
-                                    sinT = Math.Sin(theta * (j1x + 1));
+                                    cosT = Math.Cos(theta * (iterStep + 1));
+                                    sinT = Math.Sin(theta * (iterStep + 1));
 
                                     // The perturbation step is d' = 2*Z*d + d^2 + rotated delta c.
                                     // The real part is held in a temporary variable so the
-                                    // imaginary line still uses the old xn.
-                                    double xntemp = 2 * (zrTemp * xn - ziTemp * yn) + xn * xn - yn * yn + zr1 * cosT - zi1 * sinT;
-                                    yn = 2 * (zrTemp * yn + ziTemp * xn + xn * yn) + zr1 * sinT + zi1 * cosT;
-                                    xn = xntemp;
-                                    if (xn * xn + yn * yn > divThreshold)
+                                    // imaginary line still uses the old dzr.
+                                    double dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + zrD * cosT - ziD * sinT;
+                                    dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + zrD * sinT + ziD * cosT;
+                                    dzr = dzrNext;
+                                    if (dzr * dzr + dzi * dzi > divThreshold)
                                     {
                                         break;
                                     }
 
 
-                                }//for j1x
+                                }//for iterStep
                                 // Once the orbit leaves the reference path, it continues with
-                                // ordinary full-precision iteration from xc, yc and the absolute c
-                                // (ciTemp, zi).
-                                if (!flagGlitch2)
+                                // ordinary full-precision iteration from zrFull, ziFull and the absolute c
+                                // (cReal, cImag).
+                                if (!flagGlitched)
                                 {
 
                                     if (flagSmooth)
@@ -586,20 +583,20 @@ namespace FraqcelLib
                                         // For smooth coloring, iteration runs to the larger
                                         // highBailout so the escape-magnitude formula below stays
                                         // accurate.
-                                        while ((xc * xc + yc * yc < highBailout) && (iterations < maxIter)) // iterate to bailout
+                                        while ((zrFull * zrFull + ziFull * ziFull < highBailout) && (iterations < maxIter)) // iterate to bailout
                                         {
                                             iterations++;
                                             cosT = Math.Cos(theta * iterations);
                                             sinT = Math.Sin(theta * iterations);
-                                            double xt = xc * xc - yc * yc + ciTemp * cosT - zi * sinT;  // calculate z = z^2 + c
-                                            yc = 2 * xc * yc + ciTemp * sinT + zi * cosT;
-                                            xc = xt;
+                                            double xt = zrFull * zrFull - ziFull * ziFull + cReal * cosT - cImag * sinT;  // calculate z = z^2 + c
+                                            ziFull = 2 * zrFull * ziFull + cReal * sinT + cImag * cosT;
+                                            zrFull = xt;
                                         }
 
                                         if (iterations < maxIter)
                                         {
                                             // Determine the fractional number based on the escape magnitude:
-                                            double nu = Math.Log(Math.Log(xc * xc + yc * yc) / 2 / Math.Log(2)) / Math.Log(2);
+                                            double nu = Math.Log(Math.Log(zrFull * zrFull + ziFull * ziFull) / 2 / Math.Log(2)) / Math.Log(2);
                                             N = iterations + 1 - nu;
                                             N = Math.Round(N, 3);
                                         }
@@ -611,14 +608,14 @@ namespace FraqcelLib
                                     }
                                     else
                                     {
-                                        while (((xc * xc + yc * yc < 4) && (iterations < maxIter)))
+                                        while (((zrFull * zrFull + ziFull * ziFull < 4) && (iterations < maxIter)))
                                         {
                                             iterations++;
                                             cosT = Math.Cos(theta * iterations);
                                             sinT = Math.Sin(theta * iterations);
-                                            yt = xc * xc - yc * yc + ciTemp * cosT - zi * sinT;  // calculate z = z^2 + c
-                                            yc = 2 * xc * yc + ciTemp * sinT + zi * cosT;
-                                            xc = yt;
+                                            yt = zrFull * zrFull - ziFull * ziFull + cReal * cosT - cImag * sinT;  // calculate z = z^2 + c
+                                            ziFull = 2 * zrFull * ziFull + cReal * sinT + cImag * cosT;
+                                            zrFull = yt;
                                         }
 
                                         N = iterations; // N is iteration count
@@ -633,7 +630,7 @@ namespace FraqcelLib
                                 // was detected.
                                 if (maxPastRef != 0 && iterations > maxPastRef)
                                 {
-                                    glitchFlagTemp[rRef + c, cRef + c1x] = 1;
+                                    glitchFlagTemp[rRef + row, cRef + col] = 1;
                                     Interlocked.Increment(ref cntFlagGlitch);
                                     if (flagDebugGlitch)
                                     {
@@ -643,41 +640,41 @@ namespace FraqcelLib
 
                                 // When res is greater than 1, reduceResolution handles writing one
                                 // computed value to the image for the pixel at that coarser step.
-                                if (flagGlitch2 && !flagDebugGlitch)
+                                if (flagGlitched && !flagDebugGlitch)
                                 {
                                     // A glitched pixel is left uncomputed for a later pass.
                                 }
                                 else if (res == 1)
                                 {
-                                    imageDataTemp[rRef - 1 + c, cRef - 1 + c1x] = N;
+                                    imageDataTemp[rRef - 1 + row, cRef - 1 + col] = N;
                                 }
                                 else
                                 {
-                                    reduceResolution(ref imageDataTemp, rRef + c, cRef + c1x, N, res);
+                                    reduceResolution(ref imageDataTemp, rRef + row, cRef + col, N, res);
                                 }
 
-                            }//flagNot
+                            }//flagNoRecalc
 
                         }//skip refresh stuff
                     }//skip reference point
 
-                    c1x = c1x + res;
+                    col = col + res;
 
-                }//for c1x
+                }//for col
 
                 }); //opt
                 // The status bar is updated on the calling thread after each batch. For example,
                 // after batch 2 of 4 it shows 50%.
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (variable + 1) * 1.0 / outerLoopNum, procCnt, stuffAdd);
+                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (outerIndex + 1) * 1.0 / outerLoopNum, procCnt, statusBarReport);
                 }
                 else
                 {
-                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (variable + 1) * 1.0 / outerLoopNum, procCnt, numPointsMP, stuffAdd);
+                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (outerIndex + 1) * 1.0 / outerLoopNum, procCnt, numPointsMP, statusBarReport);
                 }
 
-            }//for variable //outerloopnum
+            }//for outerIndex //outerloopnum
 
             // The completed copies replace the caller's arrays only after all batches finish.
             // flagGlitch is true when at least one pixel was flagged.
