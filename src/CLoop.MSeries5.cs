@@ -35,7 +35,7 @@ namespace FraqcelLib
             // B1r[i] =      B_i series
 
             bool seriesError = false;
-            long bu = 0;
+            long maxSeriesCalc = 0;
 
             int skipNumber = 0;
 
@@ -105,8 +105,8 @@ namespace FraqcelLib
                 strMessage = String.Format("      Degree of parallelism limited to {0}.", degreeOfParallelism);
             }
 
-            ParallelOptions po = new ParallelOptions();
-            po.MaxDegreeOfParallelism = degreeOfParallelism;
+            ParallelOptions options = new ParallelOptions();
+            options.MaxDegreeOfParallelism = degreeOfParallelism;
             // Needs a running Excel instance; the status bar shows progress.
             excelApp = (Microsoft.Office.Interop.Excel.Application)
                    ExcelDna.Integration.ExcelDnaUtil.Application;
@@ -148,10 +148,10 @@ namespace FraqcelLib
                 // Series values
                 for (long i = 2; i <= iteration - 1; i++)
                 {
-                    bu = i;
+                    maxSeriesCalc = i;
 
                     // The recurrences come from substituting the polynomial in dc into the
-                    // perturbation step δ' = 2Zδ + δ² + dc and matching powers of dc_r and dc_i. A
+                    // perturbation step δ' = 2Zδ + δ² + dc and matching powers of deltaCr and deltaCi. A
                     // holds the linear terms and E the fifth-order terms, and each step uses only
                     // the previous step's values.
                     A1r[i] = 2 * (-A1i[i - 1] * yMP[i, 1] + A1r[i - 1] * xMP[i, 1]) + 1;
@@ -204,7 +204,7 @@ namespace FraqcelLib
                     E5i[i] = 2 * (A1i[i - 1] * D5r[i - 1] + A1r[i - 1] * D5i[i - 1] + A2i[i - 1] * D3r[i - 1] + A2r[i - 1] * D3i[i - 1] + B1i[i - 1] * C4r[i - 1] + B1r[i - 1] * C4i[i - 1] + B2i[i - 1] * C1r[i - 1] + B2r[i - 1] * C1i[i - 1] + B3i[i - 1] * C3r[i - 1] + B3r[i - 1] * C3i[i - 1] + E5i[i - 1] * xMP[i, 1] + E5r[i - 1] * yMP[i, 1]);
                     E6i[i] = 2 * (A1i[i - 1] * D4r[i - 1] + A1r[i - 1] * D4i[i - 1] + A2i[i - 1] * D5r[i - 1] + A2r[i - 1] * D5i[i - 1] + B1i[i - 1] * C2r[i - 1] + B1r[i - 1] * C2i[i - 1] + B2i[i - 1] * C3r[i - 1] + B2r[i - 1] * C3i[i - 1] + B3i[i - 1] * C4r[i - 1] + B3r[i - 1] * C4i[i - 1] + E6i[i - 1] * xMP[i, 1] + E6r[i - 1] * yMP[i, 1]);
 
-                    // Once any coefficient overflows, the series stops. bu holds the step where it
+                    // Once any coefficient overflows, the series stops. maxSeriesCalc holds the step where it
                     // overflowed, and is pulled back by one so that only finite coefficients are
                     // used.
                     if (double.IsInfinity(E6i[i]) || double.IsInfinity(E6r[i]) || double.IsInfinity(E5i[i]) || double.IsInfinity(E5r[i]) || double.IsInfinity(E4i[i]) || double.IsInfinity(E4r[i]) || double.IsInfinity(E3i[i]) || double.IsInfinity(E3r[i]) || double.IsInfinity(E2i[i]) || double.IsInfinity(E2r[i]) || double.IsInfinity(E1i[i]) || double.IsInfinity(E1r[i]) || double.IsInfinity(D5i[i]) || double.IsInfinity(D5r[i]) ||
@@ -219,8 +219,8 @@ namespace FraqcelLib
                 if (seriesError)
                 {
                     // An overflow before step 10 leaves too few terms to be worth skipping.
-                    if (bu < 10) skipSeriesFlag = true;
-                    bu = bu - 1;
+                    if (maxSeriesCalc < 10) skipSeriesFlag = true;
+                    maxSeriesCalc = maxSeriesCalc - 1;
                 }
             }
 
@@ -236,113 +236,107 @@ namespace FraqcelLib
                 // Tests the series at the four corners of the region. The usable skip is the
                 // smallest tolerance among them; any corner that fails turns off the series for
                 // every pixel.
-                for (int refCorners = 1; refCorners <= 4; refCorners++)
+                for (int corner = 1; corner <= 4; corner++)
                 {
 
                     
-                    int rIter = 0;
-                    int cIter = 0;
+                    int cornerRow = 0;
+                    int cornerCol = 0;
 
-                    if (refCorners == 1)
+                    if (corner == 1)
                     {
-                        rIter = rr1;
-                        cIter = cc1;
+                        cornerRow = rr1;
+                        cornerCol = cc1;
                     }
-                    if (refCorners == 2)
+                    if (corner == 2)
                     {
-                        rIter = rr1;
-                        cIter = cc2;
+                        cornerRow = rr1;
+                        cornerCol = cc2;
                     }
-                    if (refCorners == 3)
+                    if (corner == 3)
                     {
-                        rIter = rr2;
-                        cIter = cc1;
+                        cornerRow = rr2;
+                        cornerCol = cc1;
                     }
-                    if (refCorners == 4)
+                    if (corner == 4)
                     {
-                        rIter = rr2;
-                        cIter = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
-
-                    double ztr = x0 + scaleTerm * cIter;
-                    double zti = y0 - scaleTerm * rIter;
 
 
                     double[] Zr = new double[iteration];
                     double[] Zi = new double[iteration];
 
-                    double zi = 0;
-                    double zr = 0;
+                    double ziRef = 0;
+                    double zrRef = 0;
 
-                    double dr0 = 0;
-                    double di0 = 0;
+                    double zrFull = 0;
+                    double ziFull = 0;
 
-                    int i = 1;
-                    double zrTemp;
-                    double ziTemp;
+                    int cornerSteps = 1;
+                    double seriesR;
+                    double seriesI;
 
-                    // Check initial glitch conditions
-                    double c_r = ztr;
-                    double c_i = zti;
                     // dc is the offset from the reference point in pixel units times scaleTerm.
                     // Rows grow downward, so the imaginary part takes a minus sign.
-                    double dc_r = cIter * scaleTerm;
-                    double dc_i =  -rIter * scaleTerm;
-                    double dz_r = dc_r;
-                    double dz_i = dc_i;
+                    double deltaCr = cornerCol * scaleTerm;
+                    double deltaCi =  -cornerRow * scaleTerm;
+                    double dzr = deltaCr;
+                    double dzi = deltaCi;
 
-                    bool glitchFlag2 = false;
+                    bool flagBreak = false;
 
-                    Zr[0] = dz_r;
-                    Zi[0] = dz_i;
+                    Zr[0] = dzr;
+                    Zi[0] = dzi;
 
-                    // Direct perturbation at the corner, only up to bu-1, the last step where the
+                    // Direct perturbation at the corner, only up to maxSeriesCalc-1, the last step where the
                     // series coefficients are still finite. Zr/Zi keep the delta after each step
                     // for comparison with the series.
-                    for (int i2 = 1; i2 <= bu-1; i2++)
+                    for (int i2 = 1; i2 <= maxSeriesCalc-1; i2++)
                     {
-                        i = i2;
+                        cornerSteps = i2;
 
-                        zr = xMP[i2, 1];
-                        zi = yMP[i2, 1];
+                        zrRef = xMP[i2, 1];
+                        ziRef = yMP[i2, 1];
 
-                        dr0 = dz_r + zr;
-                        di0 = dz_i + zi;
+                        zrFull = dzr + zrRef;
+                        ziFull = dzi + ziRef;
 
                         
-                        if ((dr0 * dr0 + di0 * di0) < glitchDetect[i2, 1])
+                        if ((zrFull * zrFull + ziFull * ziFull) < glitchDetect[i2, 1])
                         {
-                            glitchFlag2 = true;
+                            flagBreak = true;
                             break;
                         }
-                        if ((dr0 * dr0 + di0 * di0) > bailout)
+                        if ((zrFull * zrFull + ziFull * ziFull) > bailout)
                         {
-                            glitchFlag2 = true;
-                            break;
-                        }
-
-                        double dr1 = 2 * (zr * dz_r - zi * dz_i) + dz_r * dz_r - dz_i * dz_i + dc_r;
-                        dz_i = 2 * (zr * dz_i + zi * dz_r + dz_r * dz_i) + dc_i;
-                        dz_r = dr1;
-
-                        if ((dz_r * dz_r + dz_i * dz_i) > divThreshold)
-                        {
-                            glitchFlag2 = true;
+                            flagBreak = true;
                             break;
                         }
 
-                        Zr[i] = dz_r;
-                        Zi[i] = dz_i;
+                        double dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + deltaCr;
+                        dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + deltaCi;
+                        dzr = dzrNext;
+
+                        if ((dzr * dzr + dzi * dzi) > divThreshold)
+                        {
+                            flagBreak = true;
+                            break;
+                        }
+
+                        Zr[cornerSteps] = dzr;
+                        Zi[cornerSteps] = dzi;
 
 
                     }
 
-                    // When the loop runs to the end without a break, i is one more than the last
+                    // When the loop runs to the end without a break, cornerSteps is one more than the last
                     // stored step. Fewer than 11 clean steps is too short to test the series
                     // against.
-                    if (!glitchFlag2) i = i + 1;
+                    if (!flagBreak) cornerSteps = cornerSteps + 1;
                     // Skip series if glitching
-                    if (i < 11)
+                    if (cornerSteps < 11)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -350,49 +344,49 @@ namespace FraqcelLib
                     }
 
                     // Calculate the series comparison
-                    int tol = 1;
-                    glitchFlag2 = false;
+                    int validTerms = 1;
+                    flagBreak = false;
                     // Compares the series with the directly iterated delta, using relative error
                     // on each part. A zero component would divide by zero, so it stops the check.
-                    for (int i2 = 1; i2 <= i - 2; i2++)
+                    for (int i2 = 1; i2 <= cornerSteps - 2; i2++)
                     {
-                        tol = i2 + 1;
-                        zrTemp = A1r[i2] * dc_r + A2r[i2] * dc_i +
-                                 B1r[i2] * dc_r * dc_r + B2r[i2] * dc_i * dc_i + B3r[i2] * dc_r * dc_i +
-                                 C1r[i2] * dc_r * dc_r * dc_r + C2r[i2] * dc_i * dc_i * dc_i + C3r[i2] * dc_r * dc_r * dc_i + C4r[i2] * dc_r * dc_i * dc_i +
-                                 D1r[i2] * dc_r * dc_r * dc_r * dc_r + D2r[i2] * dc_i * dc_i * dc_i * dc_i + D3r[i2] * dc_r * dc_r * dc_r * dc_i + D4r[i2] * dc_r * dc_i * dc_i * dc_i + D5r[i2] * dc_r * dc_r * dc_i * dc_i +
-                                 E1r[i2] * dc_r * dc_r * dc_r * dc_r * dc_r + E2r[i2] * dc_i * dc_i * dc_i * dc_i * dc_i + E3r[i2] * dc_r * dc_r * dc_r * dc_r * dc_i + E4r[i2] * dc_r * dc_i * dc_i * dc_i * dc_i + E5r[i2] * dc_r * dc_r * dc_r * dc_i * dc_i + E6r[i2] * dc_r * dc_r * dc_i * dc_i * dc_i;
+                        validTerms = i2 + 1;
+                        seriesR = A1r[i2] * deltaCr + A2r[i2] * deltaCi +
+                                 B1r[i2] * deltaCr * deltaCr + B2r[i2] * deltaCi * deltaCi + B3r[i2] * deltaCr * deltaCi +
+                                 C1r[i2] * deltaCr * deltaCr * deltaCr + C2r[i2] * deltaCi * deltaCi * deltaCi + C3r[i2] * deltaCr * deltaCr * deltaCi + C4r[i2] * deltaCr * deltaCi * deltaCi +
+                                 D1r[i2] * deltaCr * deltaCr * deltaCr * deltaCr + D2r[i2] * deltaCi * deltaCi * deltaCi * deltaCi + D3r[i2] * deltaCr * deltaCr * deltaCr * deltaCi + D4r[i2] * deltaCr * deltaCi * deltaCi * deltaCi + D5r[i2] * deltaCr * deltaCr * deltaCi * deltaCi +
+                                 E1r[i2] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2r[i2] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3r[i2] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi + E4r[i2] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5r[i2] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi + E6r[i2] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
-                        ziTemp = A1i[i2] * dc_r + A2i[i2] * dc_i +
-                                 B1i[i2] * dc_r * dc_r + B2i[i2] * dc_i * dc_i + B3i[i2] * dc_r * dc_i +
-                                 C1i[i2] * dc_r * dc_r * dc_r + C2i[i2] * dc_i * dc_i * dc_i + C3i[i2] * dc_r * dc_r * dc_i + C4i[i2] * dc_r * dc_i * dc_i +
-                                 D1i[i2] * dc_r * dc_r * dc_r * dc_r + D2i[i2] * dc_i * dc_i * dc_i * dc_i + D3i[i2] * dc_r * dc_r * dc_r * dc_i + D4i[i2] * dc_r * dc_i * dc_i * dc_i + D5i[i2] * dc_r * dc_r * dc_i * dc_i +
-                                 E1i[i2] * dc_r * dc_r * dc_r * dc_r * dc_r + E2i[i2] * dc_i * dc_i * dc_i * dc_i * dc_i + E3i[i2] * dc_r * dc_r * dc_r * dc_r * dc_i + E4i[i2] * dc_r * dc_i * dc_i * dc_i * dc_i + E5i[i2] * dc_r * dc_r * dc_r * dc_i * dc_i + E6i[i2] * dc_r * dc_r * dc_i * dc_i * dc_i;
+                        seriesI = A1i[i2] * deltaCr + A2i[i2] * deltaCi +
+                                 B1i[i2] * deltaCr * deltaCr + B2i[i2] * deltaCi * deltaCi + B3i[i2] * deltaCr * deltaCi +
+                                 C1i[i2] * deltaCr * deltaCr * deltaCr + C2i[i2] * deltaCi * deltaCi * deltaCi + C3i[i2] * deltaCr * deltaCr * deltaCi + C4i[i2] * deltaCr * deltaCi * deltaCi +
+                                 D1i[i2] * deltaCr * deltaCr * deltaCr * deltaCr + D2i[i2] * deltaCi * deltaCi * deltaCi * deltaCi + D3i[i2] * deltaCr * deltaCr * deltaCr * deltaCi + D4i[i2] * deltaCr * deltaCi * deltaCi * deltaCi + D5i[i2] * deltaCr * deltaCr * deltaCi * deltaCi +
+                                 E1i[i2] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr + E2i[i2] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi + E3i[i2] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi + E4i[i2] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi + E5i[i2] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi + E6i[i2] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
 
                         if (Zi[i2] == 0 || Zr[i2] == 0)
                         {
-                            glitchFlag2 = true;
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zr[i2] - zrTemp) / Zr[i2]) > seriesTolerance)
+                        if (Math.Abs((Zr[i2] - seriesR) / Zr[i2]) > seriesTolerance)
                         {
-                            glitchFlag2 = true;
+                            flagBreak = true;
                             break;
                         }
-                        if (Math.Abs((Zi[i2] - ziTemp) / Zi[i2]) > seriesTolerance)
+                        if (Math.Abs((Zi[i2] - seriesI) / Zi[i2]) > seriesTolerance)
                         {
-                            glitchFlag2 = true;
+                            flagBreak = true;
                             break;
                         }
 
 
                     }
 
-                    // tol ends up as the last step where the series still held. Under 5, the
+                    // validTerms ends up as the last step where the series still held. Under 5, the
                     // series is dropped and skipNumber goes back to 0.
-                    if (glitchFlag2) tol = tol - 1;
+                    if (flagBreak) validTerms = validTerms - 1;
                     // Skip series if maximum tolerance is too small
-                    if (tol < 5)
+                    if (validTerms < 5)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -400,8 +394,8 @@ namespace FraqcelLib
                     }
                     else
                     {
-                        if (refCorners == 1) skipNumber = tol;
-                        else if (tol < skipNumber) skipNumber = tol;
+                        if (corner == 1) skipNumber = validTerms;
+                        else if (validTerms < skipNumber) skipNumber = validTerms;
                     }
 
                 }
@@ -413,49 +407,49 @@ namespace FraqcelLib
 
 
 
-            // Rows are split into outerNumP batches so the status bar can update between them. The
-            // first rem batches get one extra row; for example, 10 rows in 3 batches gives 4, 3,
+            // Rows are split into outerLoopNum batches so the status bar can update between them. The
+            // first numRowsRemainder batches get one extra row; for example, 10 rows in 3 batches gives 4, 3,
             // 3.
-            int outerNumP = getOuterLoopNum(r);
-            int innerNum = r / outerNumP;
-            int rem = r % outerNumP;
-            int innerNumM;
-            int cumSum = 0;
+            int outerLoopNum = getOuterLoopNum(r);
+            int rowsPerLoop = r / outerLoopNum;
+            int numRowsRemainder = r % outerLoopNum;
+            int rowsInLoop;
+            int rowEnd = 0;
 
             
 
-            for (int i = 0; i < outerNumP; i++)
+            for (int i = 0; i < outerLoopNum; i++)
             {
-                if (i < rem) innerNumM = innerNum + 1;
-                else innerNumM = innerNum;
-                cumSum = cumSum + innerNumM;
+                if (i < numRowsRemainder) rowsInLoop = rowsPerLoop + 1;
+                else rowsInLoop = rowsPerLoop;
+                rowEnd = rowEnd + rowsInLoop;
                 // Each row is independent. Shared writes go to separate pixel cells, and the
                 // glitch count uses Interlocked.
-                Parallel.For(cumSum - innerNumM, cumSum, po, ri =>
+                Parallel.For(rowEnd - rowsInLoop, rowEnd, options, ri =>
                 {
                     int row = res * ri + rr1;
-                    double zi = ziP - pixelStepP * ri;
+                    double cImag = ziP - pixelStepP * ri;
                     // Starts one step to the left because the column loop adds the step before it
-                    // uses zr.
-                    double zr = zrP - pixelStepP;
+                    // uses cReal.
+                    double cReal = zrP - pixelStepP;
 
                     double zrRef;
                     double ziRef;
-                    double zi_0 = 0;
-                    double zr_0 = 0;
-                    double orbit=0, zi_1 = 0, zr_1 = 0;
-                    int iCountP=0;
-                    bool flagQuickPanP;
-                    double iCountPTemp=0;
-                    double dc_I;
-                    double dc_i;
-                    bool glitchFound;
-                    double nsmooth;
+                    double ziFull = 0;
+                    double zrFull = 0;
+                    double iterValue=0, dzi = 0, dzr = 0;
+                    int iter=0;
+                    bool flagNoRecalc;
+                    double zrFullNext=0;
+                    double zrD;
+                    double ziD;
+                    bool flagGlitched;
+                    double logMod;
 
                     for (int col = cc1; col <= cc2; col = col + res)
                     {
-                        flagQuickPanP = false;
-                        zr = zr + pixelStepP;
+                        flagNoRecalc = false;
+                        cReal = cReal + pixelStepP;
                         // The pixel at offset (0,0) is the reference itself and is left as it is.
                         if (col != 0 || row != 0) {
                             // Recomputes only on a full refresh (refreshType < 1), on refreshType
@@ -463,73 +457,73 @@ namespace FraqcelLib
                             // pass.
                             if (refreshType < 1 || (refreshType == 2 && ((int)imageDataTemp[rRef - 1 + row, cRef - 1 + col] == prevMaxIter) || (refreshType == 2 && numPointsMP>1))) {
                                 if (refreshType == -1 && numPointsMP == 1) {
-                                    flagQuickPanP = quickPan(dr, dc, rRef + row, cRef + col, navSize);
+                                    flagNoRecalc = quickPan(dr, dc, rRef + row, cRef + col, navSize);
                                 }
                                 if (numPointsMP > 1)
                                 {
                                     // On correction passes, only pixels flagged as glitched
                                     // earlier are recomputed.
-                                    if (prevGlitchFlag[rRef + row, cRef + col] == 0) flagQuickPanP = true;
+                                    if (prevGlitchFlag[rRef + row, cRef + col] == 0) flagNoRecalc = true;
                                 }
-                                if (!flagQuickPanP) {
+                                if (!flagNoRecalc) {
 
 
 
                                     // Optimizations
                                     int currentSkipNumber = skipNumber;
-                                    int iSkipPrev = 1;
-                                    bool skippedP = false;
-                                    bool iterationLoop = true;
-                                    dc_I = col * scaleTerm;
-                                    dc_i = -row * scaleTerm;
+                                    int loopStart = 1;
+                                    bool flagHalve = false;
+                                    bool flagLoop = true;
+                                    zrD = col * scaleTerm;
+                                    ziD = -row * scaleTerm;
                                     if (!skipSeriesFlag)
                                     {
-                                        while (iterationLoop)
+                                        while (flagLoop)
                                         {
-                                            iterationLoop = false;
+                                            flagLoop = false;
                                             // Evaluates the series at step currentSkipNumber-1,
                                             // giving the pixel's delta, which is then added to the
                                             // reference point at currentSkipNumber. If that delta
                                             // passes divThreshold or the full value passes
                                             // bailout, the skip is halved once and retried; a
-                                            // second failure leaves iSkipPrev at 1 and the pixel
+                                            // second failure leaves loopStart at 1 and the pixel
                                             // iterates from the start.
-                                            zr_1 = A1r[currentSkipNumber - 1] * dc_I + A2r[currentSkipNumber - 1] * dc_i +
-                                                    B1r[currentSkipNumber - 1] * dc_I * dc_I + B2r[currentSkipNumber - 1] * dc_i * dc_i + B3r[currentSkipNumber - 1] * dc_I * dc_i +
-                                                    C1r[currentSkipNumber - 1] * dc_I * dc_I * dc_I + C2r[currentSkipNumber - 1] * dc_i * dc_i * dc_i + C3r[currentSkipNumber - 1] * dc_I * dc_I * dc_i + C4r[currentSkipNumber - 1] * dc_I * dc_i * dc_i +
-                                                    D1r[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I + D2r[currentSkipNumber - 1] * dc_i * dc_i * dc_i * dc_i + D3r[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_i + D4r[currentSkipNumber - 1] * dc_I * dc_i * dc_i * dc_i + D5r[currentSkipNumber - 1] * dc_I * dc_I * dc_i * dc_i +
-                                                    E1r[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I * dc_I + E2r[currentSkipNumber - 1] * dc_i * dc_i * dc_i * dc_i * dc_i + E3r[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I * dc_i + E4r[currentSkipNumber - 1] * dc_I * dc_i * dc_i * dc_i * dc_i + E5r[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_i * dc_i + E6r[currentSkipNumber - 1] * dc_I * dc_I * dc_i * dc_i * dc_i;
+                                            dzr = A1r[currentSkipNumber - 1] * zrD + A2r[currentSkipNumber - 1] * ziD +
+                                                    B1r[currentSkipNumber - 1] * zrD * zrD + B2r[currentSkipNumber - 1] * ziD * ziD + B3r[currentSkipNumber - 1] * zrD * ziD +
+                                                    C1r[currentSkipNumber - 1] * zrD * zrD * zrD + C2r[currentSkipNumber - 1] * ziD * ziD * ziD + C3r[currentSkipNumber - 1] * zrD * zrD * ziD + C4r[currentSkipNumber - 1] * zrD * ziD * ziD +
+                                                    D1r[currentSkipNumber - 1] * zrD * zrD * zrD * zrD + D2r[currentSkipNumber - 1] * ziD * ziD * ziD * ziD + D3r[currentSkipNumber - 1] * zrD * zrD * zrD * ziD + D4r[currentSkipNumber - 1] * zrD * ziD * ziD * ziD + D5r[currentSkipNumber - 1] * zrD * zrD * ziD * ziD +
+                                                    E1r[currentSkipNumber - 1] * zrD * zrD * zrD * zrD * zrD + E2r[currentSkipNumber - 1] * ziD * ziD * ziD * ziD * ziD + E3r[currentSkipNumber - 1] * zrD * zrD * zrD * zrD * ziD + E4r[currentSkipNumber - 1] * zrD * ziD * ziD * ziD * ziD + E5r[currentSkipNumber - 1] * zrD * zrD * zrD * ziD * ziD + E6r[currentSkipNumber - 1] * zrD * zrD * ziD * ziD * ziD;
 
-                                            zi_1 = A1i[currentSkipNumber - 1] * dc_I + A2i[currentSkipNumber - 1] * dc_i +
-                                                   B1i[currentSkipNumber - 1] * dc_I * dc_I + B2i[currentSkipNumber - 1] * dc_i * dc_i + B3i[currentSkipNumber - 1] * dc_I * dc_i +
-                                                   C1i[currentSkipNumber - 1] * dc_I * dc_I * dc_I + C2i[currentSkipNumber - 1] * dc_i * dc_i * dc_i + C3i[currentSkipNumber - 1] * dc_I * dc_I * dc_i + C4i[currentSkipNumber - 1] * dc_I * dc_i * dc_i +
-                                                   D1i[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I + D2i[currentSkipNumber - 1] * dc_i * dc_i * dc_i * dc_i + D3i[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_i + D4i[currentSkipNumber - 1] * dc_I * dc_i * dc_i * dc_i + D5i[currentSkipNumber - 1] * dc_I * dc_I * dc_i * dc_i +
-                                                   E1i[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I * dc_I + E2i[currentSkipNumber - 1] * dc_i * dc_i * dc_i * dc_i * dc_i + E3i[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_I * dc_i + E4i[currentSkipNumber - 1] * dc_I * dc_i * dc_i * dc_i * dc_i + E5i[currentSkipNumber - 1] * dc_I * dc_I * dc_I * dc_i * dc_i + E6i[currentSkipNumber - 1] * dc_I * dc_I * dc_i * dc_i * dc_i;
+                                            dzi = A1i[currentSkipNumber - 1] * zrD + A2i[currentSkipNumber - 1] * ziD +
+                                                   B1i[currentSkipNumber - 1] * zrD * zrD + B2i[currentSkipNumber - 1] * ziD * ziD + B3i[currentSkipNumber - 1] * zrD * ziD +
+                                                   C1i[currentSkipNumber - 1] * zrD * zrD * zrD + C2i[currentSkipNumber - 1] * ziD * ziD * ziD + C3i[currentSkipNumber - 1] * zrD * zrD * ziD + C4i[currentSkipNumber - 1] * zrD * ziD * ziD +
+                                                   D1i[currentSkipNumber - 1] * zrD * zrD * zrD * zrD + D2i[currentSkipNumber - 1] * ziD * ziD * ziD * ziD + D3i[currentSkipNumber - 1] * zrD * zrD * zrD * ziD + D4i[currentSkipNumber - 1] * zrD * ziD * ziD * ziD + D5i[currentSkipNumber - 1] * zrD * zrD * ziD * ziD +
+                                                   E1i[currentSkipNumber - 1] * zrD * zrD * zrD * zrD * zrD + E2i[currentSkipNumber - 1] * ziD * ziD * ziD * ziD * ziD + E3i[currentSkipNumber - 1] * zrD * zrD * zrD * zrD * ziD + E4i[currentSkipNumber - 1] * zrD * ziD * ziD * ziD * ziD + E5i[currentSkipNumber - 1] * zrD * zrD * zrD * ziD * ziD + E6i[currentSkipNumber - 1] * zrD * zrD * ziD * ziD * ziD;
 
                                             
-                                            if ((zr_1 * zr_1 + zi_1 * zi_1) > divThreshold)
+                                            if ((dzr * dzr + dzi * dzi) > divThreshold)
                                             {
-                                                if (skippedP) break;
+                                                if (flagHalve) break;
                                                 else
                                                 {
-                                                    skippedP = true;
-                                                    iterationLoop = true;
+                                                    flagHalve = true;
+                                                    flagLoop = true;
                                                 }
                                             }
 
-                                            zr_0 = zr_1 + xMP[currentSkipNumber, 1];
-                                            zi_0 = zi_1 + yMP[currentSkipNumber, 1];
-                                            if ((zr_0 * zr_0 + zi_0 * zi_0) > bailout)
+                                            zrFull = dzr + xMP[currentSkipNumber, 1];
+                                            ziFull = dzi + yMP[currentSkipNumber, 1];
+                                            if ((zrFull * zrFull + ziFull * ziFull) > bailout)
                                             {
-                                                if (skippedP && !iterationLoop) break;
+                                                if (flagHalve && !flagLoop) break;
                                                 else
                                                 {
-                                                    skippedP = true;
-                                                    iterationLoop = true;
+                                                    flagHalve = true;
+                                                    flagLoop = true;
                                                 }
                                             }
 
-                                            if (!iterationLoop) iSkipPrev = currentSkipNumber;
+                                            if (!flagLoop) loopStart = currentSkipNumber;
                                             else
                                             {
                                                 // Halving rounds down; for example a skip of 37
@@ -542,45 +536,45 @@ namespace FraqcelLib
                                     }
                                     // With no accepted skip, the delta starts at dc, which is the
                                     // first perturbation step from a zero delta.
-                                    if (iSkipPrev == 1)
+                                    if (loopStart == 1)
                                     {
-                                        zr_1 = dc_I;
-                                        zi_1 = dc_i;
+                                        dzr = zrD;
+                                        dzi = ziD;
                                     }
 
-                                    glitchFound = false;
+                                    flagGlitched = false;
                                     // Perturbation loop: the delta follows the recurrence against
                                     // the reference point, and the full value is reference plus
                                     // delta. A full value smaller than glitchDetect for that step
                                     // marks the pixel as a glitch, to be recomputed against
                                     // another reference.
-                                    for (int i3 = iSkipPrev; i3 <= iteration; i3++)
+                                    for (int k = loopStart; k <= iteration; k++)
                                     {
-                                        iCountP = i3;
-                                        zrRef = xMP[i3, 1];
-                                        ziRef = yMP[i3, 1];
-                                        zr_0 = zr_1 + zrRef;
-                                        zi_0 = zi_1 + ziRef;
+                                        iter = k;
+                                        zrRef = xMP[k, 1];
+                                        ziRef = yMP[k, 1];
+                                        zrFull = dzr + zrRef;
+                                        ziFull = dzi + ziRef;
                                         
-                                        if ((zr_0 * zr_0 + zi_0 * zi_0) < glitchDetect[i3, 1])
+                                        if ((zrFull * zrFull + ziFull * ziFull) < glitchDetect[k, 1])
                                         {
                                             glitchFlagTemp[rRef + row, cRef + col] = 1;
                                             Interlocked.Increment(ref cntFlagGlitch);
-                                            if (flagDebugGlitch) orbit = maxIter;
-                                            glitchFound = true;
+                                            if (flagDebugGlitch) iterValue = maxIter;
+                                            flagGlitched = true;
                                             break;
                                         }
-                                        if ((zr_0 * zr_0 + zi_0 * zi_0) > bailout)
+                                        if ((zrFull * zrFull + ziFull * ziFull) > bailout)
                                         {
                                             break;
                                         }
 
-                                        double zrNext = 2 * (zrRef * zr_1 - ziRef * zi_1) + zr_1 * zr_1 - zi_1 * zi_1 + dc_I;
-                                        zi_1 = 2 * (zrRef * zi_1 + ziRef * zr_1 + zr_1 * zi_1) + dc_i;
-                                        zr_1 = zrNext;
+                                        double zrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + zrD;
+                                        dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + ziD;
+                                        dzr = zrNext;
 
 
-                                        if (zr_1 * zr_1 + zi_1 * zi_1 > divThreshold)
+                                        if (dzr * dzr + dzi * dzi > divThreshold)
                                         {
                                             break;
                                         }
@@ -592,50 +586,50 @@ namespace FraqcelLib
 
                                     // After leaving the perturbation loop, iteration goes on in
                                     // plain double precision from the full value, using the
-                                    // pixel's own c in zr and zi.
-                                    if (!glitchFound)
+                                    // pixel's own c in cReal and cImag.
+                                    if (!flagGlitched)
                                     {
                                         if (flagSmooth)
                                         {
                                             // Smooth shading
-                                            while ((zr_0 * zr_0 + zi_0 * zi_0) < highBailout && iCountP < maxIter)
+                                            while ((zrFull * zrFull + ziFull * ziFull) < highBailout && iter < maxIter)
                                             {
-                                                iCountPTemp = zr_0 * zr_0 - zi_0 * zi_0 + zr;
-                                                zi_0 = 2 * zr_0 * zi_0 + zi;
-                                                zr_0 = iCountPTemp;
-                                                iCountP = iCountP + 1;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull + cReal;
+                                                ziFull = 2 * zrFull * ziFull + cImag;
+                                                zrFull = zrFullNext;
+                                                iter = iter + 1;
                                             }
 
-                                            if (iCountP < maxIter)
+                                            if (iter < maxIter)
                                             {
-                                                nsmooth = Math.Log(Math.Log(zr_0 * zr_0 + zi_0 * zi_0) / 2 / Math.Log(2)) / Math.Log(2);
-                                                orbit = iCountP + 1 - nsmooth;
-                                                orbit = Math.Round(orbit, 3);
+                                                logMod = Math.Log(Math.Log(zrFull * zrFull + ziFull * ziFull) / 2 / Math.Log(2)) / Math.Log(2);
+                                                iterValue = iter + 1 - logMod;
+                                                iterValue = Math.Round(iterValue, 3);
 
                                             }
-                                            else orbit = iCountP;
+                                            else iterValue = iter;
                                         }
                                         else
                                         {
                                             // No smooth shading
-                                            while ((zr_0 * zr_0 + zi_0 * zi_0) < 4.0 && iCountP < maxIter)
+                                            while ((zrFull * zrFull + ziFull * ziFull) < 4.0 && iter < maxIter)
                                             {
-                                                iCountPTemp = zr_0 * zr_0 - zi_0 * zi_0 + zr;
-                                                zi_0 = 2 * zr_0 * zi_0 + zi;
-                                                zr_0 = iCountPTemp;
-                                                iCountP = iCountP + 1;
+                                                zrFullNext = zrFull * zrFull - ziFull * ziFull + cReal;
+                                                ziFull = 2 * zrFull * ziFull + cImag;
+                                                zrFull = zrFullNext;
+                                                iter = iter + 1;
                                             }
-                                            orbit = iCountP;
+                                            iterValue = iter;
                                         }
                                     }
 
                                     // Pixels that ran past maxPastRef iterations are also flagged
                                     // as glitched; a value of 0 turns this check off.
-                                    if (maxPastRef != 0 && iCountP > maxPastRef)
+                                    if (maxPastRef != 0 && iter > maxPastRef)
                                     {
                                         glitchFlagTemp[rRef + row, cRef + col] = 1;
                                         Interlocked.Increment(ref cntFlagGlitch);
-                                        if (flagDebugGlitch) orbit = maxIter;
+                                        if (flagDebugGlitch) iterValue = maxIter;
 
                                     }
 
@@ -643,9 +637,9 @@ namespace FraqcelLib
                                     // reduceResolution. The image array is indexed one lower than
                                     // the glitch arrays, so the two use different origins.
                                     // A glitched pixel is left uncomputed for a later pass.
-                                    if (glitchFound && !flagDebugGlitch) { }
-                                    else if (res == 1) imageDataTemp[rRef - 1 + row, cRef - 1 + col] = orbit;
-                                    else reduceResolution(ref imageDataTemp, rRef + row, cRef + col, orbit, res);
+                                    if (flagGlitched && !flagDebugGlitch) { }
+                                    else if (res == 1) imageDataTemp[rRef - 1 + row, cRef - 1 + col] = iterValue;
+                                    else reduceResolution(ref imageDataTemp, rRef + row, cRef + col, iterValue, res);
                                     
                                 }
                             }
@@ -654,8 +648,8 @@ namespace FraqcelLib
                     }
 
                 });
-                if (numPointsMP == 1) excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {2} logical processors.{3}", (double)(i+1) / outerNumP, outerNumP,numProcessors,strMessage);
-                else excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {3} logical processors.{4}", (double)(i + 1) / outerNumP, outerNumP, numPointsMP,numProcessors,strMessage);
+                if (numPointsMP == 1) excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {2} logical processors.{3}", (double)(i+1) / outerLoopNum, outerLoopNum,numProcessors,strMessage);
+                else excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {3} logical processors.{4}", (double)(i + 1) / outerLoopNum, outerLoopNum, numPointsMP,numProcessors,strMessage);
             }
 
             copyArray(ref imageData, imageDataTemp);
