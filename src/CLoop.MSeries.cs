@@ -79,18 +79,18 @@ namespace FraqcelLib
             double[] E4i = new double[iteration];
             double[] E5i = new double[iteration];
             double[] E6i = new double[iteration];
-            // flagOrder2 marks a break found while only the A to C terms existed, so D and E were
+            // flagOrder3Overflow marks a break found while only the A to C terms existed, so D and E were
             // never filled at that iteration.
-            bool flagOrder2 = false;
+            bool flagOrder3Overflow = false;
             bool flagFullSeries = false;
             bool useOrder3 = false;
 
-            int iterationRefMaxAll = 0;
+            int checkBound = 0;
             int iterationRefMax = 0;
             int iterationRefMaxOrder3 = 0;
-            int iterationRefMaxOrder2 = 0;
+            int iterationRefMaxOrder5 = 0;
             int numSkipOrder3 = 0;
-            int numSkipOrder2 = 0;
+            int numSkipOrder5 = 0;
             int iterationSeriesBreak = 0;
 
             // Plain escape test on |z|^2. Smooth colouring needs a larger radius so the log-log
@@ -114,7 +114,7 @@ namespace FraqcelLib
 
             excelApp = (Excel.Application)ExcelDna.Integration.ExcelDnaUtil.Application;
             int cores = System.Environment.ProcessorCount;
-            string addmsgToStatusBar = "";
+            string statusBarReport = "";
             // -1 means use original specified max number of threads
             // positive number means if it is bigger than cores or 0, 
             //        then use original specified max number of  threads.
@@ -123,19 +123,19 @@ namespace FraqcelLib
             if (flagDllOption > -1 && cores - flagDllOption > 0)
             {
                 threads = cores - flagDllOption;
-                addmsgToStatusBar = string.Format("      Degree of parallelism limited to {0}.", threads);
+                statusBarReport = string.Format("      Degree of parallelism limited to {0}.", threads);
             }
 
-            ParallelOptions P = new ParallelOptions();
-            P.MaxDegreeOfParallelism = threads;
+            ParallelOptions options = new ParallelOptions();
+            options.MaxDegreeOfParallelism = threads;
 
             if (numPointsMP == 1)
             {
-                excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", cores, addmsgToStatusBar);
+                excelApp.StatusBar = string.Format("Calculating... 0%      DLL in use on {0} logical processors.{1}", cores, statusBarReport);
             }
             else
             {
-                excelApp.StatusBar = string.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", cores, numPointsMP, addmsgToStatusBar);
+                excelApp.StatusBar = string.Format("Correcting initial results ({1})... 0%      DLL in use on {0} logical processors.{2}", cores, numPointsMP, statusBarReport);
             }
 
             // Only use series if using extended precision for original reference is enough.
@@ -179,7 +179,7 @@ namespace FraqcelLib
                 for (int i = 2; i <= iteration - 1; i++)
                 {
                     iterationFinal = i;
-                    flagOrder2 = true;
+                    flagOrder3Overflow = true;
 
                     // ad xn+1 = 2*Xn*Xn+1 + 1; from wikipedia
                     A1r[i] = 2 * (-A1i[i - 1] * yMP[i, 1] + A1r[i - 1] * xMP[i, 1]) + 1;
@@ -211,7 +211,7 @@ namespace FraqcelLib
 
                     // From this point the A to C terms at i are valid, so a break below comes from
                     // D or E.
-                    flagOrder2 = false;
+                    flagOrder3Overflow = false;
 
                     D1r[i] = -B1i[i - 1] * B1i[i - 1] + B1r[i - 1] * B1r[i - 1] + 2 * (-A1i[i - 1] * C1i[i - 1] + A1r[i - 1] * C1r[i - 1] - D1i[i - 1] * yMP[i, 1] + D1r[i - 1] * xMP[i, 1]);
                     D2r[i] = -B2i[i - 1] * B2i[i - 1] + B2r[i - 1] * B2r[i - 1] + 2 * (-A2i[i - 1] * C2i[i - 1] + A2r[i - 1] * C2r[i - 1] - D2i[i - 1] * yMP[i, 1] + D2r[i - 1] * xMP[i, 1]);
@@ -244,14 +244,14 @@ namespace FraqcelLib
                     }
                 }
 
-                // When D/E overflowed, the order-2 series (A..E) is limited to iteration i-1, and
+                // When D/E overflowed, the order-5 series (A..E) is limited to iteration i-1, and
                 // the A to C terms are extended in a second pass starting at the break. When A to
                 // C overflowed, both series stop at i-1.
                 if (flagTerminateSeriesEarly == true)
                 {
-                    if (flagOrder2 == false)
+                    if (flagOrder3Overflow == false)
                     {
-                        iterationRefMaxOrder2 = iterationFinal - 1;
+                        iterationRefMaxOrder5 = iterationFinal - 1;
                         flagTerminateSeriesEarly = false;
                         flagFullSeries = false;
                         iterationSeriesBreak = iterationFinal;
@@ -305,7 +305,7 @@ namespace FraqcelLib
                 // iteration computed, so both limits are always set once the series was built.
                 iterationRefMax = iterationFinal;
                 if (iterationRefMaxOrder3 == 0) { iterationRefMaxOrder3 = iterationFinal; }
-                if (iterationRefMaxOrder2 == 0) { iterationRefMaxOrder2 = iterationFinal; }
+                if (iterationRefMaxOrder5 == 0) { iterationRefMaxOrder5 = iterationFinal; }
 
                 // A usable range under 10 iterations is handled the same way as having no series.
                 if (iterationRefMax < 10)
@@ -318,87 +318,83 @@ namespace FraqcelLib
             if (skipSeriesFlag == false)
             {
                 // Cycle through 4 corners of grid
-                for (int cc_loop = 1; cc_loop <= 4; cc_loop++)
+                for (int corner = 1; corner <= 4; corner++)
                 {
-                    int rr = 0;
-                    int cc = 0;
-                    if (cc_loop == 1)
+                    int cornerRow = 0;
+                    int cornerCol = 0;
+                    if (corner == 1)
                     {
-                        rr = rr1;
-                        cc = cc1;
+                        cornerRow = rr1;
+                        cornerCol = cc1;
                     }
-                    else if (cc_loop == 2)
+                    else if (corner == 2)
                     {
-                        rr = rr1;
-                        cc = cc2;
+                        cornerRow = rr1;
+                        cornerCol = cc2;
                     }
-                    else if (cc_loop == 3)
+                    else if (corner == 3)
                     {
-                        rr = rr2;
-                        cc = cc1;
+                        cornerRow = rr2;
+                        cornerCol = cc1;
                     }
-                    else if (cc_loop == 4)
+                    else if (corner == 4)
                     {
-                        rr = rr2;
-                        cc = cc2;
+                        cornerRow = rr2;
+                        cornerCol = cc2;
                     }
 
-                    double zrP2 = x0 + scaleTerm * cc;
-                    double ziP2 = y0 - scaleTerm * rr;
+                    double[] dzrExact = new double[iteration];
+                    double[] dziExact = new double[iteration];
 
-                    double[] xarray1 = new double[iteration];
-                    double[] yarray1 = new double[iteration];
-
-                    double x00, y00;
-                    int iterationBailout = 1;
-                    double x1 = zrP2;
-                    double y1 = ziP2;
+                    double zrRef, ziRef;
+                    int cornerSteps = 1;
+                    double zrFull, ziFull;
 
                     // The corner's offset from the reference point. It is both the starting offset
                     // and the constant added each step, which is why it is kept apart from
-                    // dccr/dcci.
-                    double dccr0 = cc * scaleTerm; // z_0 substitute for xMP and yMP series
-                    double dcci0 = -rr * scaleTerm;
-                    double dccr = dccr0;
-                    double dcci = dcci0;
+                    // dzr/dzi.
+                    double deltaCr = cornerCol * scaleTerm; // z_0 substitute for xMP and yMP series
+                    double deltaCi = -cornerRow * scaleTerm;
+                    double dzr = deltaCr;
+                    double dzi = deltaCi;
 
-                    bool flagGlitch2 = false;
+                    bool flagBreak = false;
 
-                    xarray1[0] = dccr;
-                    yarray1[0] = dcci;
+                    dzrExact[0] = dzr;
+                    dziExact[0] = dzi;
 
                     // Iterate the exact offset recurrence and record it, stopping at a glitch, an
-                    // escape or a divergence. iterationBailout then gives how far the comparison
+                    // escape or a divergence. cornerSteps then gives how far the comparison
                     // below may go.
                     for (int i = 1; i <= iterationRefMax - 1; i++)
                     {
-                        iterationBailout = i;
-                        x00 = xMP[i, 1];
-                        y00 = yMP[i, 1];
-                        x1 = dccr + x00;
-                        y1 = dcci + y00;
+                        cornerSteps = i;
+                        zrRef = xMP[i, 1];
+                        ziRef = yMP[i, 1];
+                        zrFull = dzr + zrRef;
+                        ziFull = dzi + ziRef;
 
                         // Comparison of reference orbits
-                        if (x1 * x1 + y1 * y1 < glitchDetect[i, 1]) { flagGlitch2 = true; break; } // Include zero reference (x1 and y1)
-                        if (x1 * x1 + y1 * y1 > bailout) { flagGlitch2 = true; break; }
-                        double dcc2r = 2 * (x00 * dccr - y00 * dcci) + dccr * dccr - dcci * dcci + dccr0;
-                        dcci = 2 * (x00 * dcci + y00 * dccr + dccr * dcci) + dcci0;
-                        dccr = dcc2r;
+                        if (zrFull * zrFull + ziFull * ziFull < glitchDetect[i, 1]) { flagBreak = true; break; } // Include zero reference (zrFull and ziFull)
+                        if (zrFull * zrFull + ziFull * ziFull > bailout) { flagBreak = true; break; }
+                        double dzrNext = 2 * (zrRef * dzr - ziRef * dzi) + dzr * dzr - dzi * dzi + deltaCr;
+                        dzi = 2 * (zrRef * dzi + ziRef * dzr + dzr * dzi) + deltaCi;
+                        dzr = dzrNext;
 
                         // The offset itself has grown beyond divThreshold, so past this point it
                         // is not compared with the series.
-                        if (dccr * dccr + dcci * dcci > divThreshold) { flagGlitch2 = true; break; }
-                        xarray1[i] = dccr;
-                        yarray1[i] = dcci;
+                        if (dzr * dzr + dzi * dzi > divThreshold) { flagBreak = true; break; }
+                        dzrExact[i] = dzr;
+                        dziExact[i] = dzi;
 
                     }
 
                     // A full run with no break is counted the same way as a break one step later,
                     // so the limit below covers the last recorded entry.
-                    if (flagGlitch2 == false) { iterationBailout = iterationBailout + 1; }
+                    if (flagBreak == false) { cornerSteps = cornerSteps + 1; }
                     // If a corner leaves the trustworthy range within 10 iterations, the series is
                     // dropped for the whole block.
-                    if (iterationBailout < 11)
+                    if (cornerSteps < 11)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -407,50 +403,50 @@ namespace FraqcelLib
 
                     // The order-3 check can go no further than the coefficients that are valid and
                     // the recorded offsets that exist.
-                    iterationRefMaxAll = System.Math.Min(iterationRefMaxOrder3 - 1, iterationBailout - 1);
+                    checkBound = System.Math.Min(iterationRefMaxOrder3 - 1, cornerSteps - 1);
                     iterationFinal = 1;
                     flagTerminateSeriesEarly = false;
                     // Walk forward while the cubic series matches the true offset within the
                     // relative tolerance. iterationFinal ends one past the last iteration that
                     // matched.
-                    for (int i = 1; i <= iterationRefMaxAll - 1; i++)
+                    for (int i = 1; i <= checkBound - 1; i++)
                     {
                         iterationFinal = i + 1;
                         // Order 3 determination
-                        double dcc3 = A1r[i] * dccr0
-                            + A2r[i] * dcci0
-                            + B1r[i] * dccr0 * dccr0
-                            + B2r[i] * dcci0 * dcci0
-                            + B3r[i] * dccr0 * dcci0
-                            + C1r[i] * dccr0 * dccr0
-                            * dccr0
-                            + C2r[i] * dcci0 * dcci0
-                            * dcci0
-                            + C3r[i] * dccr0 * dccr0
-                            * dcci0
-                            + C4r[i] * dccr0 * dcci0
-                            * dcci0;
-                        double dcc3i = A1i[i] * dccr0
-                            + A2i[i] * dcci0
-                            + B1i[i] * dccr0 * dccr0
-                            + B2i[i] * dcci0 * dcci0
-                            + B3i[i] * dccr0 * dcci0
-                            + C1i[i] * dccr0 * dccr0
-                            * dccr0
-                            + C2i[i] * dcci0 * dcci0
-                            * dcci0
-                            + C3i[i] * dccr0 * dccr0
-                            * dcci0
-                            + C4i[i] * dccr0 * dcci0
-                            * dcci0;
+                        double seriesR = A1r[i] * deltaCr
+                            + A2r[i] * deltaCi
+                            + B1r[i] * deltaCr * deltaCr
+                            + B2r[i] * deltaCi * deltaCi
+                            + B3r[i] * deltaCr * deltaCi
+                            + C1r[i] * deltaCr * deltaCr
+                            * deltaCr
+                            + C2r[i] * deltaCi * deltaCi
+                            * deltaCi
+                            + C3r[i] * deltaCr * deltaCr
+                            * deltaCi
+                            + C4r[i] * deltaCr * deltaCi
+                            * deltaCi;
+                        double seriesI = A1i[i] * deltaCr
+                            + A2i[i] * deltaCi
+                            + B1i[i] * deltaCr * deltaCr
+                            + B2i[i] * deltaCi * deltaCi
+                            + B3i[i] * deltaCr * deltaCi
+                            + C1i[i] * deltaCr * deltaCr
+                            * deltaCr
+                            + C2i[i] * deltaCi * deltaCi
+                            * deltaCi
+                            + C3i[i] * deltaCr * deltaCr
+                            * deltaCi
+                            + C4i[i] * deltaCr * deltaCi
+                            * deltaCi;
                         // A zero component would make the relative error a division by zero, so
                         // the match is ended there instead.
-                        if (xarray1[i] == 0 || yarray1[i] == 0) { flagTerminateSeriesEarly = true; break; }
+                        if (dzrExact[i] == 0 || dziExact[i] == 0) { flagTerminateSeriesEarly = true; break; }
 
                         // If relative error is greater than input tolerance (using expected and observed forumla of wikipedia)
                         // Intentionally Not Compounding the error in the loop
-                        if (System.Math.Abs((xarray1[i] - dcc3) / xarray1[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
-                        if (System.Math.Abs((yarray1[i] - dcc3i) / yarray1[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
+                        if (System.Math.Abs((dzrExact[i] - seriesR) / dzrExact[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
+                        if (System.Math.Abs((dziExact[i] - seriesI) / dziExact[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
 
 
                     }
@@ -459,89 +455,89 @@ namespace FraqcelLib
 
                     // Get number of skip points for order 3 series for this grid point.
                     // Set number of skip points for reference pixel iteration to minimum skip points encountered during detailing phase
-                    if (cc_loop == 1) { numSkipOrder3 = iterationFinal; }
+                    if (corner == 1) { numSkipOrder3 = iterationFinal; }
                     else if (iterationFinal < numSkipOrder3) { numSkipOrder3 = iterationFinal; }
 
-                    iterationRefMaxAll = System.Math.Min(iterationRefMaxOrder2 - 1, iterationBailout - 1);
+                    checkBound = System.Math.Min(iterationRefMaxOrder5 - 1, cornerSteps - 1);
 
-                    // Order 2 determination
+                    // Order 5 determination
                     int iterationStart = iterationFinal;
-                    // numSkipOrder2 is -1 only when a corner's order-2 check failed straight away.
-                    // Later corners then skip the order-2 loop, so their result falls to 0 or
+                    // numSkipOrder5 is -1 only when a corner's order-5 check failed straight away.
+                    // Later corners then skip the order-5 loop, so their result falls to 0 or
                     // below and the minimum over the corners is kept.
-                    if (numSkipOrder2 == -1) { iterationStart = iterationRefMaxAll + 1; }
+                    if (numSkipOrder5 == -1) { iterationStart = checkBound + 1; }
                     flagTerminateSeriesEarly = false;
-                    // The order-2 check picks up where the order-3 one stopped. The cubic series
+                    // The order-5 check picks up where the order-3 one stopped. The cubic series
                     // already matched the earlier iterations, and the higher terms are taken to
                     // match them too.
-                    for (int i = iterationStart - 1; i <= iterationRefMaxAll - 1; i++)
+                    for (int i = iterationStart - 1; i <= checkBound - 1; i++)
                     {
                         iterationFinal = i + 1;
-                        double dcc3 = A1r[i] * dccr0
-                            + A2r[i] * dcci0
-                            + B1r[i] * dccr0 * dccr0
-                            + B2r[i] * dcci0 * dcci0
-                            + B3r[i] * dccr0 * dcci0
-                            + C1r[i] * dccr0 * dccr0
-                            * dccr0
-                            + C2r[i] * dcci0 * dcci0
-                            * dcci0
-                            + C3r[i] * dccr0 * dccr0
-                            * dcci0
-                            + C4r[i] * dccr0 * dcci0
-                            * dcci0
-                            + D1r[i] * dccr0 * dccr0 * dccr0 * dccr0
-                            + D2r[i] * dcci0 * dcci0 * dcci0 * dcci0
-                            + D3r[i] * dccr0 * dccr0 * dccr0 * dcci0
-                            + D4r[i] * dccr0 * dcci0 * dcci0 * dcci0
-                            + D5r[i] * dccr0 * dccr0 * dcci0 * dcci0
-                            + E1r[i] * dccr0 * dccr0 * dccr0 * dccr0 * dccr0
-                            + E2r[i] * dcci0 * dcci0 * dcci0 * dcci0 * dcci0
-                            + E3r[i] * dccr0 * dccr0 * dccr0 * dccr0 * dcci0
-                            + E4r[i] * dccr0 * dcci0 * dcci0 * dcci0 * dcci0
-                            + E5r[i] * dccr0 * dccr0 * dccr0 * dcci0 * dcci0
-                            + E6r[i] * dccr0 * dccr0 * dcci0 * dcci0 * dcci0;
-                        double dcc3i = A1i[i] * dccr0
-                            + A2i[i] * dcci0
-                            + B1i[i] * dccr0 * dccr0
-                            + B2i[i] * dcci0 * dcci0
-                            + B3i[i] * dccr0 * dcci0
-                            + C1i[i] * dccr0 * dccr0
-                            * dccr0
-                            + C2i[i] * dcci0 * dcci0
-                            * dcci0
-                            + C3i[i] * dccr0 * dccr0
-                            * dcci0
-                            + C4i[i] * dccr0 * dcci0
-                            * dcci0
-                            + D1i[i] * dccr0 * dccr0 * dccr0 * dccr0
-                            + D2i[i] * dcci0 * dcci0 * dcci0 * dcci0
-                            + D3i[i] * dccr0 * dccr0 * dccr0 * dcci0
-                            + D4i[i] * dccr0 * dcci0 * dcci0 * dcci0
-                            + D5i[i] * dccr0 * dccr0 * dcci0 * dcci0
-                            + E1i[i] * dccr0 * dccr0 * dccr0 * dccr0 * dccr0
-                            + E2i[i] * dcci0 * dcci0 * dcci0 * dcci0 * dcci0
-                            + E3i[i] * dccr0 * dccr0 * dccr0 * dccr0 * dcci0
-                            + E4i[i] * dccr0 * dcci0 * dcci0 * dcci0 * dcci0
-                            + E5i[i] * dccr0 * dccr0 * dccr0 * dcci0 * dcci0
-                            + E6i[i] * dccr0 * dccr0 * dcci0 * dcci0 * dcci0;
-                        if (xarray1[i] == 0 || yarray1[i] == 0) { flagTerminateSeriesEarly = true; break; }
+                        double seriesR = A1r[i] * deltaCr
+                            + A2r[i] * deltaCi
+                            + B1r[i] * deltaCr * deltaCr
+                            + B2r[i] * deltaCi * deltaCi
+                            + B3r[i] * deltaCr * deltaCi
+                            + C1r[i] * deltaCr * deltaCr
+                            * deltaCr
+                            + C2r[i] * deltaCi * deltaCi
+                            * deltaCi
+                            + C3r[i] * deltaCr * deltaCr
+                            * deltaCi
+                            + C4r[i] * deltaCr * deltaCi
+                            * deltaCi
+                            + D1r[i] * deltaCr * deltaCr * deltaCr * deltaCr
+                            + D2r[i] * deltaCi * deltaCi * deltaCi * deltaCi
+                            + D3r[i] * deltaCr * deltaCr * deltaCr * deltaCi
+                            + D4r[i] * deltaCr * deltaCi * deltaCi * deltaCi
+                            + D5r[i] * deltaCr * deltaCr * deltaCi * deltaCi
+                            + E1r[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr
+                            + E2r[i] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi
+                            + E3r[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi
+                            + E4r[i] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi
+                            + E5r[i] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi
+                            + E6r[i] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
+                        double seriesI = A1i[i] * deltaCr
+                            + A2i[i] * deltaCi
+                            + B1i[i] * deltaCr * deltaCr
+                            + B2i[i] * deltaCi * deltaCi
+                            + B3i[i] * deltaCr * deltaCi
+                            + C1i[i] * deltaCr * deltaCr
+                            * deltaCr
+                            + C2i[i] * deltaCi * deltaCi
+                            * deltaCi
+                            + C3i[i] * deltaCr * deltaCr
+                            * deltaCi
+                            + C4i[i] * deltaCr * deltaCi
+                            * deltaCi
+                            + D1i[i] * deltaCr * deltaCr * deltaCr * deltaCr
+                            + D2i[i] * deltaCi * deltaCi * deltaCi * deltaCi
+                            + D3i[i] * deltaCr * deltaCr * deltaCr * deltaCi
+                            + D4i[i] * deltaCr * deltaCi * deltaCi * deltaCi
+                            + D5i[i] * deltaCr * deltaCr * deltaCi * deltaCi
+                            + E1i[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCr
+                            + E2i[i] * deltaCi * deltaCi * deltaCi * deltaCi * deltaCi
+                            + E3i[i] * deltaCr * deltaCr * deltaCr * deltaCr * deltaCi
+                            + E4i[i] * deltaCr * deltaCi * deltaCi * deltaCi * deltaCi
+                            + E5i[i] * deltaCr * deltaCr * deltaCr * deltaCi * deltaCi
+                            + E6i[i] * deltaCr * deltaCr * deltaCi * deltaCi * deltaCi;
+                        if (dzrExact[i] == 0 || dziExact[i] == 0) { flagTerminateSeriesEarly = true; break; }
 
-                        if (System.Math.Abs((xarray1[i] - dcc3) / xarray1[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
-                        if (System.Math.Abs((yarray1[i] - dcc3i) / yarray1[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
+                        if (System.Math.Abs((dzrExact[i] - seriesR) / dzrExact[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
+                        if (System.Math.Abs((dziExact[i] - seriesI) / dziExact[i]) > seriesTolerance) { flagTerminateSeriesEarly = true; break; }
                     }
-                    // When no iteration ran, the order-2 series adds nothing for this corner, so
+                    // When no iteration ran, the order-5 series adds nothing for this corner, so
                     // its result is set to 0, or -1 after the decrement below.
                     if (iterationFinal == iterationStart) { iterationFinal = 0; }
                     if (flagTerminateSeriesEarly == true) { iterationFinal = iterationFinal - 1; }
 
-                    // Get number of skip points for order 2 series
+                    // Get number of skip points for order 5 series
                     // Set number of skip points for reference pixel iteration to minimum skip points encountered during detailing phase
-                    if (cc_loop == 1) { numSkipOrder2 = iterationFinal; }
-                    else if (iterationFinal < numSkipOrder2) { numSkipOrder2 = iterationFinal; }
+                    if (corner == 1) { numSkipOrder5 = iterationFinal; }
+                    else if (iterationFinal < numSkipOrder5) { numSkipOrder5 = iterationFinal; }
 
                     // If skip point is too small or not enough for a trusty series, abandon series
-                    if (System.Math.Max(numSkipOrder3, numSkipOrder2) < 5)
+                    if (System.Math.Max(numSkipOrder3, numSkipOrder5) < 5)
                     {
                         skipSeriesFlag = true;
                         skipNumber = 0;
@@ -551,15 +547,15 @@ namespace FraqcelLib
 
                 if (skipSeriesFlag == false)
                 {
-                    //Determine whether to use order 3 or order 2
-                    if (numSkipOrder3 > numSkipOrder2 - 10)
+                    //Determine whether to use order 3 or order 5
+                    if (numSkipOrder3 > numSkipOrder5 - 10)
                     {
                         skipNumber = numSkipOrder3;
                         useOrder3 = true;
                     }
                     else
                     {
-                        skipNumber = numSkipOrder2;
+                        skipNumber = numSkipOrder5;
                         useOrder3 = false;
                     }
 
@@ -578,63 +574,63 @@ namespace FraqcelLib
             // Rows are done independent of each other, and progress is reported after each block.
 
             // r = rowNumber
-            int rows = getOuterLoopNum(r);
-            // Rows are split into blocks as evenly as possible; the first r % rows blocks take one
-            // extra row. With r = 10 and rows = 3 the sizes are 4, 3 and 3.
-            int rOuter = r / rows;
-            int rRemainder = r % rows;
-            int end = 0;
+            int outerLoopNum = getOuterLoopNum(r);
+            // Rows are split into blocks as evenly as possible; the first r % outerLoopNum blocks take one
+            // extra row. With r = 10 and outerLoopNum = 3 the sizes are 4, 3 and 3.
+            int rowsPerLoop = r / outerLoopNum;
+            int numRowsRemainder = r % outerLoopNum;
+            int rowEnd = 0;
 
-            for (int k = 0; k < rows; k++)
+            for (int outerIndex = 0; outerIndex < outerLoopNum; outerIndex++)
             {
-                int length;
-                if (k < rRemainder)
-                    length = rOuter + 1;
+                int rowsInLoop;
+                if (outerIndex < numRowsRemainder)
+                    rowsInLoop = rowsPerLoop + 1;
                 else
-                    length = rOuter;
-                end += length;
+                    rowsInLoop = rowsPerLoop;
+                rowEnd += rowsInLoop;
 
                 // Each row writes only its own pixels. The glitch counter is the only shared value
                 // and is updated with Interlocked.
-                Parallel.For(end - length, end, P, delegate (int i)
+                Parallel.For(rowEnd - rowsInLoop, rowEnd, options, delegate (int i)
                 {
-                    int rIter = res * i + rr1;
-                    double ziPp = ziP - pixelStepP * i;
+                    int row = res * i + rr1;
+                    double cImag = ziP - pixelStepP * i;
                     // One step is taken back so that the step added at the top of the column loop
                     // lands on the first column.
-                    double zrPp = zrP - pixelStepP;
-                    double x; // Pixel offset from reference point
-                    double y;
-                    double x2 = 0; // Pixel value
-                    double y2 = 0;
-                    double x1 = 0; // Pixel offset from reference orbit
-                    double y1 = 0;
+                    double cReal = zrP - pixelStepP;
+                    double zrD; // Pixel offset from reference point
+                    double ziD;
+                    double zrFull = 0; // Pixel value
+                    double ziFull = 0;
+                    double dzr = 0; // Pixel offset from reference orbit
+                    double dzi = 0;
                     double xRef; // Reference orbit complexes
                     double yRef;
                     int iter = 0;
-                    bool flagDone;
-                    bool flagIterSkip;
+                    bool flagNoRecalc;
+                    bool flagHalve;
                     bool flagTerminateAllIterationsEmpty;
-                    int kIter;
+                    int loopStart;
 
-                    double smoothColoring = 0;
-                    double nSmooth;
-                    for (int jIter = cc1; jIter <= cc2; jIter = jIter + res)
+                    double iterValue = 0;
+                    double logMod;
+                    for (int col = cc1; col <= cc2; col = col + res)
                     {
 
-                        flagDone = false;
-                        zrPp = zrPp + pixelStepP;
+                        flagNoRecalc = false;
+                        cReal = cReal + pixelStepP;
 
                         // The pixel at offset (0, 0) is the reference itself, and this method does
                         // not compute it.
-                        if ((jIter == 0 && rIter == 0) == false) // Exclude reference pixel
+                        if ((col == 0 && row == 0) == false) // Exclude reference pixel
                         {
                             if (refreshType >= 1 && refreshType != 2) { }
                             else
                             {
                                 // On refresh type 2 with no correction under way, only pixels that
                                 // had reached the previous maximum iteration are computed again.
-                                if ((refreshType == 2 && (int)imageDataTemp[rRef - 1 + rIter, cRef - 1 + jIter] != prevMaxIter) && (refreshType == 2 && numPointsMP <= 1)) { } // Exclude pixels that don't refresh
+                                if ((refreshType == 2 && (int)imageDataTemp[rRef - 1 + row, cRef - 1 + col] != prevMaxIter) && (refreshType == 2 && numPointsMP <= 1)) { } // Exclude pixels that don't refresh
                                 else
                                 {
 
@@ -643,14 +639,14 @@ namespace FraqcelLib
                                     // come from the new reference.
                                     if (refreshType == -1 && numPointsMP == 1) // Quick navigation but must not do it during glitch correction process.
                                     {
-                                        flagDone = quickPan(dr, dc, rRef + rIter, cRef + jIter, navSize);
+                                        flagNoRecalc = quickPan(dr, dc, rRef + row, cRef + col, navSize);
                                     }
-                                    else if (numPointsMP > 1 && prevGlitchFlag[rRef + rIter, cRef + jIter] == 0) // Must exclude pixels that were not part of glitch correction process for non initial path.
+                                    else if (numPointsMP > 1 && prevGlitchFlag[rRef + row, cRef + col] == 0) // Must exclude pixels that were not part of glitch correction process for non initial path.
                                     {
-                                        flagDone = true;
+                                        flagNoRecalc = true;
                                     }
 
-                                    if (flagDone == false)
+                                    if (flagNoRecalc == false)
                                     {
                                         // Begin at the block's skip count. If the series result
                                         // diverges or escapes there, the skip is halved and tried
@@ -658,12 +654,12 @@ namespace FraqcelLib
                                         // gives up on the series for this pixel.
                                         iter = skipNumber;
                                         // Search for lost glitch/bailout
-                                        kIter = 1;
-                                        flagIterSkip = false;
+                                        loopStart = 1;
+                                        flagHalve = false;
                                         flagTerminateAllIterationsEmpty = true;
 
-                                        x = jIter * scaleTerm;
-                                        y = -rIter * scaleTerm;
+                                        zrD = col * scaleTerm;
+                                        ziD = -row * scaleTerm;
 
                                         if (skipSeriesFlag == false)
                                         {
@@ -677,44 +673,44 @@ namespace FraqcelLib
                                                     // i of the coefficients gives the offset that is
                                                     // added to reference entry i + 1. The result is
                                                     // compared with xMP[iter] just below.
-                                                    x1 = A1r[iter - 1] * x + A2r[iter - 1] * y + B1r[iter - 1] * x * x + B2r[iter - 1] * y * y + B3r[iter - 1] * x * y + C1r[iter - 1] * x * x * x + C2r[iter - 1] * y * y * y + C3r[iter - 1] * x * x * y + C4r[iter - 1] * x * y * y;
-                                                    y1 = A1i[iter - 1] * x + A2i[iter - 1] * y + B1i[iter - 1] * x * x + B2i[iter - 1] * y * y + B3i[iter - 1] * x * y + C1i[iter - 1] * x * x * x + C2i[iter - 1] * y * y * y + C3i[iter - 1] * x * x * y + C4i[iter - 1] * x * y * y;
+                                                    dzr = A1r[iter - 1] * zrD + A2r[iter - 1] * ziD + B1r[iter - 1] * zrD * zrD + B2r[iter - 1] * ziD * ziD + B3r[iter - 1] * zrD * ziD + C1r[iter - 1] * zrD * zrD * zrD + C2r[iter - 1] * ziD * ziD * ziD + C3r[iter - 1] * zrD * zrD * ziD + C4r[iter - 1] * zrD * ziD * ziD;
+                                                    dzi = A1i[iter - 1] * zrD + A2i[iter - 1] * ziD + B1i[iter - 1] * zrD * zrD + B2i[iter - 1] * ziD * ziD + B3i[iter - 1] * zrD * ziD + C1i[iter - 1] * zrD * zrD * zrD + C2i[iter - 1] * ziD * ziD * ziD + C3i[iter - 1] * zrD * zrD * ziD + C4i[iter - 1] * zrD * ziD * ziD;
                                                 }
                                                 else
                                                 {
-                                                    x1 = A1r[iter - 1] * x + A2r[iter - 1] * y + B1r[iter - 1] * x * x + B2r[iter - 1] * y * y + B3r[iter - 1] * x * y + C1r[iter - 1] * x * x * x + C2r[iter - 1] * y * y * y + C3r[iter - 1] * x * x * y + C4r[iter - 1] * x * y * y + D1r[iter - 1] * x * x * x * x + D2r[iter - 1] * y * y * y * y + D3r[iter - 1] * x * x * x * y + D4r[iter - 1] * x * y * y * y + D5r[iter - 1] * x * x * y * y + E1r[iter - 1] * x * x * x * x * x + E2r[iter - 1] * y * y * y * y * y + E3r[iter - 1] * x * x * x * x * y + E4r[iter - 1] * x * y * y * y * y + E5r[iter - 1] * x * x * x * y * y + E6r[iter - 1] * x * x * y * y * y;
-                                                    y1 = A1i[iter - 1] * x + A2i[iter - 1] * y + B1i[iter - 1] * x * x + B2i[iter - 1] * y * y + B3i[iter - 1] * x * y + C1i[iter - 1] * x * x * x + C2i[iter - 1] * y * y * y + C3i[iter - 1] * x * x * y + C4i[iter - 1] * x * y * y + D1i[iter - 1] * x * x * x * x + D2i[iter - 1] * y * y * y * y + D3i[iter - 1] * x * x * x * y + D4i[iter - 1] * x * y * y * y + D5i[iter - 1] * x * x * y * y + E1i[iter - 1] * x * x * x * x * x + E2i[iter - 1] * y * y * y * y * y + E3i[iter - 1] * x * x * x * x * y + E4i[iter - 1] * x * y * y * y * y + E5i[iter - 1] * x * x * x * y * y + E6i[iter - 1] * x * x * y * y * y;
+                                                    dzr = A1r[iter - 1] * zrD + A2r[iter - 1] * ziD + B1r[iter - 1] * zrD * zrD + B2r[iter - 1] * ziD * ziD + B3r[iter - 1] * zrD * ziD + C1r[iter - 1] * zrD * zrD * zrD + C2r[iter - 1] * ziD * ziD * ziD + C3r[iter - 1] * zrD * zrD * ziD + C4r[iter - 1] * zrD * ziD * ziD + D1r[iter - 1] * zrD * zrD * zrD * zrD + D2r[iter - 1] * ziD * ziD * ziD * ziD + D3r[iter - 1] * zrD * zrD * zrD * ziD + D4r[iter - 1] * zrD * ziD * ziD * ziD + D5r[iter - 1] * zrD * zrD * ziD * ziD + E1r[iter - 1] * zrD * zrD * zrD * zrD * zrD + E2r[iter - 1] * ziD * ziD * ziD * ziD * ziD + E3r[iter - 1] * zrD * zrD * zrD * zrD * ziD + E4r[iter - 1] * zrD * ziD * ziD * ziD * ziD + E5r[iter - 1] * zrD * zrD * zrD * ziD * ziD + E6r[iter - 1] * zrD * zrD * ziD * ziD * ziD;
+                                                    dzi = A1i[iter - 1] * zrD + A2i[iter - 1] * ziD + B1i[iter - 1] * zrD * zrD + B2i[iter - 1] * ziD * ziD + B3i[iter - 1] * zrD * ziD + C1i[iter - 1] * zrD * zrD * zrD + C2i[iter - 1] * ziD * ziD * ziD + C3i[iter - 1] * zrD * zrD * ziD + C4i[iter - 1] * zrD * ziD * ziD + D1i[iter - 1] * zrD * zrD * zrD * zrD + D2i[iter - 1] * ziD * ziD * ziD * ziD + D3i[iter - 1] * zrD * zrD * zrD * ziD + D4i[iter - 1] * zrD * ziD * ziD * ziD + D5i[iter - 1] * zrD * zrD * ziD * ziD + E1i[iter - 1] * zrD * zrD * zrD * zrD * zrD + E2i[iter - 1] * ziD * ziD * ziD * ziD * ziD + E3i[iter - 1] * zrD * zrD * zrD * zrD * ziD + E4i[iter - 1] * zrD * ziD * ziD * ziD * ziD + E5i[iter - 1] * zrD * zrD * zrD * ziD * ziD + E6i[iter - 1] * zrD * zrD * ziD * ziD * ziD;
                                                 }
 
                                                 // During lost glitch search, series must diverge
-                                                if (x1 * x1 + y1 * y1 > divThreshold)
+                                                if (dzr * dzr + dzi * dzi > divThreshold)
                                                 {
-                                                    if (flagIterSkip == true)
+                                                    if (flagHalve == true)
                                                     {
                                                         break;
                                                     } // Break when series diverges
-                                                    flagIterSkip = true;
+                                                    flagHalve = true;
                                                     flagTerminateAllIterationsEmpty = true;
                                                 }
 
-                                                x2 = x1 + xMP[iter, 1];
-                                                y2 = y1 + yMP[iter, 1];
-                                                if (x2 * x2 + y2 * y2 > bailout)
+                                                zrFull = dzr + xMP[iter, 1];
+                                                ziFull = dzi + yMP[iter, 1];
+                                                if (zrFull * zrFull + ziFull * ziFull > bailout)
                                                 {
-                                                    if (flagIterSkip == true && flagTerminateAllIterationsEmpty == false)
+                                                    if (flagHalve == true && flagTerminateAllIterationsEmpty == false)
                                                     {
                                                         break;
                                                     } // Break when series bails out again we need to redo pixel normally
-                                                    flagIterSkip = true;
+                                                    flagHalve = true;
                                                     flagTerminateAllIterationsEmpty = true;
                                                 }
 
                                                 // On success the pixel continues from iter. When the
-                                                // search gives up, kIter stays 1 and the pixel is
+                                                // search gives up, loopStart stays 1 and the pixel is
                                                 // iterated in full from its raw offset.
                                                 if (flagTerminateAllIterationsEmpty == false)
                                                 {
-                                                    kIter = iter;
+                                                    loopStart = iter;
                                                 }
                                                 else
                                                 {
@@ -726,35 +722,35 @@ namespace FraqcelLib
                                         // Without a usable skip, iteration starts from the pixel
                                         // offset itself, matching the corner test where entry 0
                                         // held dc.
-                                        if (kIter == 1)
+                                        if (loopStart == 1)
                                         {
-                                            x1 = x;
-                                            y1 = y;
+                                            dzr = zrD;
+                                            dzi = ziD;
                                         }
 
                                         // Pixel calculation
                                         flagTerminateAllIterationsEmpty = false;
                                         // Perturbation loop. The pixel's full value is the
                                         // reference value plus the offset at each step.
-                                        for (int i_iterPixel = kIter; i_iterPixel <= iteration; i_iterPixel++)
+                                        for (int k = loopStart; k <= iteration; k++)
                                         {
-                                            iter = i_iterPixel;
-                                            xRef = xMP[i_iterPixel, 1];
-                                            yRef = yMP[i_iterPixel, 1];
-                                            x2 = x1 + xRef;
-                                            y2 = y1 + yRef;
+                                            iter = k;
+                                            xRef = xMP[k, 1];
+                                            yRef = yMP[k, 1];
+                                            zrFull = dzr + xRef;
+                                            ziFull = dzi + yRef;
 
                                             // Comparisons of reference orbits
                                             // Glitch detection of all pixels should find glitch first or else pixel will not get precise result of chosen center
-                                            if (x2 * x2 + y2 * y2 < glitchDetect[i_iterPixel, 1]) { glitchFlagTemp[rRef + rIter, cRef + jIter] = 1; Interlocked.Increment(ref cntFlagGlitch); if (flagDebugGlitch == true) { smoothColoring = maxIter; }; flagTerminateAllIterationsEmpty = true; break; } // Include zero reference (x2, y2)
-                                            if (x2 * x2 + y2 * y2 > bailout) { break; } // Bailout
-                                            double x_plus_1 = 2 * (xRef * x1 - yRef * y1) + x1 * x1 - y1 * y1 + x;
-                                            y1 = 2 * (xRef * y1 + yRef * x1 + x1 * y1) + y;
-                                            x1 = x_plus_1;
+                                            if (zrFull * zrFull + ziFull * ziFull < glitchDetect[k, 1]) { glitchFlagTemp[rRef + row, cRef + col] = 1; Interlocked.Increment(ref cntFlagGlitch); if (flagDebugGlitch == true) { iterValue = maxIter; }; flagTerminateAllIterationsEmpty = true; break; } // Include zero reference (zrFull, ziFull)
+                                            if (zrFull * zrFull + ziFull * ziFull > bailout) { break; } // Bailout
+                                            double dzrNext = 2 * (xRef * dzr - yRef * dzi) + dzr * dzr - dzi * dzi + zrD;
+                                            dzi = 2 * (xRef * dzi + yRef * dzr + dzr * dzi) + ziD;
+                                            dzr = dzrNext;
                                             // The offset has grown too large to trust relative to
                                             // the reference, so the pixel carries on with direct
                                             // iteration below.
-                                            if (x1 * x1 + y1 * y1 > divThreshold) { break; } // Due to bailout letting some slip through
+                                            if (dzr * dzr + dzi * dzi > divThreshold) { break; } // Due to bailout letting some slip through
                                         }
 
                                         if (flagTerminateAllIterationsEmpty == false)
@@ -764,46 +760,46 @@ namespace FraqcelLib
                                                 // Smooth colouring iterates the full value directly
                                                 // until |z|^2 reaches 2^20. The large radius keeps
                                                 // the fractional part of the smooth count stable.
-                                                while (x2 * x2 + y2 * y2 < 1 << 20 && iter < maxIter)
+                                                while (zrFull * zrFull + ziFull * ziFull < highBailout && iter < maxIter)
                                                 {
-                                                    double x_plus_1 = x2 * x2 - y2 * y2 + zrPp;
-                                                    y2 = 2 * x2 * y2 + ziPp;
-                                                    x2 = x_plus_1;
+                                                    double zrNext = zrFull * zrFull - ziFull * ziFull + cReal;
+                                                    ziFull = 2 * zrFull * ziFull + cImag;
+                                                    zrFull = zrNext;
                                                     ++iter;
                                                 }
 
                                                 if (iter < maxIter)
                                                 {
                                                     // The fractional escape count is log2(log2|z|).
-                                                    // |z|^2 = 2^20 gives log2|z| = 10, so nSmooth is
+                                                    // |z|^2 = 2^20 gives log2|z| = 10, so logMod is
                                                     // about 3.32.
-                                                    nSmooth = Math.Log(Math.Log(x2 * x2 + y2 * y2) / 2 / Math.Log(2)) / Math.Log(2);
-                                                    smoothColoring = iter + 1 - nSmooth;
-                                                    smoothColoring = Math.Round(smoothColoring, 3);
+                                                    logMod = Math.Log(Math.Log(zrFull * zrFull + ziFull * ziFull) / 2 / Math.Log(2)) / Math.Log(2);
+                                                    iterValue = iter + 1 - logMod;
+                                                    iterValue = Math.Round(iterValue, 3);
                                                 }
                                                 else
                                                 {
-                                                    smoothColoring = iter;
+                                                    iterValue = iter;
                                                 }
                                             }
                                             else
                                             {
                                                 // Without smooth colouring, direct iteration stops
                                                 // at the plain escape radius |z|^2 = 4.
-                                                while (x2 * x2 + y2 * y2 < 1 << 2 && iter < maxIter)
+                                                while (zrFull * zrFull + ziFull * ziFull < 4 && iter < maxIter)
                                                 {
-                                                    double x_plus_1 = x2 * x2 - y2 * y2 + zrPp;
-                                                    y2 = 2 * x2 * y2 + ziPp;
-                                                    x2 = x_plus_1;
+                                                    double zrNext = zrFull * zrFull - ziFull * ziFull + cReal;
+                                                    ziFull = 2 * zrFull * ziFull + cImag;
+                                                    zrFull = zrNext;
                                                     ++iter;
                                                 }
-                                                smoothColoring = iter;
+                                                iterValue = iter;
                                             }
                                         }
 
                                         // If point is not determined by reference orbit when it was supposed to be, flag for glitch.
                                         // maxPastRef of 0 means not in process of comprehensive glitch correction.
-                                        if (maxPastRef != 0 && iter > maxPastRef) { glitchFlagTemp[rRef + rIter, cRef + jIter] = 1; Interlocked.Increment(ref cntFlagGlitch); if (flagDebugGlitch == true) { smoothColoring = maxIter; }; }
+                                        if (maxPastRef != 0 && iter > maxPastRef) { glitchFlagTemp[rRef + row, cRef + col] = 1; Interlocked.Increment(ref cntFlagGlitch); if (flagDebugGlitch == true) { iterValue = maxIter; }; }
 
 
                                         // Reduction of resolution for view of original reference for glitch corrections.
@@ -815,11 +811,11 @@ namespace FraqcelLib
                                         {
                                             // Image indices are one lower than those used for
                                             // glitch flags here, so rRef - 1 is used.
-                                            imageDataTemp[rRef - 1 + rIter, cRef - 1 + jIter] = smoothColoring;
+                                            imageDataTemp[rRef - 1 + row, cRef - 1 + col] = iterValue;
                                         }
                                         else
                                         {
-                                            reduceResolution(ref imageDataTemp, rRef + rIter, cRef + jIter, smoothColoring, res);
+                                            reduceResolution(ref imageDataTemp, rRef + row, cRef + col, iterValue, res);
                                         }
                                     }
                                 }
@@ -832,11 +828,11 @@ namespace FraqcelLib
                 // then 100%.
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(k + 1) / rows, cores, addmsgToStatusBar);
+                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, cores, statusBarReport);
                 }
                 else
                 {
-                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(k + 1) / rows, cores, numPointsMP, addmsgToStatusBar);
+                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / outerLoopNum, cores, numPointsMP, statusBarReport);
                 }
             } /// SERIAL
 
