@@ -189,7 +189,7 @@ namespace FraqcelLib
 
                 // Progress advances only once per finished batch, which is why rows are processed
                 // in batches rather than in one parallel loop.
-                excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / (double)outerLoopNum, coresTotal, statusBarReport);
+                excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, coresTotal, statusBarReport);
             }
 
             copyArray(ref imageData, imageDataTemp);
@@ -497,11 +497,11 @@ namespace FraqcelLib
                 
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / (double)outerLoopNum, coresTotal, statusBarReport);
+                    excelApp.StatusBar = string.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, coresTotal, statusBarReport);
                 }
                 else
                 {
-                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / (double)outerLoopNum, coresTotal, numPointsMP, statusBarReport);
+                    excelApp.StatusBar = string.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / outerLoopNum, coresTotal, numPointsMP, statusBarReport);
                 }
             }
 

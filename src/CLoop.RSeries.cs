@@ -947,11 +947,11 @@ namespace FraqcelLib
                 {
                     // Reports the fraction of row groups completed. For example, after the 2nd of
                     // 4 groups it shows 50%.
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(outerIndex+1)/(double)outerLoopNum),numLogicalProcessors,limitStringText);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(outerIndex+1)/outerLoopNum),numLogicalProcessors,limitStringText);
                 }
                 else
                 {
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(outerIndex+1)/(double)outerLoopNum),numLogicalProcessors, numPointsMP,limitStringText);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(outerIndex+1)/outerLoopNum),numLogicalProcessors, numPointsMP,limitStringText);
                 }
             }
             // The caller's arrays change only here, after every group has finished.

@@ -229,7 +229,7 @@ namespace FraqcelLib
                 });
 
                 // Update UI to represent outer loop progress
-                excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / (double)numOuterLoops), totalProcessors, wordingForProcessorLimit);
+                excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / numOuterLoops), totalProcessors, wordingForProcessorLimit);
             }
 
             // Copying back happens only after every batch has finished, so callers never see a
@@ -613,11 +613,11 @@ namespace FraqcelLib
                 // Update UI to represent outer loop progress
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / (double)numOuterLoops), totalProcessors, wordingForProcessorLimit);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / numOuterLoops), totalProcessors, wordingForProcessorLimit);
                 }
                 else
                 {
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(ctrOuter + 1) / (double)numOuterLoops), totalProcessors, numPointsMP, wordingForProcessorLimit);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(ctrOuter + 1) / numOuterLoops), totalProcessors, numPointsMP, wordingForProcessorLimit);
                 }
             }
 
@@ -1398,12 +1398,12 @@ namespace FraqcelLib
                 if (numPointsMP == 1)
                 {
                     // Progress is reported after each batch, on the calling thread.
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / (double)numOuterLoops), totalProcessors, wordingForProcessorLimit);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", ((double)(ctrOuter + 1) / numOuterLoops), totalProcessors, wordingForProcessorLimit);
                 }
                 else
                 {
                     // The arguments are placed out of order on purpose: {2} is numPointsMP.
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(ctrOuter + 1) / (double)numOuterLoops), totalProcessors, numPointsMP, wordingForProcessorLimit);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", ((double)(ctrOuter + 1) / numOuterLoops), totalProcessors, numPointsMP, wordingForProcessorLimit);
                 }
             }
 

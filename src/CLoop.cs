@@ -378,7 +378,7 @@ namespace FraqcelLib
 
                 // Progress is reported only between blocks, because the Parallel.For call waits
                 // for all rows of a block first. For example, block 3 of 10 shows 30%.
-                excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / (double)(outerLoopNum), numLogicProc, statusBarReport);
+                excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, numLogicProc, statusBarReport);
             }
 
             // Element-wise copy rather than reassigning the reference, so the array the caller
@@ -730,11 +730,11 @@ namespace FraqcelLib
 
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / (double)(outerLoopNum), numLogicProc, statusBarReport);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, numLogicProc, statusBarReport);
                 }
                 else
                 {
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / (double)(outerLoopNum), numLogicProc, numPointsMP, statusBarReport);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / outerLoopNum, numLogicProc, numPointsMP, statusBarReport);
                 }
             }
 
@@ -1428,11 +1428,11 @@ namespace FraqcelLib
 
                 if (numPointsMP == 1)
                 {
-                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / (double)(outerLoopNum), numLogicProc, statusBarReport);
+                    excelApp.StatusBar = String.Format("Calculating... {0:0%}      DLL in use on {1} logical processors.{2}", (double)(outerIndex + 1) / outerLoopNum, numLogicProc, statusBarReport);
                 }
                 else
                 {
-                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / (double)(outerLoopNum), numLogicProc, numPointsMP, statusBarReport);
+                    excelApp.StatusBar = String.Format("Correcting initial results ({2})... {0:0%}      DLL in use on {1} logical processors.{3}", (double)(outerIndex + 1) / outerLoopNum, numLogicProc, numPointsMP, statusBarReport);
                 }
             }
 
