@@ -226,9 +226,6 @@ namespace FraqcelLib
                         cornerCol = cc2;
                     }
 
-
-
-
                     double[] dzrExact = new double[iteration];
                     double[] dziExact = new double[iteration];
 
